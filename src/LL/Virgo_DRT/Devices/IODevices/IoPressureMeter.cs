@@ -1,0 +1,83 @@
+using System;
+using System.Xml;
+using Aitex.Core.Common.DeviceData;
+using Aitex.Core.RT.DataCenter;
+using Aitex.Core.RT.Device;
+using Aitex.Core.RT.IOCore;
+using Aitex.Core.Util;
+
+namespace Virgo_DRT.Devices.IODevices
+{
+    public class IoPressureMeter : BaseDevice, IDevice
+    {
+        private readonly AIAccessor _ai = null;
+
+        private readonly double min = -3276.8;
+        private readonly double max = 29490.3;
+
+        public enum UnitType
+        {
+            Torr, Pascal, Mbar, Pascal972B, mTorr
+        }
+
+
+        public double Value
+        {
+            get
+            {
+                var high = BitConverter.GetBytes(_ai.Buffer[_ai.Index]);
+                var low = BitConverter.GetBytes(_ai.Buffer[_ai.Index + 1]);
+                float tmp = BitConverter.ToSingle(new[] { high[0], high[1], low[0], low[1] }, 0);
+                return tmp;
+            }
+        }
+
+        public string Unit { get; set; }
+
+        public IoPressureMeter(string module, XmlElement node, string ioModule = "")
+        {
+            Module = module;
+            Name = node.GetAttribute("id");
+            Display = node.GetAttribute("display");
+            DeviceID = node.GetAttribute("schematicId");
+            Unit = node.GetAttribute("unit");
+            _ai = ParseAiNode("aiValue", node, ioModule);
+            min = short.MaxValue * min / 10;
+            max = short.MaxValue * max / 10;
+        }
+
+        public bool Initialize()
+        {
+            DATA.Subscribe($"{Module}.{Name}.Value", () => Value, SubscriptionAttribute.FLAG.SaveDB);
+            DATA.Subscribe($"{Module}.{Name}", () =>
+            {
+                var data = new AITPressureMeterData
+                {
+                    DeviceName = Name,
+                    DeviceSchematicId = DeviceID,
+                    DisplayName = Display,
+                    FeedBack = Value,
+                    Unit = this.Unit,
+                    FormatString = "F0"
+                };
+                return data;
+            }, SubscriptionAttribute.FLAG.IgnoreSaveDB);
+            return true;
+        }
+
+        public void Terminate()
+        {
+
+        }
+
+        public void Monitor()
+        {
+
+        }
+
+        public void Reset()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Virgo_DRT.Modules.PMs
+{
+    public enum MonitorStepState
+    {
+        Continue,
+
+        Failed,
+
+        Break,
+    }
+}

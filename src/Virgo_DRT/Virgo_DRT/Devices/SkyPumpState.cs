@@ -1,0 +1,12 @@
+namespace Virgo_DRT.Devices
+{
+    public enum SkyPumpState
+    {
+        ON = 0,
+        OFF,
+        Connected,
+        Disconnected,
+        Unknown,
+        ERROR
+    }
+}

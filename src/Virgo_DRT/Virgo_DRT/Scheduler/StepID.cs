@@ -1,0 +1,19 @@
+namespace Virgo_DRT.Scheduler
+{
+    public enum StepID
+    {
+        Source,
+
+        LoadlockIn,
+
+        ProcessA,
+
+        ProcessB,
+
+        ProcessC,
+
+        LoadlockOut,
+
+        Target
+    }
+}
