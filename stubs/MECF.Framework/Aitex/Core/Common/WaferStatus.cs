@@ -1,0 +1,10 @@
+// Stands in for the vendor framework's WaferStatus (Aitex.Core.Common).
+namespace Aitex.Core.Common
+{
+    public enum WaferStatus
+    {
+        /// <summary>A wafer present: the load port map reports digit 1 (Loadport casts the digit), and jobs take Normal wafers.</summary>
+        Normal = 1,
+        Exist = Normal,
+    }
+}

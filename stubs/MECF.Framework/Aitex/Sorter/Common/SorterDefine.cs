@@ -1,0 +1,22 @@
+// Stands in for the vendor framework's robot hand and device state enums (Aitex.Sorter.Common).
+namespace Aitex.Sorter.Common
+{
+    /// <summary>A robot hand; its value is the robot's wafer slot. A/BLUE name the first hand and Lower the lower one.</summary>
+    public enum Hand
+    {
+        Atm = 0,
+        UpperVacuum = 1,
+        LowerVacuum = 2,
+        A = Atm,
+        BLUE = Atm,
+        Lower = LowerVacuum,
+    }
+
+    public enum DeviceState
+    {
+        Idle,
+        Running,
+        Busy,
+        Error,
+    }
+}

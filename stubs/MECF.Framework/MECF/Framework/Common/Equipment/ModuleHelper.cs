@@ -1,0 +1,30 @@
+// Stands in for the vendor framework's ModuleHelper (MECF.Framework.Common.Equipment): module kinds and name parsing, callable as static or extension methods.
+using System;
+
+namespace MECF.Framework.Common.Equipment
+{
+    public static class ModuleHelper
+    {
+        public static ModuleName Converter(this string module)
+        {
+            return (ModuleName)Enum.Parse(typeof(ModuleName), module);
+        }
+
+        public static bool IsLoadPort(this ModuleName module)
+        {
+            return module == ModuleName.LoadPort1 || module == ModuleName.LoadPort2;
+        }
+
+        public static bool IsPm(this ModuleName module)
+        {
+            return module == ModuleName.PMA || module == ModuleName.PMB || module == ModuleName.PMC
+                || module == ModuleName.PM1 || module == ModuleName.PM2;
+        }
+
+        public static bool IsAligner(this ModuleName module)
+        {
+            return module == ModuleName.Aligner || module == ModuleName.AlignerB || module == ModuleName.Aligner1
+                || module == ModuleName.Aligner2 || module == ModuleName.AL1 || module == ModuleName.AL2;
+        }
+    }
+}
