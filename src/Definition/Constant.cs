@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Aitex.Sorter.Common;
 using MECF.Framework.Common.Equipment;
-using Virgo_DRT.Devices.YASKAWA;
 
 namespace Virgo_DRT.Device.YASKAWA
 {

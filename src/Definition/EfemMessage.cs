@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Virgo_DCommon;
-using Virgo_DRT.Devices.YASKAWA;
 
 namespace Virgo_DRT.Device.YASKAWA
 {

@@ -6,7 +6,6 @@ using Aitex.Core.RT.Log;
 using Aitex.Core.RT.Event;
 using System.Text.RegularExpressions;
 using Virgo_DCommon;
-using Virgo_DRT.Devices.YASKAWA;
 
 namespace Virgo_DRT.Device.YASKAWA
 {

@@ -1,5 +1,4 @@
 using Virgo_DCommon;
-using MECF.Framework.Common.Routine;
 using MECF.Framework.Common.Equipment;
 using System;
 

@@ -32,23 +32,23 @@ namespace Virgo_DRT.Instances
             base.Initialize(device_model_file, "Virgo_D", mod, mod.ToString());
 
             if(SC.GetValue<int>($"{mod}.Rf.CommunicationType") == (int)IoCommunicationType.IO &&
-                SC.GetValue<int>($"{mod}.Rf.MFG") == (int)RFMFG.AdTec)
+                SC.GetValue<int>($"{mod}.Rf.MFG") == (int)GeneratorMFG.AdTec)
             {
                 AddCustomModuleDevice(new AdTecGenerator(mod));
             }
             if(SC.GetValue<bool>($"{mod}.match.EnableMatch") && 
                 SC.GetValue<int>($"{mod}.match.CommunicationType") == (int)IoCommunicationType.IO &&
-                SC.GetValue<int>($"{mod}.match.MFG") == (int)MATCHMFG.AdTec)
+                SC.GetValue<int>($"{mod}.match.MFG") == (int)MatchMFG.AdTec)
             {
                 AddCustomModuleDevice(new AdTecMatch(mod));
             }
             if (SC.GetValue<int>($"{mod}.DryPump.CommunicationType") == (int)IoCommunicationType.IO)
             {
-                if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DRYPUMPMFG.SKY)
+                if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DryPumpMFG.SKY)
                 {
                     AddCustomModuleDevice(new SkyPump(mod));
                 }
-                else if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DRYPUMPMFG.EDWARD)
+                else if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DryPumpMFG.Edwards)
                 {
                      AddCustomModuleDevice(new EdwardsPump(mod));
                 }

@@ -6,10 +6,7 @@ using System.Xml;
 using Aitex.Common.Util;
 using Aitex.Core.RT.Log;
 using Aitex.Core.Util;
-using MECF.Framework.Common.Communications;
-using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.RecipeCenter;
 using Aitex.Core.Common;
 
 namespace Virgo_DRT.Modules

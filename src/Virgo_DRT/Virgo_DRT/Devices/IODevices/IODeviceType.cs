@@ -1,5 +1,3 @@
-using Aitex.Core.Common.DeviceData;
-
 namespace Virgo_DRT.Devices.IODevices
 {
     public enum BlockType
