@@ -1,0 +1,126 @@
+// Stands in for the tool's hardware: console that starts the device stand-ins of PMA and PMB and sets their inputs.
+//
+// Usage: Simulator [ptyDir=/tmp/virgo] [pmaPlcPort=9600] [pmbPlcPort=9601]
+//   PMA's PLC (IO provider System.io1) on 127.0.0.1:9600, PMB's (System.io2) on 127.0.0.1:9601;
+//   serial devices on ptys made by socat, the RT opening <ptyDir>/<PM>.Rf, <PM>.Match, <PM>.DryPump.
+//
+// Commands on standard input, one a line (PM is PMA or PMB):
+//   PM bit ADDR 0|1        set a PLC bit: CIO20.03, W20.03 (WR), 20.03 (CIO)
+//   PM word ADDR N         set a PLC word: D2000 (DM), W20, CIO20
+//   PM real ADDR X         set a REAL: ADDR = low 16 bits, ADDR+1 = high 16 bits of the float
+//   PM show ADDR [real]    read back a bit (W0.00), a word (D1000) or a REAL (D1000 real)
+//   PM rf                  show the generator; PM rf reflect W: reflected power while on; PM rf error N: error code
+//   PM match               show the match; PM match C1 C2: set its positions
+//   PM pump                show the dry pump; PM pump run 0|1; PM pump fault 0|1
+//   help                   this list
+//   quit                   stop everything (also on Ctrl-C or SIGTERM; end of input keeps running)
+using System;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Simulator
+{
+    public static class Program
+    {
+        private const string Help =
+@"PM bit ADDR 0|1      set a PLC bit (CIO20.03, W20.03)
+PM word ADDR N       set a PLC word (D2000)
+PM real ADDR X       set a REAL in ADDR (low word) and ADDR+1 (high word)
+PM show ADDR [real]  read back a bit, a word or a REAL
+PM rf [reflect W | error N]   show / set the generator's reflected power or error code
+PM match [C1 C2]     show / set the match positions
+PM pump [run 0|1 | fault 0|1] show / set the dry pump
+help | quit          (PM = PMA or PMB)";
+
+        public static int Main(string[] args)
+        {
+            var host = new SimulatorHost(
+                args.Length > 0 ? args[0] : SimulatorHost.DefaultPtyDir,
+                args.Length > 1 ? int.Parse(args[1]) : 9600,
+                args.Length > 2 ? int.Parse(args[2]) : 9601);
+            host.Log = Console.WriteLine;
+            host.Start();
+            Action<PosixSignalContext> stop = c =>
+            {
+                host.Stop();
+                Environment.Exit(0);
+            };
+            using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
+            using var intr = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
+            foreach (var m in host.Modules)
+                Console.WriteLine($"{m.Name}: PLC 127.0.0.1:{m.Plc.Port}, {m.Rf.Path}, {m.Match.Path}, {m.DryPump.Path}");
+            Console.WriteLine("type help for the commands");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line == "quit")
+                {
+                    host.Stop();
+                    return 0;
+                }
+                if (line == "")
+                    continue;
+                try
+                {
+                    Console.WriteLine(Execute(host, line.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + ex.Message);
+                }
+            }
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        private static string Execute(SimulatorHost host, string[] a)
+        {
+            if (a[0] == "help" || a.Length < 2)
+                return Help;
+            var pm = host[a[0]] ?? throw new ArgumentException("no module " + a[0]);
+            var inv = CultureInfo.InvariantCulture;
+            switch (a[1])
+            {
+                case "bit":
+                    pm.Plc.SetBit(a[2], a[3] == "1" || a[3] == "true");
+                    return $"{a[2]} = {(pm.Plc.GetBit(a[2]) ? 1 : 0)}";
+                case "word":
+                    pm.Plc.SetWord(a[2], (short)int.Parse(a[3], inv));
+                    return $"{a[2]} = {pm.Plc.GetWord(a[2])}";
+                case "real":
+                    pm.Plc.SetReal(a[2], float.Parse(a[3], inv));
+                    return $"{a[2]} = {pm.Plc.GetReal(a[2]).ToString(inv)}";
+                case "show":
+                    if (a.Length > 3 && a[3] == "real")
+                        return $"{a[2]} = {pm.Plc.GetReal(a[2]).ToString(inv)}";
+                    if (a[2].Contains('.'))
+                        return $"{a[2]} = {(pm.Plc.GetBit(a[2]) ? 1 : 0)}";
+                    return $"{a[2]} = {pm.Plc.GetWord(a[2])}";
+                case "rf":
+                    if (a.Length > 3 && a[2] == "reflect")
+                        pm.Rf.Reflected = int.Parse(a[3], inv);
+                    else if (a.Length > 3 && a[2] == "error")
+                        pm.Rf.ErrorCode = int.Parse(a[3], inv);
+                    return $"{pm.Name}.Rf {(pm.Rf.IsOn ? "on" : "off")}, remote {pm.Rf.IsRemote}, status [{pm.Rf.Status()}]";
+                case "match":
+                    if (a.Length > 3)
+                    {
+                        pm.Match.C1 = float.Parse(a[2], inv);
+                        pm.Match.C2 = float.Parse(a[3], inv);
+                    }
+                    return $"{pm.Name}.Match C1 {pm.Match.C1.ToString(inv)}, C2 {pm.Match.C2.ToString(inv)}, streaming {pm.Match.IsStreaming}, manual {pm.Match.IsManual}";
+                case "pump":
+                    if (a.Length > 3 && a[2] == "run")
+                        pm.DryPump.IsRunning = a[3] == "1";
+                    else if (a.Length > 3 && a[2] == "fault")
+                        pm.DryPump.Fault = a[3] == "1";
+                    return $"{pm.Name}.DryPump running {pm.DryPump.IsRunning}, fault {pm.DryPump.Fault}";
+                default:
+                    return Help;
+            }
+        }
+    }
+}
