@@ -49,6 +49,25 @@ namespace Aitex.Core.RT.DataCenter
             _items[key] = Tuple.Create(getter, flag);
         }
 
+        /// <summary>The values of the items subscribed with the flag, leaving out those whose getter fails.</summary>
+        internal Dictionary<string, object> PollAll(SubscriptionAttribute.FLAG flag)
+        {
+            Dictionary<string, object> result = new Dictionary<string, object>();
+            foreach (KeyValuePair<string, Tuple<Func<object>, SubscriptionAttribute.FLAG>> item in _items)
+            {
+                if (item.Value.Item2 != flag)
+                    continue;
+                try
+                {
+                    result[item.Key] = item.Value.Item1();
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return result;
+        }
+
         internal object Poll(string key)
         {
             if (!_items.TryGetValue(key, out var item))
