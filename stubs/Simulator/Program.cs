@@ -1,8 +1,9 @@
-// Stands in for the tool's hardware: console that starts the device stand-ins of PMA and PMB and sets their inputs.
+// Stands in for the tool's hardware: console that starts the device stand-ins of PMA, PMB and the EFEM and sets their inputs.
 //
-// Usage: Simulator [ptyDir=/tmp/virgo] [pmaPlcPort=9600] [pmbPlcPort=9601]
+// Usage: Simulator [ptyDir=/tmp/virgo] [pmaPlcPort=9600] [pmbPlcPort=9601] [efemPort=13001]
 //   PMA's PLC (IO provider System.io1) on 127.0.0.1:9600, PMB's (System.io2) on 127.0.0.1:9601;
-//   serial devices on ptys made by socat, the RT opening <ptyDir>/<PM>.Rf, <PM>.Match, <PM>.DryPump.
+//   serial devices on ptys made by socat, the RT opening <ptyDir>/<PM>.Rf, <PM>.Match, <PM>.DryPump;
+//   the EFEM controller on 127.0.0.1:13001 (EFEM.IPAddress).
 //
 // Commands on standard input, one a line (PM is PMA or PMB):
 //   PM bit ADDR 0|1        set a PLC bit: CIO20.03, W20.03 (WR), 20.03 (CIO)
@@ -12,6 +13,13 @@
 //   PM rf                  show the generator; PM rf reflect W: reflected power while on; PM rf error N: error code
 //   PM match               show the match; PM match C1 C2: set its positions
 //   PM pump                show the dry pump; PM pump run 0|1; PM pump fault 0|1
+//   efem                   show the EFEM: link, cassettes, maps, system inputs, tower
+//   efem cassette 1|2 0|1 [WS150|WS200|WS300]   place (1) or remove (0) a cassette on P1/P2 (sends its EVT)
+//   efem map 1|2 DIGITS    map the port's next Sense reports, slot 1 first (1100 = wafers in slots 1 and 2)
+//   efem system [vacuum|cda|sidedoor|frontdoor 0|1]   set a system input, then send the SYSTEM EVT
+//   efem lamp LAMP ON|OFF|BLINK   set a tower lamp (RED GREEN YELLOW BLUE WHITE BUZZER1), then send the SYSTEM EVT
+//   efem fail NAK|CAN FACTOR [WORD]   answer the next command (of WORD, e.g. PICK) with NAK/CAN and FACTOR
+//   efem version           send the version reply again
 //   help                   this list
 //   quit                   stop everything (also on Ctrl-C or SIGTERM; end of input keeps running)
 using System;
@@ -31,6 +39,13 @@ PM show ADDR [real]  read back a bit, a word or a REAL
 PM rf [reflect W | error N]   show / set the generator's reflected power or error code
 PM match [C1 C2]     show / set the match positions
 PM pump [run 0|1 | fault 0|1] show / set the dry pump
+efem                 show the EFEM stand-in
+efem cassette 1|2 0|1 [WS150|WS200|WS300]   place / remove a cassette
+efem map 1|2 DIGITS  map data for the port's next Sense (1100 = slots 1 and 2)
+efem system [vacuum|cda|sidedoor|frontdoor 0|1]   send the SYSTEM status
+efem lamp LAMP ON|OFF|BLINK   set a tower lamp and send the SYSTEM status
+efem fail NAK|CAN FACTOR [WORD]   fail the next command (of WORD)
+efem version         send the version reply again
 help | quit          (PM = PMA or PMB)";
 
         public static int Main(string[] args)
@@ -38,7 +53,8 @@ help | quit          (PM = PMA or PMB)";
             var host = new SimulatorHost(
                 args.Length > 0 ? args[0] : SimulatorHost.DefaultPtyDir,
                 args.Length > 1 ? int.Parse(args[1]) : 9600,
-                args.Length > 2 ? int.Parse(args[2]) : 9601);
+                args.Length > 2 ? int.Parse(args[2]) : 9601,
+                args.Length > 3 ? int.Parse(args[3]) : EfemSim.DefaultPort);
             host.Log = Console.WriteLine;
             host.Start();
             Action<PosixSignalContext> stop = c =>
@@ -50,6 +66,7 @@ help | quit          (PM = PMA or PMB)";
             using var intr = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
             foreach (var m in host.Modules)
                 Console.WriteLine($"{m.Name}: PLC 127.0.0.1:{m.Plc.Port}, {m.Rf.Path}, {m.Match.Path}, {m.DryPump.Path}");
+            Console.WriteLine($"EFEM: 127.0.0.1:{host.Efem.Port}");
             Console.WriteLine("type help for the commands");
 
             string line;
@@ -78,6 +95,8 @@ help | quit          (PM = PMA or PMB)";
 
         private static string Execute(SimulatorHost host, string[] a)
         {
+            if (a[0] == "efem")
+                return ExecuteEfem(host.Efem, a);
             if (a[0] == "help" || a.Length < 2)
                 return Help;
             var pm = host[a[0]] ?? throw new ArgumentException("no module " + a[0]);
@@ -121,6 +140,53 @@ help | quit          (PM = PMA or PMB)";
                 default:
                     return Help;
             }
+        }
+
+        private static string ExecuteEfem(EfemSim efem, string[] a)
+        {
+            switch (a.Length > 1 ? a[1] : "")
+            {
+                case "cassette":
+                    efem.SetCassette(int.Parse(a[2]), a[3] == "1", a.Length > 4 ? a[4] : "WS300");
+                    break;
+                case "map":
+                    efem.SetMap(int.Parse(a[2]), a[3]);
+                    break;
+                case "system":
+                    if (a.Length > 3)
+                    {
+                        bool on = a[3] == "1";
+                        switch (a[2])
+                        {
+                            case "vacuum": efem.VacuumOk = on; break;
+                            case "cda": efem.CdaOk = on; break;
+                            case "sidedoor": efem.SideDoorClosed = on; break;
+                            case "frontdoor": efem.FrontDoorClosed = on; break;
+                            default: return Help;
+                        }
+                    }
+                    efem.SendSystemStatus();
+                    break;
+                case "lamp":
+                    efem.SetLamp(a[2], a[3]);
+                    efem.SendSystemStatus();
+                    break;
+                case "fail":
+                    efem.FailNext(a[2], a[3], a.Length > 4 ? a[4] : null);
+                    break;
+                case "version":
+                    efem.SendVersion();
+                    break;
+                case "":
+                    break;
+                default:
+                    return Help;
+            }
+            return $"EFEM {(efem.IsConnected ? "connected" : "not connected")}; " +
+                $"P1 {(efem.HasCassette(1) ? "placed" : "empty")} map {efem.GetMap(1)}; " +
+                $"P2 {(efem.HasCassette(2) ? "placed" : "empty")} map {efem.GetMap(2)}; " +
+                $"vacuum {efem.VacuumOk}, cda {efem.CdaOk}, side door closed {efem.SideDoorClosed}, front door closed {efem.FrontDoorClosed}; " +
+                "tower " + string.Join(" ", Array.ConvertAll(new[] { "RED", "GREEN", "YELLOW", "BLUE", "WHITE", "BUZZER1" }, l => l + "=" + efem.GetLamp(l)));
         }
     }
 }

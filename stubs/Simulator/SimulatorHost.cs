@@ -1,4 +1,4 @@
-// Stands in for the devices of the tool: starts the PLC and serial stand-ins of PMA and PMB (used by Program and by the tests).
+// Stands in for the devices of the tool: starts the PLC and serial stand-ins of PMA and PMB and the EFEM controller (used by Program and by the tests).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +33,8 @@ namespace Simulator
     /// <summary>
     /// Starts and stops the stand-ins of PMA (PLC on 127.0.0.1:9600) and PMB (9601), serial devices on
     /// ptys &lt;ptyDir&gt;/&lt;PM&gt;.Rf, .Match, .DryPump (the RT's ends; the stand-ins use the ".sim" twins).
-    /// Ports and paths can be changed on PMA/PMB's parts before Start.
+    /// The EFEM controller listens on 127.0.0.1:13001 (EFEM.IPAddress).
+    /// Ports and paths can be changed on PMA/PMB's parts and on Efem before Start.
     /// </summary>
     public class SimulatorHost : IDisposable
     {
@@ -41,13 +42,15 @@ namespace Simulator
 
         public PmSim PMA { get; }
         public PmSim PMB { get; }
+        public EfemSim Efem { get; }
 
         private Action<string> _log;
 
-        public SimulatorHost(string ptyDir = DefaultPtyDir, int pmaPlcPort = 9600, int pmbPlcPort = 9601)
+        public SimulatorHost(string ptyDir = DefaultPtyDir, int pmaPlcPort = 9600, int pmbPlcPort = 9601, int efemPort = EfemSim.DefaultPort)
         {
             PMA = new PmSim("PMA", pmaPlcPort, ptyDir);
             PMB = new PmSim("PMB", pmbPlcPort, ptyDir);
+            Efem = new EfemSim(efemPort);
         }
 
         public IEnumerable<PmSim> Modules => new[] { PMA, PMB };
@@ -63,13 +66,14 @@ namespace Simulator
             }
         }
 
-        /// <summary>Told about each command the serial stand-ins receive, except the periodic polls.</summary>
+        /// <summary>Told about each command the serial stand-ins receive, except the periodic polls, and each EFEM frame.</summary>
         public Action<string> Log
         {
             get => _log;
             set
             {
                 _log = value;
+                Efem.Log = value;
                 foreach (var m in Modules)
                     foreach (var d in m.Devices)
                         d.Log = value;
@@ -86,6 +90,7 @@ namespace Simulator
                     foreach (var d in m.Devices)
                         d.Start();
                 }
+                Efem.Start();
             }
             catch
             {
@@ -96,6 +101,7 @@ namespace Simulator
 
         public void Stop()
         {
+            Efem.Stop();
             foreach (var m in Modules)
             {
                 m.Plc.Stop();
