@@ -48,7 +48,7 @@ namespace Aitex.Core.RT.DBCore
             catch (Exception ex)
             {
                 IsReady = false;
-                LOG.Error($"Database {dbName} can not be used, nothing will be recorded", ex);
+                LOG.Error($"Database {dbName} can not be used, nothing will be recorded: {ex.Message}");
             }
         }
 

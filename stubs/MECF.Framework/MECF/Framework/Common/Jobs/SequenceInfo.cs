@@ -69,7 +69,7 @@ namespace MECF.Framework.Common.Jobs
             }
             catch (Exception ex)
             {
-                LOG.Error($"Sequence {seqName} can not be read from {file}", ex);
+                LOG.Error($"Sequence {seqName} can not be read from {file}: {ex.Message}");
                 return null;
             }
         }
