@@ -11,13 +11,6 @@ namespace MECF.Framework.Common.Jobs
 {
     public class SequenceInfo
     {
-        public SequenceInfo(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
         public List<SequenceStepInfo> Steps { get; } = new List<SequenceStepInfo>();
     }
 
@@ -49,7 +42,7 @@ namespace MECF.Framework.Common.Jobs
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(file);
-                SequenceInfo info = new SequenceInfo(seqName);
+                SequenceInfo info = new SequenceInfo();
                 foreach (XmlElement node in doc.SelectNodes("/Sequence/Step"))
                 {
                     SequenceStepInfo step = new SequenceStepInfo();
