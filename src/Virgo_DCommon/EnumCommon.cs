@@ -21,6 +21,7 @@ namespace Virgo_DCommon
         Pressure_Control,
         PumpDryPump,
         SKYPUMP,
+        EDWARDSPUMP,
     }
 
     // States of RouteManager

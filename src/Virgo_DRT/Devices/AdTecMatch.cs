@@ -65,8 +65,8 @@ namespace Virgo_DRT.Devices
                 return false;
             }
 
-            DATA.Subscribe($"{Module}.{Name}.C1", () => C1);
-            DATA.Subscribe($"{Module}.{Name}.C2", () => C2);
+            DATA.Subscribe($"{Module}.{Name}.C1", () => TunePosition1);
+            DATA.Subscribe($"{Module}.{Name}.C2", () => TunePosition2);
 
             OP.Subscribe($"{Module}.{Name}.SetC1", (func, args) => true);
             OP.Subscribe($"{Module}.{Name}.SetC2", (func, args) => { return true; });
@@ -109,6 +109,7 @@ namespace Virgo_DRT.Devices
         public override void SetMatchPosition(float c1, float c2, out string reason)
         {
             reason = "";
+            SetPosition(c1, c2);
         }
 
         public void SetPresetMode(RfMatchPresetMode mode)

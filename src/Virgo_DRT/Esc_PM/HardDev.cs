@@ -4,23 +4,17 @@ using Aitex.Core.RT.Device.Unit;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.RT.Log;
 using Aitex.Core.Util;
-using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Device.Bases;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.TMs;
-using Virgo_DCommon.DataItem;
 
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.PMs;
 using System.Diagnostics;
 using System.Threading;
 using Virgo_DRT.Devices.IODevices;
-using Virgo_DRT.Module;
 using Aitex.Core.Common.DeviceData;
 using Aitex.Core.RT.DataCenter;
-using Aitex.Core.RT.Exceptions;
 using Virgo_DCommon;
 using Aitex.Core.RT.Event;
 using Aitex.Core.RT.OperationCenter;
-using MECF.Framework.Common.DataCenter;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
@@ -228,24 +222,24 @@ namespace Virgo_DRT.Devices
             if (SC.GetValue<int>($"{mod}.Rf.CommunicationType") == 1
                 && SC.GetValue<int>($"{mod}.Rf.MFG") == 1)
             {
-                _Generator = DEVICE.GetDevice<AdTecGenerator>($"{Module}.{Virgo_DDevice.RF1}");
+                _Generator = DEVICE.GetDevice<AdTecGenerator>($"{Module}.{Virgo_DDevice.Generator}");
             }
 
             if (SC.GetValue<int>($"{mod}.match.CommunicationType") == 1
                  && SC.GetValue<int>($"{mod}.match.MFG") == 1)
             {
-                _Match = DEVICE.GetDevice<AdTecMatch>($"{Module}.{Virgo_DDevice.MATCH}");
+                _Match = DEVICE.GetDevice<AdTecMatch>($"{Module}.{Virgo_DDevice.Match}");
             }
 
             if (SC.GetValue<int>($"{mod}.DryPump.CommunicationType") == 1)
             {
                 if (SC.GetValue<int>($"{mod}.DryPump.MFG") == 1)
                 {
-                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{Virgo_DDevice.PumpDryPump}");
+                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{Virgo_DDevice.SKYPUMP}");
                 }
                 else if (SC.GetValue<int>($"{mod}.DryPump.MFG") == 2)
                 {
-                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{Virgo_DDevice.PumpDryPump}");
+                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{Virgo_DDevice.EDWARDSPUMP}");
                 }
             }
 

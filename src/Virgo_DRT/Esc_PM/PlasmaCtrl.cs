@@ -1,6 +1,5 @@
 using Aitex.Core.Common.DeviceData;
 using Aitex.Core.RT.Device;
-using Aitex.Core.RT.RTException;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using MECF.Framework.Common.Device.Bases;

@@ -1,7 +1,6 @@
 using Virgo_DRT.Devices;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.Routine;
-using Aitex.Core.RT.RecipeCenter;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.RT.Event;
 using System;

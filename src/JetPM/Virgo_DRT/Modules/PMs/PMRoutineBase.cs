@@ -4,7 +4,6 @@ using Aitex.Core.RT.Device;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.Routine;
 using Aitex.Core.RT.SCCore;
-using MECF.Framework.Common.DBCore;
 using Virgo_DCommon;
 using Virgo_DRT.Devices;
 

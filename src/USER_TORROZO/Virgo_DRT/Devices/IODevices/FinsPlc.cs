@@ -1,6 +1,6 @@
-using Torrozo.Core.RT.IOCore;
-using Torrozo.Core.RT.Log;
-using Torrozo.Core.Util;
+using Aitex.Core.RT.IOCore;
+using Aitex.Core.RT.Log;
+using Aitex.Core.Util;
 using MECF.Framework.RT.Core.IoProviders;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using Aitex.Core.Util;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.Equipment;
-using Aitex.Core.RT.RecipeCenter;
 using Aitex.Core.RT.Device.Unit;
 using Aitex.Core.RT.IOCore;
 using Aitex.Core.Common.DeviceData;
