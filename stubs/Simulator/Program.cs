@@ -2,7 +2,8 @@
 //
 // Usage: Simulator [ptyDir=/tmp/virgo] [pmaPlcPort=9600] [pmbPlcPort=9601]
 //   PMA's PLC (IO provider System.io1) on 127.0.0.1:9600, PMB's (System.io2) on 127.0.0.1:9601;
-//   serial devices on ptys made by socat, the RT opening <ptyDir>/<PM>.Rf, <PM>.Match, <PM>.DryPump.
+//   serial devices on ptys made by socat, the RT opening <ptyDir>/<PM>.Rf, <PM>.Match, <PM>.DryPump (Sky),
+//   <PM>.EdwardsPump.
 //
 // Commands on standard input, one a line (PM is PMA or PMB):
 //   PM bit ADDR 0|1        set a PLC bit: CIO20.03, W20.03 (WR), 20.03 (CIO)
@@ -12,6 +13,7 @@
 //   PM rf                  show the generator; PM rf reflect W: reflected power while on; PM rf error N: error code
 //   PM match               show the match; PM match C1 C2: set its positions
 //   PM pump                show the dry pump; PM pump run 0|1; PM pump fault 0|1
+//   PM edwards             show the Edwards pump; PM edwards run 0|1; PM edwards fault 0|1
 //   help                   this list
 //   quit                   stop everything (also on Ctrl-C or SIGTERM; end of input keeps running)
 using System;
@@ -31,6 +33,7 @@ PM show ADDR [real]  read back a bit, a word or a REAL
 PM rf [reflect W | error N]   show / set the generator's reflected power or error code
 PM match [C1 C2]     show / set the match positions
 PM pump [run 0|1 | fault 0|1] show / set the dry pump
+PM edwards [run 0|1 | fault 0|1] show / set the Edwards pump
 help | quit          (PM = PMA or PMB)";
 
         public static int Main(string[] args)
@@ -49,7 +52,7 @@ help | quit          (PM = PMA or PMB)";
             using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
             using var intr = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
             foreach (var m in host.Modules)
-                Console.WriteLine($"{m.Name}: PLC 127.0.0.1:{m.Plc.Port}, {m.Rf.Path}, {m.Match.Path}, {m.DryPump.Path}");
+                Console.WriteLine($"{m.Name}: PLC 127.0.0.1:{m.Plc.Port}, {m.Rf.Path}, {m.Match.Path}, {m.DryPump.Path}, {m.EdwardsPump.Path}");
             Console.WriteLine("type help for the commands");
 
             string line;
@@ -118,6 +121,12 @@ help | quit          (PM = PMA or PMB)";
                     else if (a.Length > 3 && a[2] == "fault")
                         pm.DryPump.Fault = a[3] == "1";
                     return $"{pm.Name}.DryPump running {pm.DryPump.IsRunning}, fault {pm.DryPump.Fault}";
+                case "edwards":
+                    if (a.Length > 3 && a[2] == "run")
+                        pm.EdwardsPump.IsRunning = a[3] == "1";
+                    else if (a.Length > 3 && a[2] == "fault")
+                        pm.EdwardsPump.Fault = a[3] == "1";
+                    return $"{pm.Name}.EdwardsPump running {pm.EdwardsPump.IsRunning}, fault {pm.EdwardsPump.Fault}";
                 default:
                     return Help;
             }

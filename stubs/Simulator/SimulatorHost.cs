@@ -13,6 +13,7 @@ namespace Simulator
         public AdTecGeneratorSim Rf { get; }
         public AdTecMatchSim Match { get; }
         public SkyPumpSim DryPump { get; }
+        public EdwardsPumpSim EdwardsPump { get; }
 
         /// <summary>Serial stand-ins started with this chamber; add one more here.</summary>
         public List<SerialSim> Devices { get; } = new List<SerialSim>();
@@ -24,15 +25,17 @@ namespace Simulator
             Rf = new AdTecGeneratorSim(name, Path.Combine(ptyDir, name + ".Rf"));
             Match = new AdTecMatchSim(name, Path.Combine(ptyDir, name + ".Match"));
             DryPump = new SkyPumpSim(name, Path.Combine(ptyDir, name + ".DryPump"));
+            EdwardsPump = new EdwardsPumpSim(name, Path.Combine(ptyDir, name + ".EdwardsPump"));
             Devices.Add(Rf);
             Devices.Add(Match);
             Devices.Add(DryPump);
+            Devices.Add(EdwardsPump);
         }
     }
 
     /// <summary>
     /// Starts and stops the stand-ins of PMA (PLC on 127.0.0.1:9600) and PMB (9601), serial devices on
-    /// ptys &lt;ptyDir&gt;/&lt;PM&gt;.Rf, .Match, .DryPump (the RT's ends; the stand-ins use the ".sim" twins).
+    /// ptys &lt;ptyDir&gt;/&lt;PM&gt;.Rf, .Match, .DryPump (Sky), .EdwardsPump (the RT's ends; the stand-ins use the ".sim" twins).
     /// Ports and paths can be changed on PMA/PMB's parts before Start.
     /// </summary>
     public class SimulatorHost : IDisposable
