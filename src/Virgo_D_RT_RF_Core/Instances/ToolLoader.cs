@@ -52,7 +52,7 @@ namespace Virgo_DRT.Instances
             Singleton<DeviceManager>.Instance.Initialize();
             Singleton<DeviceEntity>.Instance.Initialize();
             Singleton<DataCollectionManager>.Instance.Initialize("virgo_ddb");
-            Singleton<KeyManager>.Instance.Initialize(Aitex.Core.RT.Device.DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.IoPlcDateTime>($"PMA.{Virgo_DDevice.PMA}"));
+            Singleton<KeyManager>.Instance.Initialize(Aitex.Core.RT.Device.DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.IoPlcDateTime>($"PMA.{Virgo_DDevice.PLCDATETIME}"));
             Singleton<RtSystemManager>.Instance.AddCustomBackend("SC", new BackendSCConfigView());
             Singleton<RtSystemManager>.Instance.AddCustomBackend("IO", new IOView());
             Singleton<RtSystemManager>.Instance.AddCustomBackend("FSM", new FSMView());
