@@ -7,7 +7,6 @@ using MECF.Framework.Common.Equipment;
 using Virgo_DCommon;
 using Virgo_DRT.Devices;
 using Virgo_DRT.Devices.YASKAWA;
-using Virgo_DCommon.Message;
 using Virgo_DRT.Modules;
 using Aitex.Core.RT.DataCenter;
 using Aitex.Core.Common;
@@ -15,7 +14,6 @@ using Aitex.Core.Common.DeviceData;
 using Aitex.Core.Util;
 using MECF.Framework.Common.SubstrateTrackings;
 using Aitex.Core.RT.Device;
-using Virgo_DRT.Ports.YASKAWA;
 
 namespace Virgo_DRT.Device.YASKAWA
 {
@@ -332,12 +330,12 @@ namespace Virgo_DRT.Device.YASKAWA
                         if (_bSysCompressedAirPressure.Q)
                             EV.PostWarningLog(Module.ToString(), "压缩空气报错");
 
-                        _signalT.ChangeLightStatus(LightType.RED, light[0] ? LightStatus.On : light[5] ? LightStatus.Blink : LightStatus.Off);
-                        _signalT.ChangeLightStatus(LightType.GREEN, light[1] ? LightStatus.On : light[6] ? LightStatus.Blink : LightStatus.Off);
-                        _signalT.ChangeLightStatus(LightType.YELLOW, light[2] ? LightStatus.On : light[7] ? LightStatus.Blink : LightStatus.Off);
-                        _signalT.ChangeLightStatus(LightType.BLUE, light[3] ? LightStatus.On : light[8] ? LightStatus.Blink : LightStatus.Off);
-                        _signalT.ChangeLightStatus(LightType.WHITE, light[4] ? LightStatus.On : light[9] ? LightStatus.Blink : LightStatus.Off);
-                        _signalT.ChangeLightStatus(LightType.BUZZER1, light[10] ? LightStatus.On : LightStatus.Off);
+                        _signalT.ChangeLightStatus(LightType.RED, light[0] ? LightStatus.ON : light[5] ? LightStatus.BLINK : LightStatus.OFF);
+                        _signalT.ChangeLightStatus(LightType.GREEN, light[1] ? LightStatus.ON : light[6] ? LightStatus.BLINK : LightStatus.OFF);
+                        _signalT.ChangeLightStatus(LightType.YELLOW, light[2] ? LightStatus.ON : light[7] ? LightStatus.BLINK : LightStatus.OFF);
+                        _signalT.ChangeLightStatus(LightType.BLUE, light[3] ? LightStatus.ON : light[8] ? LightStatus.BLINK : LightStatus.OFF);
+                        _signalT.ChangeLightStatus(LightType.WHITE, light[4] ? LightStatus.ON : light[9] ? LightStatus.BLINK : LightStatus.OFF);
+                        _signalT.ChangeLightStatus(LightType.BUZZER1, light[10] ? LightStatus.ON : LightStatus.OFF);
                     }
                     else
                     {
@@ -362,7 +360,7 @@ namespace Virgo_DRT.Device.YASKAWA
             if (arg.CommandType == EfemOperation.cmdVersion)
             {
                 CommunicationConnected = true;
-                RouteManager.Instance.EFEM.PostMsg(EfemEntity.MSG.CommReady);
+                Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.CommReady);
 
                 return;
             }
@@ -397,13 +395,13 @@ namespace Virgo_DRT.Device.YASKAWA
                 {
                     case ModuleName.SystemInit:
                     case ModuleName.EfemRobot:
-                        RouteManager.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
+                        Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
                         break;
                     default:
                         if (ModuleHelper.IsAligner(executingCommand.Module) || arg.CommandType == EfemOperation.cmdAlign)
-                            RouteManager.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
+                            Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
                         else if (ModuleHelper.IsLoadPort(executingCommand.Module))
-                            RouteManager.Instance.EFEM.NotifyLP(executingCommand.Module, LoadportEntity.MSG.ActionDone);
+                            Singleton<RouteManager>.Instance.EFEM.NotifyLP(executingCommand.Module, LoadportEntity.MSG.ActionDone);
                         break;
                 }
                 _robotMoveAction = String.Format("System.None");

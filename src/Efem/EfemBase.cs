@@ -7,7 +7,6 @@ using MECF.Framework.Common.Equipment;
 using Aitex.Core.RT.Device;
 using Aitex.Sorter.Common;
 using Virgo_DCommon;
-using Virgo_DRT.Ports.YASKAWA;
 
 
 namespace Virgo_DRT.Device

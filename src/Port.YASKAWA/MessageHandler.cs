@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Virgo_DCommon;
 using MECF.Framework.Common.Equipment;
 using Virgo_DRT.Device;
-using Virgo_DRT.Ports.YASKAWA;
 
 namespace Virgo_DRT.Device.YASKAWA
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Aitex.Core.RT.DataCenter;
 using Aitex.Core.RT.IOCore;
-using Aitex.Core.RT.IOCore.Device;
 using Aitex.Core.Util;
 using MECF.Framework.Common.Equipment;
 

@@ -9,8 +9,6 @@ using Aitex.Core.RT.Event;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
 using Aitex.Core.RT.Log;
-using Aitex.Core.Utilities;
-using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using Virgo_DCommon;

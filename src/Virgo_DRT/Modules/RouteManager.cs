@@ -13,7 +13,6 @@ namespace Virgo_DRT.Modules
   using Aitex.Core.Util;
 
   using MECF.Framework.Common;
-  using MECF.Framework.Common.DB;
   using MECF.Framework.Common.Device.Bases;
   using MECF.Framework.Common.Equipment;
   using MECF.Framework.Common.SubstrateTrackings;
@@ -93,6 +92,7 @@ namespace Virgo_DRT.Modules
         PMA = new PMEntity(ModuleName.PMA);
       if (SC.GetValue<bool>("System.PMBIsInstalled"))
         PMB = new PMEntity(ModuleName.PMB);
+      EFEM = new EfemEntity();
 
       fsm = new StateMachine<RouteManager>(Name, (int)RtState.Init, 50);
 
@@ -278,6 +278,7 @@ namespace Virgo_DRT.Modules
 
       Singleton<EventManager>.Instance.OnAlarmEvent += Instance_OnAlarmEvent;
 
+      EFEM.Initialize();
       PMA?.Initialize();
       PMB?.Initialize();
 

@@ -4,9 +4,7 @@ using Aitex.Core.Util;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.RT.Core;
-using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Routine;
 using Virgo_DCommon;
 using MECF.Framework.Common.Schedulers;
 using Aitex.Core.RT.DataCenter;
@@ -49,7 +47,7 @@ namespace Virgo_DRT.Scheduler
             EV.PostInfoLog("Scheduler", string.Format("Task start:{0}, {1}, {2}", _module, cmd, message));
         }
 
-        protected void LogTaskDone(TaskType cmd, string message)
+        protected void LogTaskDone(TaskType cmd, string message = "")
         {
             EV.PostInfoLog("Scheduler", string.Format("Task done:{0}, {1}, {2}", _module, cmd, message));
         }

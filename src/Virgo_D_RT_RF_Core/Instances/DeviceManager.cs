@@ -13,7 +13,7 @@ namespace Virgo_DRT.Instances
         readonly string device_model_file;
         public DeviceManager()
         {
-            device_model_file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config\\", "DeviceModelVirgo_D.xml");
+            device_model_file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "DeviceModelVirgo_D.xml");
         }
         public override bool Initialize()
         {

@@ -1,6 +1,7 @@
 using MECF.Framework.RT.Core.Applications;
-using MECF.Framework.RT.Core.Backend.IoProviders;
+#if WINDOWS
 using MECF.Framework.RT.Core.Backend;
+#endif
 using System.Configuration;
 using Aitex.Common.Util;
 using Aitex.Core.RT.ConfigCenter;
@@ -16,14 +17,14 @@ using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Core.WCF;
 using MECF.Framework.Common.Account;
-using MECF.Framework.Common.IOCore;
-using MECF.Framework.Common.Mathematics;
-using MECF.Framework.Common.SCCore;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.Core.IoProviders;
 using Virgo_DCommon;
 using Virgo_DRT.Modules;
+using Virgo_DRT.Modules.Interlocks;
+#if WINDOWS
 using Virgo_DRT.Backends;
+#endif
 
 namespace Virgo_DRT.Instances
 {
@@ -51,12 +52,15 @@ namespace Virgo_DRT.Instances
             // 核心设备
             Singleton<DeviceManager>.Instance.Initialize();
             Singleton<DeviceEntity>.Instance.Initialize();
+            Singleton<OperationCheck>.Instance.Initialize();
             Singleton<DataCollectionManager>.Instance.Initialize("virgo_ddb");
             Singleton<KeyManager>.Instance.Initialize(Aitex.Core.RT.Device.DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.IoPlcDateTime>($"PMA.{Virgo_DDevice.PLCDATETIME}"));
+#if WINDOWS
             Singleton<RtSystemManager>.Instance.AddCustomBackend("SC", new BackendSCConfigView());
             Singleton<RtSystemManager>.Instance.AddCustomBackend("IO", new IOView());
             Singleton<RtSystemManager>.Instance.AddCustomBackend("FSM", new FSMView());
             Singleton<RtSystemManager>.Instance.AddCustomBackend("License", new LicenseView());
+#endif
 
             Singleton<RouteManager>.Instance.Initialize();
 

@@ -13,7 +13,6 @@ using Aitex.Core.RT.RecipeCenter;
 using Aitex.Core.RT.Routine;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
-using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using Virgo_DRT.Devices;

@@ -9,18 +9,13 @@ using Aitex.Core.RT.OperationCenter;
 using Aitex.Core.RT.Routine;
 using Aitex.Core.Util;
 using MECF.Framework.Common;
-using MECF.Framework.Common.DataCenter;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.SchedulerModules;
 using MECF.Framework.Common.Schedulers;
-using MECF.Framework.Common.ServiceBackup;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.Common.SystemData;
 using Aitex.Core.RT.SCCore;
 using Virgo_DCommon;
 using Virgo_DRT.Devices;
 using Virgo_DRT.Modules;
-using Virgo_DRT.Modules.EFEMs;
 using Virgo_DRT.Modules.PMs;
 
 namespace Virgo_DRT.Module
@@ -753,7 +748,7 @@ namespace Virgo_DRT.Module
             if (_chamber.LiftPinPosition == _goalLiftPin)
             {
                 EV.PostInfoLog(Module.ToString(), $"lift pin 当前位置 {_chamber.LiftPinPosition}");
-                RouteManager.Instance.EFEM.PostMsg(_goalLiftPin == MovementPosition.Down ? EfemEntity.MSG.ProcessEnd : EfemEntity.MSG.ProcessStart, _ActivatedActionID);
+                Singleton<RouteManager>.Instance.EFEM.PostMsg(_goalLiftPin == MovementPosition.Down ? EfemEntity.MSG.PMLiftPinDown : EfemEntity.MSG.PMLiftPinUp, _ActivatedActionID);
                 _goalLiftPin = MovementPosition.None;
                 _ActivatedActionID = 0;
                 return true;

@@ -1,5 +1,6 @@
 // Stands in for the vendor framework's wafer record (Aitex.Core.Common): WaferInfo, WaferSize and EnumWaferProcessStatus.
 using System;
+using MECF.Framework.Common.Jobs;
 
 namespace Aitex.Core.Common
 {
@@ -53,5 +54,8 @@ namespace Aitex.Core.Common
         public int OriginSlot { get; set; }
 
         public int NextSequenceStep { get; set; }
+
+        /// <summary>The process job the wafer runs in; null while it is in none.</summary>
+        public ProcessJobInfo ProcessJob { get; set; }
     }
 }

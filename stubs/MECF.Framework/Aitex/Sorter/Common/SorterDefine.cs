@@ -1,4 +1,4 @@
-// Stands in for the vendor framework's robot hand and device state enums (Aitex.Sorter.Common).
+// Stands in for the vendor framework's robot hand, device, load port and door state enums (Aitex.Sorter.Common).
 namespace Aitex.Sorter.Common
 {
     /// <summary>A robot hand; its value is the robot's wafer slot. A/BLUE name the first hand and Lower the lower one.</summary>
@@ -18,5 +18,19 @@ namespace Aitex.Sorter.Common
         Running,
         Busy,
         Error,
+    }
+
+    public enum LoadportCassetteState
+    {
+        NoCassette,
+        Placed,
+        UNCLAMPED,
+    }
+
+    /// <summary>A door or lid: Closed, or Unloaded (open).</summary>
+    public enum LidState
+    {
+        Closed,
+        Unloaded,
     }
 }

@@ -1,6 +1,17 @@
 // Stands in for the vendor framework's device data and operation names (Aitex.Core.Common.DeviceData) that the devices publish and subscribe.
 namespace Aitex.Core.Common.DeviceData
 {
+    /// <summary>The signal tower's lamps and buzzer as the EFEM reports them.</summary>
+    public class AITSignalTowerData
+    {
+        public bool IsGreenLightOn { get; set; }
+        public bool IsRedLightOn { get; set; }
+        public bool IsYellowLightOn { get; set; }
+        public bool IsWhiteLightOn { get; set; }
+        public bool IsBlueLightOn { get; set; }
+        public bool IsBuzzerOn { get; set; }
+    }
+
     public class AITRfData
     {
         public string Module { get; set; }

@@ -1,7 +1,6 @@
 // Stands in for the vendor framework's DeviceManagerBase (Aitex.Core.RT.Device): builds the devices of the device model file, registers them and runs their Monitor/Reset/Terminate.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Xml;
 using Aitex.Core.RT.DataCenter;
@@ -30,7 +29,7 @@ namespace Aitex.Core.RT.Device
         protected bool Initialize(string modelFile, string toolType, ModuleName mod, string ioModule)
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(modelFile.Replace('\\', Path.DirectorySeparatorChar));
+            doc.Load(modelFile);
             XmlElement root = doc.DocumentElement;
             if (root.GetAttribute("type") != toolType)
             {

@@ -1,4 +1,4 @@
-// Stands in for the vendor framework's ModuleHelper (MECF.Framework.Common.Equipment): module kinds and name parsing, callable as static or extension methods.
+// Stands in for the vendor framework's ModuleHelper and ModuleNameString (MECF.Framework.Common.Equipment): module kinds and name parsing, callable as static or extension methods.
 using System;
 
 namespace MECF.Framework.Common.Equipment
@@ -25,6 +25,14 @@ namespace MECF.Framework.Common.Equipment
         {
             return module == ModuleName.Aligner || module == ModuleName.AlignerB || module == ModuleName.Aligner1
                 || module == ModuleName.Aligner2 || module == ModuleName.AL1 || module == ModuleName.AL2;
+        }
+    }
+
+    public static class ModuleNameString
+    {
+        public static ModuleName ToEnum(string module)
+        {
+            return ModuleHelper.Converter(module);
         }
     }
 }

@@ -52,9 +52,26 @@ namespace MECF.Framework.Common.SubstrateTrackings
                 return _locations.TryGetValue(module, out WaferInfo[] slots) ? (WaferInfo[])slots.Clone() : new WaferInfo[0];
         }
 
+        /// <summary>The wafers, wherever they are, bound to the process job of that name.</summary>
+        public List<WaferInfo> GetWaferByProcessJob(string jobName)
+        {
+            List<WaferInfo> wafers = new List<WaferInfo>();
+            lock (_locations)
+            {
+                foreach (WaferInfo[] slots in _locations.Values)
+                    wafers.AddRange(Array.FindAll(slots, w => !w.IsEmpty && w.ProcessJob != null && w.ProcessJob.Name == jobName));
+            }
+            return wafers;
+        }
+
         public bool CheckHasWafer(ModuleName module, int slot)
         {
             return !GetWafer(module, slot).IsEmpty;
+        }
+
+        public bool CheckHasWafer(string module, int slot)
+        {
+            return CheckHasWafer(ModuleHelper.Converter(module), slot);
         }
 
         public bool CheckNoWafer(ModuleName module, int slot)
