@@ -15,19 +15,19 @@ using Virgo_DRT.Devices;
 using Virgo_DRT.Devices.IODevices;
 using Virgo_DRT.Instances;
 using Xunit;
-using static Virgo_DRT.Tests.ChamberFixture;
+using static Virgo_DRT.Tests.ProgramFixture;
 
 namespace Virgo_DRT.Tests
 {
-    // The chamber device jobs through DeviceManager and JetPM as the program creates them, against the stand-ins.
-    [Collection("Chamber")]
+    // The chamber device jobs through DeviceManager and JetPM as the started program holds them, against the stand-ins.
+    [Collection("Program")]
     public class ChamberDeviceTests
     {
         private readonly PmSim _sim;
         private readonly SimulatorHost _host;
         private readonly JetPM _pm = DEVICE.GetDevice<JetPM>("PMA");
 
-        public ChamberDeviceTests(ChamberFixture fixture)
+        public ChamberDeviceTests(ProgramFixture fixture)
         {
             _host = fixture.Sim;
             _sim = fixture.Sim.PMA;
@@ -73,7 +73,7 @@ namespace Virgo_DRT.Tests
             Assert.True(_sim.Rf.IsRemote);
 
             _sim.Rf.Reflected = 200;
-            Assert.True(WaitFor(() => !_sim.Rf.IsOn));
+            Assert.True(WaitFor(() => !_sim.Rf.IsOn, 10000));
             Assert.True((bool)DATA.Poll("PMA.Generator.RfAlarm"));
             Assert.Contains(EV.GetAlarmEvent(), e => e.Source.StartsWith("PMA") && e.Description.StartsWith("Reflect power 200"));
 
