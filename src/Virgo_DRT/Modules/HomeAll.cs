@@ -28,6 +28,7 @@ namespace Virgo_DRT.Modules
 
         public Result Monitor()
         {
+            bool homing = false;
             foreach (var module in _modules)
             {
                 if (module.Item2.IsError)
@@ -35,18 +36,18 @@ namespace Virgo_DRT.Modules
                     EV.PostWarningLog(ModuleName.System.ToString(), $"{module.Item1} home failed");
                     return Result.FAIL;
                 }
-            }
-
-            foreach (var module in _modules)
-            {
                 if (!module.Item2.CheckAcked(module.Item3) || module.Item2.IsBusy)
-                    return Result.RUN;
-                if (module.Item2.IsInit)
+                {
+                    homing = true;
+                }
+                else if (module.Item2.IsInit)
                 {
                     EV.PostWarningLog(ModuleName.System.ToString(), $"{module.Item1} not homed");
                     return Result.FAIL;
                 }
             }
+            if (homing)
+                return Result.RUN;
 
             EV.PostInfoLog(ModuleName.System.ToString(), "Home all done");
             return Result.DONE;
