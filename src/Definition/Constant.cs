@@ -20,7 +20,9 @@ namespace Virgo_DRT.Device.YASKAWA
         public static readonly Dictionary<ModuleName, string> ModuleString = new Dictionary<ModuleName, string>()
         {
             {ModuleName.System, ALL},
+            {ModuleName.SystemInit, ALL},
             {ModuleName.Robot, "ROB"},
+            {ModuleName.EfemRobot, "ROB"},
 
             {ModuleName.LoadPort1, "P1"},
             {ModuleName.LoadPort2, "P2"},
@@ -30,7 +32,12 @@ namespace Virgo_DRT.Device.YASKAWA
 
             {ModuleName.Aligner, "ALIGN"},
             {ModuleName.AlignerB, "ALIGN"},
-            {ModuleName.Aligner2, "ALIGN2"}
+            {ModuleName.Aligner2, "ALIGN2"},
+            {ModuleName.Aligner1, "ALIGN"},
+            {ModuleName.AL1, "ALIGN"},
+            {ModuleName.AL2, "ALIGN2"},
+            {ModuleName.PMA, "PMA"},
+            {ModuleName.PMB, "PMB"}
         };
 
         public static readonly Dictionary<string, ModuleName> StringModule = new Dictionary<string, ModuleName>()

@@ -6,7 +6,6 @@ using Aitex.Core.RT.Event;
 using MECF.Framework.Common.Equipment;
 using Virgo_DCommon;
 using Virgo_DRT.Devices;
-using Virgo_DRT.Devices.YASKAWA;
 using Virgo_DRT.Modules;
 using Aitex.Core.RT.DataCenter;
 using Aitex.Core.Common;
@@ -94,8 +93,8 @@ namespace Virgo_DRT.Device.YASKAWA
         {
             Module = ModuleName.EfemRobot;
             // binding pm
-            _pm[0] = DEVICE.GetDevice<JetPM>(ModuleName.PM1.ToString());
-            _pm[1] = DEVICE.GetDevice<JetPM>(ModuleName.PM2.ToString());
+            _pm[0] = DEVICE.GetDevice<JetPM>(ModuleName.PMA.ToString());
+            _pm[1] = DEVICE.GetDevice<JetPM>(ModuleName.PMB.ToString());
 
             _comm = new EfemComm();
             _LPMs[0] = new Loadport(ModuleName.LoadPort1, this);
@@ -164,7 +163,7 @@ namespace Virgo_DRT.Device.YASKAWA
                     return;
                 }
                 //check pm lifter
-                AddAction(new PinAction(mp.SrcModule, pm, MovementPosition.Retract, false));
+                AddAction(new PinAction(mp.SrcModule, pm, MovementPosition.Up, false));
                 AddAction(new ExtendAction(this, new ExtendParam
                 {
                     Module = mp.SrcModule,
@@ -172,7 +171,7 @@ namespace Virgo_DRT.Device.YASKAWA
                 }));
 
                 _robotMoveAction = string.Format("{0}.Picking", mp.SrcModule);
-                AddAction(new PinAction(mp.SrcModule, pm, MovementPosition.Extend, true));
+                AddAction(new PinAction(mp.SrcModule, pm, MovementPosition.Down, true));
                 AddAction(new ExtendAction(this, new ExtendParam
                 {
                     Module = mp.SrcModule,
@@ -206,13 +205,13 @@ namespace Virgo_DRT.Device.YASKAWA
                 }));
 
                 _robotMoveAction = string.Format("{0}.Placing", mp.DestModule);
-                AddAction(new PinAction(mp.DestModule, pm, MovementPosition.Retract, true));
+                AddAction(new PinAction(mp.DestModule, pm, MovementPosition.Up, true));
                 AddAction(new ExtendAction(this, new ExtendParam
                 {
                     Module = mp.DestModule,
                     Pos = ExtendPos.P4
                 }));
-                AddAction(new PinAction(mp.DestModule, pm, MovementPosition.Extend, false)); //降low
+                AddAction(new PinAction(mp.DestModule, pm, MovementPosition.Down, false)); //降low
             }
             else
             {
@@ -253,10 +252,13 @@ namespace Virgo_DRT.Device.YASKAWA
         // 点灯
         public void SetLamp(LightType light, LightStatus status)
         {
+            AddAction(new LedAction(this, light, status));
         }
 
         public void TurnOffAllLamps()
         {
+            foreach (LightType light in Enum.GetValues(typeof(LightType)))
+                AddAction(new LedAction(this, light, LightStatus.OFF));
         }
 
         // parse input string and call related object's interface accordingly
@@ -300,7 +302,7 @@ namespace Virgo_DRT.Device.YASKAWA
 
             switch (evt.CommandType)
             {
-                case EfemOperation.OutData:
+                case EfemOperation.SYSTEM:
                     if (evt.DataList == null || evt.DataList.Count < 3)
                         return;
                     string location = evt.DataList[0];
@@ -342,7 +344,7 @@ namespace Virgo_DRT.Device.YASKAWA
                         GetLoadport(evt.Module)?.HandleEvent(evt);
                     }
                     break;
-                case EfemOperation.InData:
+                case EfemOperation.MAPDT:
                     GetLoadport(evt.Module)?.HandleEvent(evt);
                     break;
                 default:
@@ -398,9 +400,9 @@ namespace Virgo_DRT.Device.YASKAWA
                         Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
                         break;
                     default:
-                        if (ModuleHelper.IsAligner(executingCommand.Module) || arg.CommandType == EfemOperation.cmdAlign)
+                        if (ModuleHelper.IsAligner(executingCommand.Module) || arg.CommandType == EfemOperation.cmdAlign || ModuleHelper.IsLoadPort(executingCommand.Module))
                             Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.ActionDone, arg.CommandType);
-                        else if (ModuleHelper.IsLoadPort(executingCommand.Module))
+                        if (ModuleHelper.IsLoadPort(executingCommand.Module))
                             Singleton<RouteManager>.Instance.EFEM.NotifyLP(executingCommand.Module, LoadportEntity.MSG.ActionDone);
                         break;
                 }
@@ -417,6 +419,7 @@ namespace Virgo_DRT.Device.YASKAWA
             if (null != executiveCommand)
             {
                 Status = DeviceState.Error;
+                Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.Error);
 
                 // Remove the last Action
                 if (_actions.Count > 0)

@@ -15,7 +15,8 @@ namespace Simulator
     /// is answered "ACK:WORD/params;" and, after ReplyDelayMs, "INF:WORD/params;"; the RT's ACK of an INF is ignored.
     /// A Sense of P1/P2 sends "EVT:MAPDT/Pn/&lt;25 digits&gt;;" (slot 1 first, 1 = wafer) before its INF. A LIGHT command
     /// sets the tower lamp. Status changes are sent as "EVT:SYSTEM/&lt;SYSTEM|P1|P2&gt;/&lt;code1&gt;/&lt;code2&gt;;" (32-bit hex).
-    /// FailNext answers the next command with "NAK:FACTOR|command;" or "CAN:WORD/params|FACTOR;" instead.
+    /// FailNext answers the next command with "NAK:FACTOR|command;" or "CAN:WORD/params|FACTOR;" instead, or ends it
+    /// after its ACK with "ABS:WORD/params|FACTOR/SYSTEM_FF10/0000;" (an abnormal end: operation time out).
     /// </summary>
     public class EfemSim
     {
@@ -133,12 +134,12 @@ namespace Simulator
                 _lamps[lamp] = state.ToUpperInvariant();
         }
 
-        /// <summary>Answers the next command (of the given word, e.g. PICK, if one is given) with NAK or CAN and the factor.</summary>
+        /// <summary>Answers the next command (of the given word, e.g. PICK, if one is given) with NAK, CAN or ABS and the factor.</summary>
         public void FailNext(string head, string factor, string word = null)
         {
             head = head.ToUpperInvariant();
-            if (head != "NAK" && head != "CAN")
-                throw new ArgumentException("NAK or CAN, not " + head);
+            if (head != "NAK" && head != "CAN" && head != "ABS")
+                throw new ArgumentException("NAK, CAN or ABS, not " + head);
             lock (_lock)
             {
                 _failHead = head;
@@ -311,6 +312,11 @@ namespace Simulator
 
             Send(client, $"ACK:{body};");
             Thread.Sleep(ReplyDelayMs);
+            if (failHead == "ABS")
+            {
+                Send(client, $"ABS:{body}|{failFactor}/SYSTEM_FF10/0000;");
+                return;
+            }
             if (op == EfemOperation.Sense && parts.Length > 1 && (parts[1] == "P1" || parts[1] == "P2"))
                 Send(client, $"EVT:{Word(EfemOperation.MAPDT)}/{parts[1]}/{GetMap(parts[1][1] - '0')};");
             Send(client, $"INF:{body};");

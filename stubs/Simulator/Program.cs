@@ -20,7 +20,7 @@
 //   efem map 1|2 DIGITS    map the port's next Sense reports, slot 1 first (1100 = wafers in slots 1 and 2)
 //   efem system [vacuum|cda|sidedoor|frontdoor 0|1]   set a system input, then send the SYSTEM EVT
 //   efem lamp LAMP ON|OFF|BLINK   set a tower lamp (RED GREEN YELLOW BLUE WHITE BUZZER1), then send the SYSTEM EVT
-//   efem fail NAK|CAN FACTOR [WORD]   answer the next command (of WORD, e.g. PICK) with NAK/CAN and FACTOR
+//   efem fail NAK|CAN|ABS FACTOR [WORD]   answer the next command (of WORD, e.g. PICK) with NAK/CAN, or end it with ABS, and FACTOR
 //   efem version           send the version reply again
 //   help                   this list
 //   quit                   stop everything (also on Ctrl-C or SIGTERM; end of input keeps running)
@@ -47,7 +47,7 @@ efem cassette 1|2 0|1 [WS150|WS200|WS300]   place / remove a cassette
 efem map 1|2 DIGITS  map data for the port's next Sense (1100 = slots 1 and 2)
 efem system [vacuum|cda|sidedoor|frontdoor 0|1]   send the SYSTEM status
 efem lamp LAMP ON|OFF|BLINK   set a tower lamp and send the SYSTEM status
-efem fail NAK|CAN FACTOR [WORD]   fail the next command (of WORD)
+efem fail NAK|CAN|ABS FACTOR [WORD]   fail the next command (of WORD)
 efem version         send the version reply again
 help | quit          (PM = PMA or PMB)";
 

@@ -32,7 +32,7 @@ namespace Virgo_DRT.Tests
             Assert.Equal("Init", FirstRecorded("PMA.FsmState"));
             Assert.Equal("Init", FirstRecorded("LP1.FsmState"));
             // the EFEM link is Unknown until the stand-in's version reply
-            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM data_collection WHERE time >= $1 AND data->>'Efem.FsmState' = 'Init'",
+            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM data_collection WHERE time >= $1 AND data->>'EFEM.FsmState' = 'Init'",
                 _fixture.StartTime) > 0));
 
             Assert.Equal("false", FirstRecorded("System.License.IsLicensed"));

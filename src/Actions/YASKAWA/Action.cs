@@ -11,7 +11,7 @@ using Aitex.Core.Util;
 
 using Virgo_DCommon;
 
-namespace Virgo_DRT.Devices.YASKAWA
+namespace Virgo_DRT.Device.YASKAWA
 {
     /// <summary>
     /// Action Base

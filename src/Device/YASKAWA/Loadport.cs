@@ -6,7 +6,6 @@ using Aitex.Core.RT.IOCore;
 using Aitex.Core.RT.OperationCenter;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
-using Virgo_DRT.Devices.YASKAWA;
 using Virgo_DCommon;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;

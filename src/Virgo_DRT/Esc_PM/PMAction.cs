@@ -57,11 +57,11 @@ namespace Virgo_DRT.Devices
             {
                 if (Pos == MovementPosition.Up)
                 {
-                    Singleton<WaferManager>.Instance.WaferMoved(ModuleName.VacuumRobot, 0, Module, 0);
+                    Singleton<WaferManager>.Instance.WaferMoved(ModuleName.EfemRobot, 0, Module, 0);
                 }
                 else
                 {
-                    Singleton<WaferManager>.Instance.WaferMoved(Module, 0, ModuleName.VacuumRobot, 0);
+                    Singleton<WaferManager>.Instance.WaferMoved(Module, 0, ModuleName.EfemRobot, 0);
                 }
             }
         }

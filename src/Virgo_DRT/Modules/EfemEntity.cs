@@ -102,7 +102,7 @@ namespace Virgo_DRT.Modules
             _efem = new Efem();
             _lpms[0] = new LoadportEntity(ModuleName.LoadPort1, _efem);
             _lpms[1] = new LoadportEntity(ModuleName.LoadPort2, _efem);
-            Name = ModuleName.Efem.ToString();
+            Name = ModuleName.EFEM.ToString();
             InitFsmMap();
 
             _lpms[0].Initialize();
@@ -133,7 +133,7 @@ namespace Virgo_DRT.Modules
                 });
             OP.Subscribe(string.Format("{0}.Online", ModuleName.Efem), (string cmd, object[] args) =>
                 {
-                    PostMsg(MSG.Online);
+                    PostMsg(MSG.Online, true);
                     return true;
                 });
             OP.Subscribe(string.Format("{0}.{1}", ModuleName.RB1, EfemOperation.Pick), (string cmd, object[] args) =>
@@ -279,7 +279,7 @@ namespace Virgo_DRT.Modules
 
         private bool fnHomeRobot(object[] param)
         {
-            _efem.Home(ModuleName.RB1);
+            _efem.Home(ModuleName.EfemRobot);
             return true;
         }
 
@@ -391,6 +391,7 @@ namespace Virgo_DRT.Modules
         private bool fnOnline(object[] param)
         {
             bool online = (bool)param[0];
+            IsOnline = online;
 
             Efem efem = _efem as Efem;
 
@@ -484,7 +485,7 @@ namespace Virgo_DRT.Modules
             {
                 waferSize = (WaferSize)param[3];
             }
-            MoveParam mp = new MoveParam(name, slot, ModuleName.RB1, (byte)hand, hand, waferSize);
+            MoveParam mp = new MoveParam(name, slot, ModuleName.EfemRobot, (byte)hand, hand, waferSize);
             _efem.Pick(mp);
             return true;
         }
@@ -512,7 +513,7 @@ namespace Virgo_DRT.Modules
                 waferSize = (WaferSize)param[3];
             }
 
-            MoveParam mp = new MoveParam(ModuleName.RB1, (byte)hand, name, slot, hand, waferSize);
+            MoveParam mp = new MoveParam(ModuleName.EfemRobot, (byte)hand, name, slot, hand, waferSize);
             _efem.Place(mp);
             return true;
         }

@@ -85,7 +85,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
             return !wafer.IsEmpty && wafer.Status == status;
         }
 
-        /// <summary>A new wafer in an existing slot, its origin this slot; null for an unknown slot.</summary>
+        /// <summary>A new wafer in an existing slot, its origin this slot (status Empty leaves the slot empty); null for an unknown slot.</summary>
         public WaferInfo CreateWafer(ModuleName module, int slot, WaferStatus status)
         {
             lock (_locations)
@@ -94,7 +94,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
                     return null;
                 WaferInfo wafer = new WaferInfo
                 {
-                    IsEmpty = false,
+                    IsEmpty = status == WaferStatus.Empty,
                     InnerId = Guid.NewGuid(),
                     Status = status,
                     OriginStation = (int)module,
