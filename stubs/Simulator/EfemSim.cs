@@ -11,7 +11,8 @@ namespace Simulator
 {
     /// <summary>
     /// TCP server on loopback speaking the driver's text frames, each ending with CR: "HEAD:WORD[/param...];", the
-    /// words those of EfemConstant. On connect it sends the version reply (INF:CMDVERSION;). Each MOV/SET/GET command
+    /// words those of EfemConstant. On connect it sends the version reply (INF:CMDVERSION;), then the system and port
+    /// status frames. Each MOV/SET/GET command
     /// is answered "ACK:WORD/params;" and, after ReplyDelayMs, "INF:WORD/params;"; the RT's ACK of an INF is ignored.
     /// A Sense of P1/P2 sends "EVT:MAPDT/Pn/&lt;25 digits&gt;;" (slot 1 first, 1 = wafer) before its INF. A LIGHT command
     /// sets the tower lamp. Status changes are sent as "EVT:SYSTEM/&lt;SYSTEM|P1|P2&gt;/&lt;code1&gt;/&lt;code2&gt;;" (32-bit hex).
@@ -237,6 +238,9 @@ namespace Simulator
             {
                 Thread.Sleep(VersionDelayMs);
                 Send(client, $"INF:{Word(EfemOperation.cmdVersion)};");
+                SendSystemStatus();
+                SendPortStatus(1);
+                SendPortStatus(2);
                 int n;
                 while ((n = client.Receive(buffer)) > 0)
                 {
