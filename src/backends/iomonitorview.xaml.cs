@@ -1,5 +1,7 @@
+#if WINDOWS
 using System.Windows;
 using System.Windows.Controls;
+#endif
 using System.Collections.ObjectModel;
 using MECF.Framework.Common.IOCore;
 using Aitex.Core.RT.IOCore;
@@ -8,6 +10,7 @@ using Aitex.Core.UI.MVVM;
 
 namespace Virgo_DRT.Backends
 {
+#if WINDOWS
     /// <summary>
     /// IOView.xaml 的交互逻辑
     /// </summary>
@@ -25,6 +28,7 @@ namespace Virgo_DRT.Backends
             (this.DataContext as IOMonitorViewModel).EnableTimer(this.IsVisible);
         }
     }
+#endif
 
     public class IoValues
     {

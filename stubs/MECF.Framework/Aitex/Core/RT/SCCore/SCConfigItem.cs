@@ -39,7 +39,8 @@ namespace Aitex.Core.RT.SCCore
 
         public int IntValue => Convert.ToInt32(_value, CultureInfo.InvariantCulture);
 
-        internal object RawValue => _value;
+        /// <summary>The value as its type holds it (what the SC view shows).</summary>
+        public object RawValue => _value;
 
         internal void SetValue(object value)
         {

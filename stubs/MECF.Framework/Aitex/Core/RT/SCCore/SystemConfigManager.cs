@@ -1,6 +1,7 @@
 // Stands in for the vendor framework's settings (Aitex.Core.RT.SCCore): SC and SystemConfigManager read Config/System.sccfg.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
 using Aitex.Core.RT.Log;
@@ -63,6 +64,14 @@ namespace Aitex.Core.RT.SCCore
         public void Terminate()
         {
             _items.Clear();
+        }
+
+        /// <summary>Every setting, by key (the SC view lists them).</summary>
+        public List<SCConfigItem> GetItemList()
+        {
+            List<SCConfigItem> items = new List<SCConfigItem>(_items.Values);
+            items.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
+            return items;
         }
 
         internal bool Contains(string key)
