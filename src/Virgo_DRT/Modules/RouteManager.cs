@@ -302,6 +302,9 @@ namespace Virgo_DRT.Modules
         case "PMA":
           PMA?.PostMsg(msg, obj.Id, obj.Description);
           break;
+        case "PMB":
+          PMB?.PostMsg(msg, obj.Id, obj.Description);
+          break;
       }
     }
 

@@ -734,8 +734,8 @@ namespace Virgo_DRT.Module
 
         private bool FnSetLiftpin(object[] param)
         {
-            MovementPosition pos = (MovementPosition)param[0];
-            _ActivatedActionID = (ushort)param[1];
+            MovementPosition pos = (MovementPosition)Enum.Parse(typeof(MovementPosition), param[0].ToString());
+            _ActivatedActionID = param.Length > 1 ? (ushort)param[1] : (ushort)0;
             string reason;
             _chamber.SetLiftPin(pos, out reason);
             EV.PostInfoLog(Module.ToString(), $"执行 lift pin {pos}");
@@ -758,8 +758,8 @@ namespace Virgo_DRT.Module
 
         private bool FnSetGuidePin(object[] param)
         {
-            WaferSize waferSize = (WaferSize)param[0];
-            MovementPosition pos = (MovementPosition)param[1];
+            WaferSize waferSize = (WaferSize)Enum.Parse(typeof(WaferSize), param[0].ToString());
+            MovementPosition pos = (MovementPosition)Enum.Parse(typeof(MovementPosition), param[1].ToString());
 
             if (waferSize == WaferSize._3Inch)
             {

@@ -42,7 +42,7 @@ namespace Virgo_DRT.Modules.PMs
             try
             {
                 Reset();
-                _TargetTemp = (double)objs[0];
+                _TargetTemp = Convert.ToDouble(objs[0]);
                 _checkSubstrateTempTimeout = SC.GetValue<int>($"{Module}.CheckSubstrateTempTimeout");
                 _tolerance = SC.GetValue<double>($"System.MaxTemperatureToleranceToTarget");
                 Notify($"开始, 目标 {_TargetTemp} ℃");

@@ -46,7 +46,7 @@ namespace Virgo_DRT.Modules.PMs
             _TransferType = type;
             if(_TransferType == EnumTransferType.Place)
             {
-                _ws = Singleton<WaferManager>.Instance.GetWafer(ModuleName.RobotArm, 0).Size;
+                _ws = Singleton<WaferManager>.Instance.GetWafer(ModuleName.EfemRobot, 0).Size;
                 Name = $"Prepare Place {_ws}";
             }
             else if(_TransferType == EnumTransferType.Pick)

@@ -49,9 +49,10 @@ namespace Aitex.Core.RT.Routine
             EV.PostInfoLog(Module, $"{Name}: {message}");
         }
 
+        /// <summary>A routine that stops fails: an alarm of its module (RouteManager hands a chamber's alarms to its entity, which goes to Error).</summary>
         public void Stop(string message)
         {
-            EV.PostWarningLog(Module, $"{Name}: {message}");
+            EV.PostAlarmLog(Module, $"{Name}: {message}");
         }
 
         /// <summary>The first call runs execute (false: FAIL); later calls run check: true ends the step, past timeoutMs it is TIMEOUT.</summary>

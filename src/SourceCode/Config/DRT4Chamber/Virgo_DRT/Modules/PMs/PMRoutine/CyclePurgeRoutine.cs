@@ -61,7 +61,7 @@ namespace Virgo_DRT.Modules.PMs
             _purgePumpStableTime = (int)SC.GetValue<double>(Module + ".Purge.PurgePumpStableTime");
             
             _chamber.CloseValves();
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result Monitor()
@@ -79,7 +79,7 @@ namespace Virgo_DRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -91,7 +91,7 @@ namespace Virgo_DRT.Modules.PMs
                 return Result.FAIL;
             }
 
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public override void Abort()

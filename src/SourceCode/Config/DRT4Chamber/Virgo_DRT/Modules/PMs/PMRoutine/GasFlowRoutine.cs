@@ -55,11 +55,11 @@ namespace Virgo_DRT.Modules.PMs
             int i = 0;
             foreach (var mfcValue in objs)
             {
-                _mfcSetPoint[i++] = (double)mfcValue;
+                _mfcSetPoint[i++] = Convert.ToDouble(mfcValue);
             }
             FlowMfc2(1, _mfcSetPoint);
             _gasStatus = true;
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result Monitor()
@@ -76,7 +76,7 @@ namespace Virgo_DRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -90,7 +90,7 @@ namespace Virgo_DRT.Modules.PMs
                 return Result.FAIL;
             }
 
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public void FlowMfc2(int id, double[] mfcValues)

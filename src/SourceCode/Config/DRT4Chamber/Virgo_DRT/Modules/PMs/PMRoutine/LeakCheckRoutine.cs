@@ -64,14 +64,14 @@ namespace Virgo_DRT.Modules.PMs
 
         public Result Start(params object[] objs)
         {
-            if (this.CheckLid() == Result.DONE && this.CheckSlitDoor() == Result.DONE && this.CheckDryPump() == Result.DONE)
+            if (this.CheckLid() == Result.RUN && this.CheckSlitDoor() == Result.RUN && this.CheckDryPump() == Result.RUN)
             {
                 this.Reset();
                 this.delayTimer.Start(0.0);
                 this._leakCheckPumpTimeLimit = SC.GetValue<int>(Module + ".Pump.LeakCheckPumpingTime");
                 this._leakCheckTimeLimit = SC.GetValue<int>(Module + ".Pump.LeakCheckWaitTime");
                 this._leakRate = SC.GetValue<double>(Module + ".Pump.LeakRate");
-                return Result.DONE;
+                return Result.RUN;
             }
             return Result.FAIL;
         }
@@ -91,13 +91,13 @@ namespace Virgo_DRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
                 return Result.FAIL;
             }
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public void DelayLeakCheck(int id, string name, double time)
@@ -110,7 +110,7 @@ namespace Virgo_DRT.Modules.PMs
 
             if (cond.Item1)
             {
-                if (cond.Item2 == Result.DONE)
+                if (cond.Item2 == Result.RUN)
                 {
                     throw new RoutineBreakException();
                 }
@@ -252,7 +252,7 @@ namespace Virgo_DRT.Modules.PMs
 
         public override void Abort()
         {
-            ExecuteRoutine((int)LeakCheckStep.AbortLeakCheck, _pumpdownRoutine);
+            _pumpdownRoutine.Abort();
         }
     }
 }

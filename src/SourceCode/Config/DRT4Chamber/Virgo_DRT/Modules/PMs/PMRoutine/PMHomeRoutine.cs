@@ -35,7 +35,7 @@ namespace Virgo_DRT.Modules.PMs
 
             Notify("开始");
 
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result Monitor()
@@ -49,7 +49,7 @@ namespace Virgo_DRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -63,7 +63,7 @@ namespace Virgo_DRT.Modules.PMs
             }
 
             Notify("结束");
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public override void Abort()

@@ -40,7 +40,7 @@ namespace Virgo_DRT.Modules.PMs
 
             Notify("开始");
 
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result Monitor()
@@ -52,7 +52,7 @@ namespace Virgo_DRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -66,7 +66,7 @@ namespace Virgo_DRT.Modules.PMs
             }
 
             Notify("结束");
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public override void Abort()
