@@ -157,7 +157,7 @@ namespace Virgo_DRT.Device.YASKAWA
             if (ModuleHelper.IsPm(mp.SrcModule))
             {
                 var pm = GetPM(mp.SrcModule);
-                if (pm.IsSlitDoorClosed)
+                if (!pm.CheckSlitDoorOpen())
                 {
                     EV.PostAlarmLog(pm.Module.ToString(), "Slit 门必须打开");
                     return;
@@ -193,7 +193,7 @@ namespace Virgo_DRT.Device.YASKAWA
             {
                 var pm = GetPM(mp.DestModule);
 
-                if (pm.IsSlitDoorClosed)
+                if (!pm.CheckSlitDoorOpen())
                 {
                     EV.PostAlarmLog(pm.Module.ToString(), "Slit 门必须打开");
                     return;

@@ -70,6 +70,7 @@ namespace Virgo_DRT.Tests
             _sim.Plc.SetBit("W20.07", true);
             _sim.Plc.SetBit("W20.04", true);
             _sim.Plc.SetReal("D2004", 100);
+            Assert.True(WaitFor(() => _pm.IsLidClosed));
             for (int i = 0; i < 3 && State != "Idle"; i++)
             {
                 Op(State == "Error" ? "reset" : State == "Init" ? "Home" : "abort");

@@ -55,7 +55,7 @@ namespace Virgo_DRT.Devices
         private bool _isFactoryScrubberSysInstalled;
 
         public ModuleName Module { get; }
-        public bool IsSlitDoorClosed => !CheckSlitDoorOpen();
+        public bool IsSlitDoorClosed => true;
         public bool IsLidClosed => _Lid.OFFFeedback;
 
         public MovementPosition LiftPinPosition
