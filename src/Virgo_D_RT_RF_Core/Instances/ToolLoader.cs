@@ -20,6 +20,7 @@ using MECF.Framework.Common.Account;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.Core.IoProviders;
 using Virgo_DCommon;
+using Virgo_DRT.HostWrapper;
 using Virgo_DRT.Modules;
 using Virgo_DRT.Modules.Interlocks;
 #if WINDOWS
@@ -63,12 +64,14 @@ namespace Virgo_DRT.Instances
 #endif
 
             Singleton<RouteManager>.Instance.Initialize();
+            Singleton<FaManager>.Instance.Initialize();
 
             LOG.Info("Virgo_DRT succeed to Launch");
         }
 
         public void Terminate()
         {
+            Singleton<FaManager>.Instance.Terminate();
             Singleton<DeviceEntity>.Instance.Terminate();
             Singleton<DeviceManager>.Instance.Terminate();
             Singleton<IoProviderManager>.Instance.Terminate();
