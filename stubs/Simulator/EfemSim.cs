@@ -11,11 +11,13 @@ namespace Simulator
 {
     /// <summary>
     /// TCP server on loopback speaking the driver's text frames, each ending with CR: "HEAD:WORD[/param...];", the
-    /// words those of EfemConstant. On connect it sends the version reply (INF:CMDVERSION;). Each MOV/SET/GET command
+    /// words those of EfemConstant. On connect it sends the version reply (INF:CMDVERSION;), then the system and port
+    /// status frames. Each MOV/SET/GET command
     /// is answered "ACK:WORD/params;" and, after ReplyDelayMs, "INF:WORD/params;"; the RT's ACK of an INF is ignored.
     /// A Sense of P1/P2 sends "EVT:MAPDT/Pn/&lt;25 digits&gt;;" (slot 1 first, 1 = wafer) before its INF. A LIGHT command
     /// sets the tower lamp. Status changes are sent as "EVT:SYSTEM/&lt;SYSTEM|P1|P2&gt;/&lt;code1&gt;/&lt;code2&gt;;" (32-bit hex).
-    /// FailNext answers the next command with "NAK:FACTOR|command;" or "CAN:WORD/params|FACTOR;" instead.
+    /// FailNext answers the next command with "NAK:FACTOR|command;" or "CAN:WORD/params|FACTOR;" instead, or ends it
+    /// after its ACK with "ABS:WORD/params|FACTOR/SYSTEM_FF10/0000;" (an abnormal end: operation time out).
     /// </summary>
     public class EfemSim
     {
@@ -133,12 +135,12 @@ namespace Simulator
                 _lamps[lamp] = state.ToUpperInvariant();
         }
 
-        /// <summary>Answers the next command (of the given word, e.g. PICK, if one is given) with NAK or CAN and the factor.</summary>
+        /// <summary>Answers the next command (of the given word, e.g. PICK, if one is given) with NAK, CAN or ABS and the factor.</summary>
         public void FailNext(string head, string factor, string word = null)
         {
             head = head.ToUpperInvariant();
-            if (head != "NAK" && head != "CAN")
-                throw new ArgumentException("NAK or CAN, not " + head);
+            if (head != "NAK" && head != "CAN" && head != "ABS")
+                throw new ArgumentException("NAK, CAN or ABS, not " + head);
             lock (_lock)
             {
                 _failHead = head;
@@ -236,6 +238,9 @@ namespace Simulator
             {
                 Thread.Sleep(VersionDelayMs);
                 Send(client, $"INF:{Word(EfemOperation.cmdVersion)};");
+                SendSystemStatus();
+                SendPortStatus(1);
+                SendPortStatus(2);
                 int n;
                 while ((n = client.Receive(buffer)) > 0)
                 {
@@ -311,6 +316,11 @@ namespace Simulator
 
             Send(client, $"ACK:{body};");
             Thread.Sleep(ReplyDelayMs);
+            if (failHead == "ABS")
+            {
+                Send(client, $"ABS:{body}|{failFactor}/SYSTEM_FF10/0000;");
+                return;
+            }
             if (op == EfemOperation.Sense && parts.Length > 1 && (parts[1] == "P1" || parts[1] == "P2"))
                 Send(client, $"EVT:{Word(EfemOperation.MAPDT)}/{parts[1]}/{GetMap(parts[1][1] - '0')};");
             Send(client, $"INF:{body};");
