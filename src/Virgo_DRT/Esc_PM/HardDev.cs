@@ -517,6 +517,10 @@ namespace Virgo_DRT.Devices
 
         public override bool CheckEnableTransfer(EnumTransferType type)
         {
+            if (type == EnumTransferType.Pick)
+                return CheckLiftUp() && CheckSlitDoorOpen();
+            if (type == EnumTransferType.Place)
+                return CheckLiftDown() && CheckSlitDoorOpen();
             return false;
         }
 

@@ -219,14 +219,14 @@ namespace Virgo_DRT.Modules
       OP.Subscribe("System.SetWaferSize", (string cmd, object[] args) =>
       {
         string module = (string)args[0];
-        string size = (string)args[1];
+        string size = args[1].ToString();
         switch (size)
         {
           case "3":
-            WaferManager.Instance.UpdateWaferSize(module.Converter(), 0, WaferSize.THREE);
+            WaferManager.Instance.UpdateWaferSize(module.Converter(), 0, WaferSize.INCH3);
             break;
           case "4":
-            WaferManager.Instance.UpdateWaferSize(module.Converter(), 0, WaferSize.FOUR);
+            WaferManager.Instance.UpdateWaferSize(module.Converter(), 0, WaferSize.INCH4);
             break;
           case "6":
             WaferManager.Instance.UpdateWaferSize(module.Converter(), 0, WaferSize.SIX);

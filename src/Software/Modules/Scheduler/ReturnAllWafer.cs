@@ -51,7 +51,7 @@ namespace Virgo_DRT.Modules
 
         Result StartNewReturnTask()
         {
-            ModuleName[] locations = { ModuleName.LoadLock, ModuleName.Aligner, ModuleName.BufferLeft, ModuleName.LLA, ModuleName.LLB };
+            ModuleName[] locations = { ModuleName.EfemRobot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.PMA, ModuleName.PMB };
             ModuleName locationHavingWafer = ModuleName.System;
             WaferInfo locationHavingWaferInfo = null;
 

@@ -134,7 +134,7 @@ namespace Virgo_DRT.Modules.PMs
                         _chamber.SetGuidePin4Inch(MovementPosition.Up);
                         _chamber.SetGuidePin3Inch(MovementPosition.Down);
                     }
-                    else if (ws == WaferSize.None)
+                    else
                     {
                         _chamber.SetGuidePin3Inch(MovementPosition.Down);
                         _chamber.SetGuidePin4Inch(MovementPosition.Down);
@@ -156,7 +156,7 @@ namespace Virgo_DRT.Modules.PMs
                             flag1 = _chamber.Inch4Position == MovementPosition.Up
                                 && _chamber.Inch3Position == MovementPosition.Down;
                             break;
-                        case WaferSize.None:
+                        default:
                             flag1 = _chamber.Inch3Position == MovementPosition.Down
                                 && _chamber.Inch4Position == MovementPosition.Down;
                             break;

@@ -1,0 +1,194 @@
+extern alias sim;
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using Aitex.Core.Common;
+using Aitex.Core.RT.DataCenter;
+using Aitex.Core.RT.OperationCenter;
+using Aitex.Core.RT.SCCore;
+using Aitex.Core.Util;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.SubstrateTrackings;
+using sim::Simulator;
+using Virgo_DRT.Modules;
+using Xunit;
+using static Virgo_DRT.Tests.ProgramFixture;
+
+namespace Virgo_DRT.Tests
+{
+    // The tool-wide jobs of RouteManager ("System") through their OP names, with the EFEM and PMA stand-ins: PMA's
+    // lift and guide pin sensors follow their valves, and the chamber stands at ATM with its lid closed. Each test
+    // starts with the system, the EFEM and PMA idle and the wafer records empty, and leaves them so.
+    [Collection("Program")]
+    public class SystemJobTests : IDisposable
+    {
+        private static readonly ModuleName[] Locations = { ModuleName.LoadPort1, ModuleName.LoadPort2, ModuleName.EfemRobot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.PMA, ModuleName.PMB };
+        private readonly ProgramFixture _fixture;
+        private readonly FinsPlcSim _plc;
+        private readonly Timer _pins;
+        private readonly ConcurrentQueue<string> _frames = new ConcurrentQueue<string>();
+        private readonly WaferManager _wafers = WaferManager.Instance;
+        private readonly object _ventDelay = SC.GetStringValue("PMA.VentTimeDelay");
+
+        public SystemJobTests(ProgramFixture fixture)
+        {
+            _fixture = fixture;
+            _fixture.Sim.Efem.Log = _frames.Enqueue;
+            _plc = fixture.Sim.PMA.Plc;
+            // the cylinders: each pin's up/down sensors follow its up/down valves
+            _pins = new Timer(_ =>
+            {
+                for (int i = 0; i < 6; i++)
+                    _plc.SetBit($"W20.{i + 8:00}", _plc.GetBit($"W0.{i + 9:00}"));
+            }, null, 0, 20);
+            _plc.SetBit("W20.06", false);
+            _plc.SetBit("W20.07", true);
+            _plc.SetBit("W20.04", true);
+            _plc.SetReal("D2004", 100);
+            _plc.SetBit("W20.01", true);
+            _plc.SetBit("W20.02", false);
+            SC.SetItemValue("PMA.VentTimeDelay", 0);
+            Assert.True(WaitFor(() => (string)DATA.Poll("EFEM.FsmState") != "Unknown", 10000), "no version reply");
+            ToIdle();
+            foreach (ModuleName module in Locations)
+                _wafers.DeleteWafer(module, 0, 25);
+        }
+
+        public void Dispose()
+        {
+            _pins.Dispose();
+            SC.SetItemValue("PMA.VentTimeDelay", _ventDelay);
+        }
+
+        private static string Status => (string)DATA.Poll("Rt.Status");
+
+        private static string State(string module) => (string)DATA.Poll(module + ".FsmState");
+
+        private static bool Op(string name, params object[] args) => OP.DoOperation(name, out _, 0, args);
+
+        private bool Received(string frame) => WaitFor(() => _frames.Contains("EFEM <- " + frame));
+
+        /// <summary>The system Idle (manual mode), the EFEM and PMA idle: out of auto, reset from error, homed from init.</summary>
+        private static void ToIdle()
+        {
+            if (Status == "Auto")
+                Op("System.Abort");
+            WaitFor(() => Status == "Idle" || Status == "Init" || Status == "Error", 60000);
+            if (Status == "Error")
+                Op("System.Reset");
+            else if (Status == "Init")
+                Op("System.HomeAll");
+            Assert.True(WaitFor(() => Status == "Idle" && State("EFEM") == "Idle" && State("PMA") == "Idle", 20000), $"System {Status}, EFEM {State("EFEM")}, PMA {State("PMA")}");
+        }
+
+        /// <summary>Runs a System job that goes through state busy and ends in Idle.</summary>
+        private static void RunToIdle(string busy, string operation, params object[] args)
+        {
+            Assert.True(Op(operation, args), operation);
+            Assert.True(WaitFor(() => Status == busy, 2000), $"{operation}: {Status}");
+            Assert.True(WaitFor(() => Status != busy, 60000), $"{operation}: {Status}");
+            Assert.Equal("Idle", Status);
+        }
+
+        [Fact]
+        public void HomeAllHomesTheEfemAndThePmsAndAbortLeavesItInInit()
+        {
+            Assert.True(Op("System.HomeAll"));
+            Assert.True(WaitFor(() => Status == "Homing") && Op("System.Abort"));
+            Assert.True(WaitFor(() => Status == "Init"));
+            Assert.True(WaitFor(() => State("EFEM") == "Idle", 10000));
+
+            while (_frames.TryDequeue(out _))
+            {
+            }
+            RunToIdle("Homing", "System.HomeAll");
+            Assert.True(Received("MOV:RESET/ALL;") && Received("MOV:ORGSH/ALL;"));
+            Assert.Equal("Home", DATA.Poll("PMA.FsmPrevState"));
+            Assert.Equal("Home", DATA.Poll("PMB.FsmPrevState"));
+            Assert.True(WaitFor(() => State("EFEM") == "Idle"));
+        }
+
+        [Fact]
+        public void AFailedHomePutsTheSystemInErrorAndResetBringsItToIdle()
+        {
+            _fixture.Sim.Efem.FailNext("NAK", "BUSY", "RESET");
+            Assert.True(Op("System.HomeAll"));
+            Assert.True(WaitFor(() => Status == "Error", 10000), Status);
+            Assert.False(Op("System.MoveWafer", "LoadPort1", 0, "PMA", 0, false, 0, false, 0));
+
+            Assert.True(Op("System.Reset"));
+            Assert.True(WaitFor(() => Status == "Idle"));
+            Assert.True(WaitFor(() => State("EFEM") == "Idle"));
+            RunToIdle("Homing", "System.HomeAll");
+        }
+
+        [Fact]
+        public void WaferRecordsAndSettingsChangeAndInvalidPlacesAreRefused()
+        {
+            Assert.True(Op("CreateWafer", "LoadPort1", 0));
+            WaferInfo wafer = _wafers.GetWafer(ModuleName.LoadPort1, 0);
+            Assert.True(wafer.Status == WaferStatus.Normal && wafer.OriginStation == (int)ModuleName.LoadPort1);
+            Assert.True(Op("CreateWafer", "LoadPort1", 0));
+            Assert.Same(wafer, _wafers.GetWafer(ModuleName.LoadPort1, 0));
+            Assert.False(Op("CreateWafer", "LoadPort1", 25));
+            Assert.False(Op("CreateWafer", "PMC", 0));
+
+            Assert.True(Op("CreateWafer", "EfemRobot", 0));
+            Assert.True(Op("System.SetWaferSize", "EfemRobot", 3));
+            Assert.Equal(WaferSize.INCH3, _wafers.GetWafer(ModuleName.EfemRobot, 0).Size);
+            Assert.True(Op("System.SetWaferSize", "EfemRobot", "4"));
+            Assert.Equal(WaferSize.INCH4, _wafers.GetWafer(ModuleName.EfemRobot, 0).Size);
+            Assert.True(Op("System.SetWaferSize", "EfemRobot", 5));
+            Assert.Equal(WaferSize.INCH4, _wafers.GetWafer(ModuleName.EfemRobot, 0).Size);
+
+            Assert.True(Op("DeleteWafer", "LoadPort1", 0));
+            Assert.True(_wafers.CheckNoWafer(ModuleName.LoadPort1, 0));
+            Assert.False(Op("DeleteWafer", "Aligner1", 1));
+            Assert.False(Op("ReturnWafer", "Aligner1", 0));
+            Assert.False(Op("ReturnWafer", "LoadPort1", 0));
+            Assert.True(Op("DeleteWafer", "EfemRobot", 0));
+
+            Assert.True(Op("SetItemValue", "PMA.VentTimeDelay", 2));
+            Assert.Equal(2, SC.GetValue<int>("PMA.VentTimeDelay"));
+        }
+
+        [Fact]
+        public void MoveWaferToPmaThroughTheRobotAndTheHandOffAndBack()
+        {
+            WaferInfo wafer = _wafers.CreateWafer(ModuleName.LoadPort1, 0, WaferStatus.Normal);
+
+            RunToIdle("Transfer", "System.MoveWafer", "LoadPort1", 0, "PMA", 0, false, 0, false, 0);
+            Assert.Same(wafer, _wafers.GetWafer(ModuleName.PMA, 0));
+            Assert.True(Received("MOV:PICK/P101/ARM1/WS0;") && Received("MOV:EXTEND/PMA/PB/ARM3;") && Received("MOV:EXTEND/PMA/P4/ARM3;"));
+            Assert.Equal("PostTransfer", DATA.Poll("PMA.FsmPrevState"));
+
+            RunToIdle("Transfer", "System.MoveWafer", "PMA", 0, "LoadPort1", 0, false, 0, false, 0);
+            Assert.Same(wafer, _wafers.GetWafer(ModuleName.LoadPort1, 0));
+            Assert.True(Received("MOV:EXTEND/PMA/GB/ARM3;") && Received("MOV:PLACE/P101/ARM1/WS0;"));
+            Assert.True(_wafers.CheckNoWafer(ModuleName.PMA, 0) && _wafers.CheckNoWafer(ModuleName.EfemRobot, 0));
+        }
+
+        [Fact]
+        public void ReturnWaferAndReturnAllWaferPutEveryWaferBackInItsOriginSlot()
+        {
+            ModuleName[] places = { ModuleName.PMA, ModuleName.EfemRobot, ModuleName.Aligner1, ModuleName.Aligner2 };
+            WaferInfo[] wafers = new WaferInfo[places.Length];
+            for (int i = 0; i < places.Length; i++)
+                wafers[i] = _wafers.CreateWafer(ModuleName.LoadPort1, i + 2, WaferStatus.Normal);
+
+            _wafers.WaferMoved(ModuleName.LoadPort1, 2, ModuleName.PMA, 0);
+            RunToIdle("Transfer", "ReturnWafer", "PMA", 0);
+            Assert.Same(wafers[0], _wafers.GetWafer(ModuleName.LoadPort1, 2));
+
+            for (int i = 0; i < places.Length; i++)
+                _wafers.WaferMoved(ModuleName.LoadPort1, i + 2, places[i], 0);
+            RunToIdle("ReturnWafer", "System.ReturnAllWafer");
+            for (int i = 0; i < places.Length; i++)
+            {
+                Assert.Same(wafers[i], _wafers.GetWafer(ModuleName.LoadPort1, i + 2));
+                Assert.True(_wafers.CheckNoWafer(places[i], 0));
+            }
+        }
+    }
+}
