@@ -1,6 +1,7 @@
 extern alias sim;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Aitex.Core.Common;
@@ -8,6 +9,7 @@ using Aitex.Core.RT.DataCenter;
 using Aitex.Core.RT.OperationCenter;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
+using Aitex.Sorter.Common;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using sim::Simulator;
@@ -30,6 +32,7 @@ namespace Virgo_DRT.Tests
         private readonly ConcurrentQueue<string> _frames = new ConcurrentQueue<string>();
         private readonly WaferManager _wafers = WaferManager.Instance;
         private readonly object _ventDelay = SC.GetStringValue("PMA.VentTimeDelay");
+        private readonly object _atmMode = SC.GetStringValue("System.IsATMMode");
 
         public SystemJobTests(ProgramFixture fixture)
         {
@@ -46,6 +49,7 @@ namespace Virgo_DRT.Tests
             _plc.SetBit("W20.07", true);
             _plc.SetBit("W20.04", true);
             _plc.SetReal("D2004", 100);
+            _plc.SetReal("D2006", 25);
             _plc.SetBit("W20.01", true);
             _plc.SetBit("W20.02", false);
             SC.SetItemValue("PMA.VentTimeDelay", 0);
@@ -57,8 +61,13 @@ namespace Virgo_DRT.Tests
 
         public void Dispose()
         {
+            if (Status == "Auto")
+                Op("System.Abort");
+            Op("PMA.offline");
+            Op("PMA.manualMode");
             _pins.Dispose();
             SC.SetItemValue("PMA.VentTimeDelay", _ventDelay);
+            SC.SetItemValue("System.IsATMMode", _atmMode);
         }
 
         private static string Status => (string)DATA.Poll("Rt.Status");
@@ -189,6 +198,125 @@ namespace Virgo_DRT.Tests
                 Assert.Same(wafers[i], _wafers.GetWafer(ModuleName.LoadPort1, i + 2));
                 Assert.True(_wafers.CheckNoWafer(places[i], 0));
             }
+        }
+
+        private static string JobStatus => (string)DATA.Poll("LP1.LocalJobStatus");
+
+        /// <summary>A job of LP1 as the typed command gives it: no id (CJ_Local_LP1), the sequence Sample in the slots.</summary>
+        private static Dictionary<string, object> Job(params int[] slots)
+        {
+            string[] sequence = Enumerable.Repeat("", 25).ToArray();
+            foreach (int slot in slots)
+                sequence[slot] = "Sample";
+            return new Dictionary<string, object> { ["JobId"] = "", ["Module"] = "LP1", ["SlotSequence"] = sequence, ["AutoStart"] = false };
+        }
+
+        /// <summary>A cassette of 300 mm wafers on LP1 (a new one: not mapped), the stand-in's map for its next scan.</summary>
+        private void Cassette(string map)
+        {
+            _fixture.Sim.Efem.SetCassette(1, false);
+            Assert.True(WaitFor(() => DATA.Poll("LP1.CassetteState") is LoadportCassetteState.NoCassette));
+            _fixture.Sim.Efem.SetCassette(1, true, "WS300");
+            Assert.True(WaitFor(() => DATA.Poll("LP1.CassetteState") is LoadportCassetteState.Placed));
+            _fixture.Sim.Efem.SetMap(1, map);
+        }
+
+        private static void AutoMode()
+        {
+            Assert.True(Op("PMA.online"));
+            Assert.True(WaitFor(() => (bool)DATA.Poll("PMA.IsOnline")));
+            Assert.True(Op("System.SetAutoMode"));
+            Assert.True(WaitFor(() => Status == "Auto"));
+        }
+
+        /// <summary>In auto mode LP1.Map waits in the robot scheduler's queue, which runs it when the EFEM is free.</summary>
+        private void MapInAuto(int wafers)
+        {
+            _wafers.DeleteWafer(ModuleName.LoadPort1, 0, 25);
+            Assert.True(Op("LP1.Map"));
+            Assert.True(WaitFor(() => Enumerable.Range(0, wafers).All(i => _wafers.CheckHasWafer(ModuleName.LoadPort1, i)), 10000));
+            Assert.True(Received("MOV:SENSE/P1;"));
+        }
+
+        [Fact]
+        public void AutoJobControlPauseResumeStopAndAbort()
+        {
+            SC.SetItemValue("System.IsATMMode", true);
+            SC.SetItemValue("System.ATMCyclePMDelayTime", 1);
+            Cassette("1111");
+            AutoMode();
+            MapInAuto(4);
+            WaferInfo[] wafers = { _wafers.GetWafer(ModuleName.LoadPort1, 0), _wafers.GetWafer(ModuleName.LoadPort1, 1) };
+
+            Assert.True(Op("System.CreateJob", Job(0, 1)));
+            Assert.True(WaitFor(() => JobStatus == "SELECTED"));
+            Assert.True(Op("System.StartJob", "CJ_Local_LP1") && Op("System.PauseJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == "PAUSE"));
+            Assert.True(WaitFor(() => State("EFEM") == "Idle"));
+            string[] frozen = Locations.Select(m => string.Join(",", _wafers.GetWafers(m).Select(w => w.InnerId))).ToArray();
+            Thread.Sleep(500);
+            Assert.Equal(frozen, Locations.Select(m => string.Join(",", _wafers.GetWafers(m).Select(w => w.InnerId))).ToArray());
+
+            Assert.True(Op("System.ResumeJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == "WAITRUN"));
+            Assert.True(WaitFor(() => _wafers.CheckHasWafer(ModuleName.PMA, 0), 20000));
+            Assert.True(Op("System.StopJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == "", 30000), JobStatus);
+            Assert.Same(wafers[0], _wafers.GetWafer(ModuleName.LoadPort1, 0));
+            Assert.Same(wafers[1], _wafers.GetWafer(ModuleName.LoadPort1, 1));
+
+            // processed wafers are not taken again: the next job runs slots 3 and 4
+            WaferInfo wafer = _wafers.GetWafer(ModuleName.LoadPort1, 2);
+            Assert.True(Op("System.CreateJob", Job(2, 3)));
+            Assert.True(WaitFor(() => JobStatus == "SELECTED") && Op("System.StartJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => _wafers.CheckNoWafer(ModuleName.LoadPort1, 2), 10000));
+            Assert.True(Op("System.AbortJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == ""));
+            Assert.Null(wafer.ProcessJob);
+            Assert.True(WaitFor(() => State("EFEM") == "Idle" && State("PMA") == "Idle", 10000));
+            Assert.True(Op("System.SetManualMode"));
+            Assert.True(WaitFor(() => Status == "Idle"));
+            RunToIdle("ReturnWafer", "System.ReturnAllWafer");
+            Assert.Same(wafer, _wafers.GetWafer(ModuleName.LoadPort1, 2));
+        }
+
+        // The rules the jobs rest on.
+
+        [Fact]
+        public void AutoModeNeedsAnOnlinePmAndAJobACassetteThatIsPlacedAndMapped()
+        {
+            Assert.True(Op("PMA.offline"));
+            Assert.True(Op("System.SetAutoMode"));
+            Thread.Sleep(200);
+            Assert.Equal("Idle", Status);
+
+            _fixture.Sim.Efem.SetCassette(1, false);
+            Assert.True(WaitFor(() => DATA.Poll("LP1.CassetteState") is LoadportCassetteState.NoCassette));
+            AutoMode();
+            _wafers.CreateWafer(ModuleName.LoadPort1, 0, WaferStatus.Normal);
+            Assert.True(Op("System.CreateJob", Job(0)));
+            Cassette("1");
+            _wafers.CreateWafer(ModuleName.LoadPort1, 0, WaferStatus.Normal);
+            Assert.True(Op("System.CreateJob", Job(0)));
+            Thread.Sleep(200);
+            Assert.Equal("", DATA.Poll("LP1.LocalJobName"));
+
+            MapInAuto(1);
+            Assert.True(Op("System.CreateJob", Job(0)));
+            Assert.True(WaitFor(() => (string)DATA.Poll("LP1.LocalJobName") == "CJ_Local_LP1"));
+            Assert.True(Op("System.StartJob", "CJ_Local_LP1") && Op("System.PauseJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == "PAUSE"));
+            Assert.True(Op("System.SetManualMode"));
+            Thread.Sleep(200);
+            Assert.Equal("Auto", Status);
+
+            Assert.True(Op("System.AbortJob", "CJ_Local_LP1"));
+            Assert.True(WaitFor(() => JobStatus == ""));
+            Assert.True(WaitFor(() => State("EFEM") == "Idle"));
+            Assert.True(Op("System.SetManualMode"));
+            Assert.True(WaitFor(() => Status == "Idle"));
+            if (_wafers.CheckNoWafer(ModuleName.LoadPort1, 0))
+                RunToIdle("ReturnWafer", "System.ReturnAllWafer");
         }
     }
 }

@@ -714,7 +714,7 @@ namespace Virgo_DRT.Modules
 
         internal bool CheckReadyRunNewJob(ModuleName module)
         {
-            return true;
+            return _efem[module].HasCassette && _efem[module].IsMapped;
         }
 
         internal bool CheckReadyTransfer(ModuleName module)

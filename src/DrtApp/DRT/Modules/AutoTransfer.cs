@@ -408,7 +408,7 @@ namespace Virgo_DRT.Modules
                 EV.PostWarningLog(LogSource, $"can not change to auto mode, at least one process chamber be online");
                 return Result.FAIL;
             }
-            return Result.DONE;
+            return Result.RUN;
         }
 
         /// <summary>
@@ -421,9 +421,13 @@ namespace Virgo_DRT.Modules
             {
                 MonitorModuleTasks();
             }
+            else
+            {
+                MonitorEfemRobotMapTask();
+            }
             MonitorJobTasks();
 
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result MonitorJobTasks()
@@ -443,7 +447,7 @@ namespace Virgo_DRT.Modules
             Dictionary<ModuleName, Dictionary<ModuleName, float>> lpPmTempDict = new Dictionary<ModuleName, Dictionary<ModuleName, float>>();
             foreach (var lp in _lstLps)
             {
-                var controlJob = _lstControlJobs.Find(x => x.Module == lp.Module.ToString());
+                var controlJob = _lstControlJobs.Find(x => ModuleHelper.Converter(x.Module) == lp.Module);
                 hasThreeJobs = hasThreeJobs && controlJob != null;
                 if (controlJob != null)
                 {
@@ -815,8 +819,8 @@ namespace Virgo_DRT.Modules
                 var lp = GetModule(module.ToString()) as SchedulerLoadPort;
                 if (lp != null && lp.IsAvailable)
                 {
-                    _efemRobot.Map(module);
-                    _mapTarget.Remove(module);
+                    if (_efemRobot.Map(module))
+                        _mapTarget.Remove(module);
                 }
             }
         }
@@ -825,7 +829,7 @@ namespace Virgo_DRT.Modules
         {
             if (!_efemRobot.IsAvailable)
                 return;
-            if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0) && CheckWaferNeedProcess(ModuleName.Robot, 0) && !CheckWaferNeedAlign(ModuleName.Robot, 0))
+            if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0) && CheckWaferNeedProcess(ModuleName.EfemRobot, 0) && !CheckWaferNeedAlign(ModuleName.EfemRobot, 0))
             {
                 foreach (var pm in _lstPms)
                 {
@@ -834,7 +838,7 @@ namespace Virgo_DRT.Modules
 
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
-                        var wafer = WaferManager.Instance.GetWafer(ModuleName.Robot, 0);
+                        var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
                         if (wafer.OriginStation == 1 && _mapLpPm[ModuleName.LoadPort1] != pm.Module)
                             continue;
                         if (wafer.OriginStation == 2 && _mapLpPm[ModuleName.LoadPort2] != pm.Module)
@@ -856,7 +860,7 @@ namespace Virgo_DRT.Modules
 
             if (!_efemRobot.IsAvailable)
                 return;
-            if (WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
+            if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
                 ModuleName sourcePm = 0;
                 int sourceSlot = int.MaxValue;
@@ -906,7 +910,7 @@ namespace Virgo_DRT.Modules
                     {
                         if (GetWaferCountOutofLP(lp.Module) >= GetMaxOutWafer())
                             continue;
-                        if (GetWaferCountInJobQueue(lp.Module) > 0 && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
+                        if (GetWaferCountInJobQueue(lp.Module) > 0 && WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
                         {
                             var slotItem = GetNextWaferInJobQueue(lp.Module);
                             if (slotItem != null && CheckWaferPmTemperatureIsOk(slotItem.Module, slotItem.Slot))
@@ -926,7 +930,7 @@ namespace Virgo_DRT.Modules
             }
             else
             {
-                if (GetWaferCountOutofLP(ModuleName.Undefined) < GetMaxOutWafer() && GetWaferCountInJobQueue(ModuleName.Undefined) > 0 && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
+                if (GetWaferCountOutofLP(ModuleName.Undefined) < GetMaxOutWafer() && GetWaferCountInJobQueue(ModuleName.Undefined) > 0 && WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
                 {
                     var slotItem = GetNextWaferInJobQueue(ModuleName.Undefined);
                     if (slotItem != null && CheckWaferPmTemperatureIsOk(slotItem.Module, slotItem.Slot))
@@ -946,7 +950,7 @@ namespace Virgo_DRT.Modules
 
             if (!_efemRobot.IsAvailable)
                 return;
-            if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0) && !CheckWaferNeedProcess(ModuleName.Robot, 0))
+            if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0) && !CheckWaferNeedProcess(ModuleName.EfemRobot, 0))
             {
                 var slot = GetWaferReturnLoadPort(_efemRobot.Module, 0);
                 if (slot != null)
@@ -968,7 +972,7 @@ namespace Virgo_DRT.Modules
         {
             if (!_efemRobot.IsAvailable)
                 return;
-            if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0) && CheckWaferNeedAlign(ModuleName.Robot, 0))
+            if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0) && CheckWaferNeedAlign(ModuleName.EfemRobot, 0))
             {
                 foreach (var buffer in _lstBuffers)
                 {
@@ -976,7 +980,7 @@ namespace Virgo_DRT.Modules
                         continue;
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
-                        var wafer = WaferManager.Instance.GetWafer(ModuleName.Robot, 0);
+                        var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
                         if (wafer.OriginStation == 1 && _mapLpAligner[ModuleName.LoadPort1] != buffer.Module)
                             continue;
                         if (wafer.OriginStation == 2 && _mapLpAligner[ModuleName.LoadPort2] != buffer.Module)
@@ -996,7 +1000,7 @@ namespace Virgo_DRT.Modules
             }
             if (!_efemRobot.IsAvailable)
                 return;
-            if (WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
+            if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
                 ModuleName sourceBuffer = 0;
                 int sourceSlot = int.MaxValue;
@@ -1064,7 +1068,7 @@ namespace Virgo_DRT.Modules
                 }
                 else
                 {
-                    if (WaferManager.Instance.CheckNoWafer(ModuleName.Robot,0) && WaferManager.Instance.CheckNoWafer(ModuleName.Aligner1,0) && WaferManager.Instance.CheckNoWafer(ModuleName.Aligner2,0))
+                    if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot,0) && WaferManager.Instance.CheckNoWafer(ModuleName.Aligner1,0) && WaferManager.Instance.CheckNoWafer(ModuleName.Aligner2,0))
                     {
                         var lp = ModuleName.Undefined;
                         if (_isInParallelMode)
@@ -1094,11 +1098,11 @@ namespace Virgo_DRT.Modules
                     {
                         continue;
                     }
-                    if (!pmALoaded && CheckWaferNeedProcess(ModuleName.Robot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.Robot, 0, pm.Module))
+                    if (!pmALoaded && CheckWaferNeedProcess(ModuleName.EfemRobot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.EfemRobot, 0, pm.Module))
                     {
                         pmALoaded = true;
                         float temp;
-                        GetWaferTemperatureSetInRecipe(ModuleName.Robot, 0, pm.Module, out temp);
+                        GetWaferTemperatureSetInRecipe(ModuleName.EfemRobot, 0, pm.Module, out temp);
                         if (!pm.IsReadyForPlace(ModuleName.Robot, 0)
                               || !pm.IsTemperatureReady(temp))
                         {
@@ -1523,7 +1527,7 @@ namespace Virgo_DRT.Modules
         int GetWaferCountOutofLP(ModuleName lp)
         {
             int count = 0;
-            List<ModuleName> modules =  new List<ModuleName>() { ModuleName.Robot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.PMA, ModuleName.PMB };
+            List<ModuleName> modules =  new List<ModuleName>() { ModuleName.EfemRobot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.PMA, ModuleName.PMB };
             foreach (var module in modules)
             {
                 if (WaferManager.Instance.CheckHasWafer(module, 0))
@@ -1581,7 +1585,7 @@ namespace Virgo_DRT.Modules
         {
             foreach (var cj in _lstControlJobs)
             {
-                if (sourceLp != ModuleName.Undefined && cj.Module != sourceLp.ToString())
+                if (sourceLp != ModuleName.Undefined && ModuleHelper.Converter(cj.Module) != sourceLp)
                     continue;
 
                 if (cj.State == EnumControlJobState.WAITRUN)

@@ -21,12 +21,12 @@ namespace Virgo_DRT.Modules
         protected SchedulerLoadPort _lp1 = new SchedulerLoadPort(ModuleName.LoadPort1);
         protected SchedulerLoadPort _lp2 = new SchedulerLoadPort(ModuleName.LoadPort2);
 
-        protected SchedulerAligner _buffer1 = new SchedulerAligner(ModuleName.Aligner);
+        protected SchedulerAligner _buffer1 = new SchedulerAligner(ModuleName.Aligner1);
         protected SchedulerAligner _buffer2 = new SchedulerAligner(ModuleName.Aligner2);
 
-        protected SchedulerPM _pma = new SchedulerPM(ModuleName.PM1);
+        protected SchedulerPM _pma = new SchedulerPM(ModuleName.PMA);
 
-        protected SchedulerPM _pmb = new SchedulerPM(ModuleName.PM2);
+        protected SchedulerPM _pmb = new SchedulerPM(ModuleName.PMB);
 
         public TransferModule()
         {
@@ -44,7 +44,7 @@ namespace Virgo_DRT.Modules
                 case ModuleName.LoadPort2:
                     return _lp2;
 
-                case ModuleName.Aligner:
+                case ModuleName.Aligner1:
                     return _buffer1;
 
                 case ModuleName.Aligner2:
@@ -52,10 +52,10 @@ namespace Virgo_DRT.Modules
                 case ModuleName.EFEM:
                     return _efemRobot;
 
-                case ModuleName.PM1:
+                case ModuleName.PMA:
                     return _pma;
 
-                case ModuleName.PM2:
+                case ModuleName.PMB:
                     return _pmb;
 
                 default:

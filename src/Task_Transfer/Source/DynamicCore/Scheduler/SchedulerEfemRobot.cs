@@ -68,6 +68,11 @@ namespace Virgo_DRT.Scheduler
             _task = TaskType.Pick;
             _hand = hand;
             _entityTaskToken = _entity.InvokePick(source, slot, hand, Singleton<WaferManager>.Instance.GetWafer(source, slot).Size);
+            if (_entityTaskToken == 268435441)
+            {
+                _task = TaskType.None;
+                return false;
+            }
             LogTaskStart(_task, string.Format("{0}.{1}=>{2}.{3}", source, slot + 1, Module, hand));
             return true;
         }
@@ -77,6 +82,11 @@ namespace Virgo_DRT.Scheduler
             _task = TaskType.Place;
             _hand = hand;
             _entityTaskToken = _entity.InvokePlace(destination, slot, hand, Singleton<WaferManager>.Instance.GetWafer(ModuleName.EfemRobot, (int)hand).Size);
+            if (_entityTaskToken == 268435441)
+            {
+                _task = TaskType.None;
+                return false;
+            }
             LogTaskStart(_task, string.Format("{0}.{1}=>{2}.{3}", Module, hand, destination, slot + 1));
             return true;
         }
@@ -85,6 +95,11 @@ namespace Virgo_DRT.Scheduler
         {
             _task = TaskType.Map;
             _entityTaskToken = _entity.InvokeMap(destination.ToString());
+            if (_entityTaskToken == 268435441)
+            {
+                _task = TaskType.None;
+                return false;
+            }
             LogTaskStart(_task, string.Format("{0} mapping", Module));
             return true;
         }

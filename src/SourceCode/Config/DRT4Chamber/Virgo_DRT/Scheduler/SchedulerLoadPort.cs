@@ -44,13 +44,13 @@ namespace Virgo_DRT.Modules.Schedulers
 
         public override bool IsReadyForPick(ModuleName robot, int slot)
         {
-            return _entity.IsPrepareTransferReady(Module, EnumTransferType.Pick, slot) &&
+            return _entity.IsPrepareTransferReady(Module, EnumTransferType.LoaderPick, slot) &&
             Singleton<WaferManager>.Instance.CheckHasWafer(ModuleHelper.Converter(this._module), slot);
         }
 
         public override bool IsReadyForPlace(ModuleName robot, int slot)
         {
-            return _entity.IsPrepareTransferReady(Module, EnumTransferType.Place, slot) &&
+            return _entity.IsPrepareTransferReady(Module, EnumTransferType.LoaderPlace, slot) &&
                 Singleton<WaferManager>.Instance.CheckNoWafer(ModuleHelper.Converter(this._module), slot);
         }
 

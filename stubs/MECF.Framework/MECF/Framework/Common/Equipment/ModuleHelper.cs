@@ -5,8 +5,11 @@ namespace MECF.Framework.Common.Equipment
 {
     public static class ModuleHelper
     {
+        /// <summary>A module by its name; LP1/LP2, the load ports' short names (their OP and DATA prefixes, a job's Module), give LoadPort1/LoadPort2.</summary>
         public static ModuleName Converter(this string module)
         {
+            if (module == "LP1" || module == "LP2")
+                return module == "LP1" ? ModuleName.LoadPort1 : ModuleName.LoadPort2;
             return (ModuleName)Enum.Parse(typeof(ModuleName), module);
         }
 
