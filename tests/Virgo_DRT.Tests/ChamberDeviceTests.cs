@@ -66,9 +66,12 @@ namespace Virgo_DRT.Tests
             Assert.False(_pm.GeneratorPowerOn(true));
             Assert.False(_sim.Rf.IsOn);
 
-            Assert.True(OP.DoOperation("PMA.Generator.SetPower", out _, 0, "500"));
+            _sim.Plc.SetBit("W20.06", false);
+            _sim.Plc.SetBit("W20.07", true);
+            Assert.True(WaitFor(() => _pm.IsLidClosed));
+            Assert.True(OP.DoOperation("PMA.Rf.SetPower", out _, 0, "500"));
             Assert.True(WaitFor(() => _sim.Rf.SetPoint == 500));
-            Assert.True(OP.DoOperation("PMA.Generator.SetRfOnOff", out _, 0, "true"));
+            Assert.True(OP.DoOperation("PMA.Rf.SetPowerOnOff", out _, 0, "true"));
             Assert.True(WaitFor(() => DATA.Poll("PMA.Generator.DeviceData") is AITRfData d && d.IsRfOn && d.ForwardPower == 500 && d.ReflectPower == 2));
             Assert.True(_sim.Rf.IsRemote);
 

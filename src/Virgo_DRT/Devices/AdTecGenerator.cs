@@ -146,8 +146,8 @@ namespace Virgo_DRT.Devices
             _checkerPower = new ToleranceChecker(_scPowerAlarmTime);
             _checkerReflectPower = new ToleranceChecker(_scReflectPowerAlarmTime);
 
-            OP.Subscribe($"{Module}.{Name}.{AITRfOperation.SetRfOnOff}", RfOnOff);
-            OP.Subscribe($"{Module}.{Name}.{AITRfOperation.SetPower}", SetRfPower);
+            OP.Subscribe($"{Module}.Rf.SetPowerOnOff", RfOnOff);
+            OP.Subscribe($"{Module}.Rf.{AITRfOperation.SetPower}", SetRfPower);
             OP.Subscribe($"{Module}.{Name}.{AITRfOperation.SetUnMatchedPower}", SetRfUnMatchedPower);
             SetCommunicationMode((int)CommunicationType.RS232);
             return true;

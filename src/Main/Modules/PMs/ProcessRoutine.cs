@@ -240,7 +240,7 @@ namespace Virgo_DRT.Modules.PMs
             _chamber.OpenValve(ValveType.PROCESS, true);
             
 
-            CurStepNum = CurStepTotalLoopCount = 0;
+            CurStepNum = CurStepTotalLoopCount = CurrentLoopCount = 0;
             _estimatedTimeCalcTimer.Start(1000);
             EV.PostInfoLog(Module, "工艺程序 " + CurrentRecipeRunningName + " 开始运行");
             ProcessDataRecorder.UpdateStatus(RecipeRunGuid.ToString(), Aitex.Core.Equipment.SusceptorDefine.SusceptorStatus.Processing.ToString());

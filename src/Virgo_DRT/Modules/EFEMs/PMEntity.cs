@@ -936,7 +936,8 @@ namespace Virgo_DRT.Module
             Result result = _postProcessRoutine.Monitor();
             if (result == Result.DONE)
             {
-                WaferManager.Instance.UpdateWaferProcessStatus(Module, 0, EnumWaferProcessStatus.Done);
+                if (WaferManager.Instance.GetWafer(Module, 0).ProcessState != EnumWaferProcessStatus.Abort)
+                    WaferManager.Instance.UpdateWaferProcessStatus(Module, 0, EnumWaferProcessStatus.Done);
                 return true;
             }
             else if (result == Result.FAIL)

@@ -9,8 +9,8 @@ namespace Virgo_DRT.Modules.Interlocks
         public void Initialize()
         {
             string module = Aitex.Core.RT.SCCore.SC.GetStringValue("System.ModuleName");
-            OP.AddCheck($"{module}.Rf.SetPowerOn", new CheckOnline());
-            OP.AddCheck($"{module}.Rf.SetPowerOn", new CheckLidClose());
+            OP.AddCheck($"{module}.Rf.SetPowerOnOff", new CheckOnline());
+            OP.AddCheck($"{module}.Rf.SetPowerOnOff", new CheckLidClose());
         }
     }
 }
