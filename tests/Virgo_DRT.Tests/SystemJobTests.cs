@@ -33,6 +33,7 @@ namespace Virgo_DRT.Tests
         private readonly WaferManager _wafers = WaferManager.Instance;
         private readonly object _ventDelay = SC.GetStringValue("PMA.VentTimeDelay");
         private readonly object _atmMode = SC.GetStringValue("System.IsATMMode");
+        private readonly object _atmDelay = SC.GetStringValue("System.ATMCyclePMDelayTime");
 
         public SystemJobTests(ProgramFixture fixture)
         {
@@ -54,6 +55,8 @@ namespace Virgo_DRT.Tests
             _plc.SetBit("W20.02", false);
             SC.SetItemValue("PMA.VentTimeDelay", 0);
             Assert.True(WaitFor(() => (string)DATA.Poll("EFEM.FsmState") != "Unknown", 10000), "no version reply");
+            // the states right after the start are recorded before a job moves them on (StartTests reads them)
+            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM data_collection WHERE time >= $1 AND data ? 'PMA.FsmState'", fixture.StartTime) > 0));
             ToIdle();
             foreach (ModuleName module in Locations)
                 _wafers.DeleteWafer(module, 0, 25);
@@ -68,6 +71,7 @@ namespace Virgo_DRT.Tests
             _pins.Dispose();
             SC.SetItemValue("PMA.VentTimeDelay", _ventDelay);
             SC.SetItemValue("System.IsATMMode", _atmMode);
+            SC.SetItemValue("System.ATMCyclePMDelayTime", _atmDelay);
         }
 
         private static string Status => (string)DATA.Poll("Rt.Status");
@@ -236,6 +240,57 @@ namespace Virgo_DRT.Tests
             Assert.True(Op("LP1.Map"));
             Assert.True(WaitFor(() => Enumerable.Range(0, wafers).All(i => _wafers.CheckHasWafer(ModuleName.LoadPort1, i)), 10000));
             Assert.True(Received("MOV:SENSE/P1;"));
+        }
+
+        [Fact]
+        public void AutoJobRunsTheWafersThroughPmasRecipeAndBackToTheirSlots()
+        {
+            // the chamber: vacuum while a pump valve is open, atmosphere while the vent valve is open
+            using Timer chamber = new Timer(_ =>
+            {
+                bool vent = _plc.GetBit("W0.03");
+                if (!vent && !_plc.GetBit("W0.01") && !_plc.GetBit("W0.02"))
+                    return;
+                _plc.SetBit("W20.01", vent);
+                _plc.SetBit("W20.02", !vent);
+                _plc.SetReal("D2002", vent ? 760000 : 50);
+            }, null, 0, 20);
+            _plc.SetBit("W20.00", true);
+            _plc.SetReal("D2020", 100);
+            _fixture.Sim.PMA.DryPump.IsRunning = true;
+            string pumpDelay = SC.GetStringValue("PMA.Pump.PumpValveDelay");
+            SC.SetItemValue("PMA.Pump.PumpValveDelay", 0);
+            DateTime start = DateTime.UtcNow;
+            try
+            {
+                Cassette("11");
+                AutoMode();
+                MapInAuto(2);
+                WaferInfo[] wafers = { _wafers.GetWafer(ModuleName.LoadPort1, 0), _wafers.GetWafer(ModuleName.LoadPort1, 1) };
+
+                Assert.True(Op("System.CreateJob", Job(0, 1)));
+                Assert.True(WaitFor(() => (string)DATA.Poll("LP1.LocalJobName") == "CJ_Local_LP1" && JobStatus == "SELECTED"));
+                Assert.True(Op("System.StartJob", "CJ_Local_LP1"));
+                Assert.True(WaitFor(() => JobStatus == "WAITRUN"));
+                Assert.True(Op("System.SetManualMode"));
+                Assert.True(WaitFor(() => State("PMA") == "Process", 20000));
+                Assert.Equal("Auto", Status);
+
+                Assert.True(WaitFor(() => JobStatus == "", 60000), $"job {JobStatus}, PMA {State("PMA")}");
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Same(wafers[i], _wafers.GetWafer(ModuleName.LoadPort1, i));
+                    Assert.Equal(EnumWaferProcessStatus.Done, wafers[i].ProcessState);
+                }
+                Assert.Equal(2L, Scalar("SELECT count(*) FROM pj_data WHERE pj_name LIKE 'CJ_Local_LP1_%' AND start_time > $1 AND end_time IS NOT NULL", start));
+                Assert.Equal(2L, Scalar("SELECT count(*) FROM process_data WHERE recipe_name = 'Sample' AND process_in = 'PMA' AND process_begin_time > $1 AND process_end_time IS NOT NULL", start));
+                Assert.True(Op("System.SetManualMode"));
+                Assert.True(WaitFor(() => Status == "Idle"));
+            }
+            finally
+            {
+                SC.SetItemValue("PMA.Pump.PumpValveDelay", pumpDelay);
+            }
         }
 
         [Fact]
