@@ -72,53 +72,36 @@ namespace Aitex.Core.RT.Device
 
         public void Monitor()
         {
-            foreach (IDevice device in Devices())
-            {
-                try
-                {
-                    device.Monitor();
-                }
-                catch (Exception ex)
-                {
-                    LOG.Write(ex, $"{(device as BaseDevice)?.Module}.{(device as BaseDevice)?.Name} Monitor");
-                }
-            }
+            ForEach(device => device.Monitor(), "Monitor");
         }
 
         public void Reset()
         {
-            foreach (IDevice device in Devices())
-            {
-                try
-                {
-                    device.Reset();
-                }
-                catch (Exception ex)
-                {
-                    LOG.Write(ex, $"{(device as BaseDevice)?.Module}.{(device as BaseDevice)?.Name} Reset");
-                }
-            }
+            ForEach(device => device.Reset(), "Reset");
         }
 
         public void Terminate()
         {
-            foreach (IDevice device in Devices())
+            ForEach(device => device.Terminate(), "Terminate");
+        }
+
+        /// <summary>Runs action on each device; an exception is logged and the next device goes on.</summary>
+        private void ForEach(Action<IDevice> action, string what)
+        {
+            List<IDevice> devices;
+            lock (_devices)
+                devices = new List<IDevice>(_devices);
+            foreach (IDevice device in devices)
             {
                 try
                 {
-                    device.Terminate();
+                    action(device);
                 }
                 catch (Exception ex)
                 {
-                    LOG.Write(ex, $"{(device as BaseDevice)?.Module}.{(device as BaseDevice)?.Name} Terminate");
+                    LOG.Write(ex, $"{(device as BaseDevice)?.Module}.{(device as BaseDevice)?.Name} {what}");
                 }
             }
-        }
-
-        private List<IDevice> Devices()
-        {
-            lock (_devices)
-                return new List<IDevice>(_devices);
         }
 
         private void Add(BaseDevice device, string key)
