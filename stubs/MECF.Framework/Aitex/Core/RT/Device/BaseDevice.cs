@@ -43,22 +43,22 @@ namespace Aitex.Core.RT.Device
         /// <summary>The DI named by the node's attribute, as {ioModule}.{value}; null when the attribute is absent.</summary>
         protected DIAccessor ParseDiNode(string name, XmlElement node, string ioModule)
         {
-            return Find(IO.DI[IoName(name, node, ioModule) ?? ""], name, node, ioModule);
+            return Find(IO.DI, name, node, ioModule);
         }
 
         protected DOAccessor ParseDoNode(string name, XmlElement node, string ioModule)
         {
-            return Find(IO.DO[IoName(name, node, ioModule) ?? ""], name, node, ioModule);
+            return Find(IO.DO, name, node, ioModule);
         }
 
         protected AIAccessor ParseAiNode(string name, XmlElement node, string ioModule)
         {
-            return Find(IO.AI[IoName(name, node, ioModule) ?? ""], name, node, ioModule);
+            return Find(IO.AI, name, node, ioModule);
         }
 
         protected AOAccessor ParseAoNode(string name, XmlElement node, string ioModule)
         {
-            return Find(IO.AO[IoName(name, node, ioModule) ?? ""], name, node, ioModule);
+            return Find(IO.AO, name, node, ioModule);
         }
 
         /// <summary>The setting named by the node's attribute, as {Module}.{value}; null when the attribute is absent.</summary>
@@ -120,10 +120,13 @@ namespace Aitex.Core.RT.Device
             return string.IsNullOrEmpty(ioModule) ? io : $"{ioModule}.{io}";
         }
 
-        private static T Find<T>(T io, string name, XmlElement node, string ioModule) where T : IoAccessor
+        private static T Find<T>(IoTable<T> table, string name, XmlElement node, string ioModule) where T : IoAccessor
         {
             string ioName = IoName(name, node, ioModule);
-            if (io == null && ioName != null)
+            if (ioName == null)
+                return null;
+            T io = table[ioName];
+            if (io == null)
                 LOG.Error($"IO {ioName} ({name} of {node.GetAttribute("id")}) is not in the IO map");
             return io;
         }
