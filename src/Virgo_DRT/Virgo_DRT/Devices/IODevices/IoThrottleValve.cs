@@ -47,22 +47,5 @@ namespace Virgo_DRT.Devices.IODevices
         }
 
         public float PositionFeedback => _GetRealFloat(_aiPositionFeedback);
-
-        public bool Initialize()
-        {
-            return true;
-        }
-
-        public void Monitor()
-        {
-        }
-
-        public void Terminate()
-        {
-        }
-
-        public void Reset()
-        {
-        }
     }
 }

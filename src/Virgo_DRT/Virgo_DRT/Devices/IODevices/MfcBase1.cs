@@ -52,12 +52,7 @@ namespace Virgo_DRT.Devices.IODevices
             Monitor();
         }
 
-        public bool Initialize()
-        {
-            return true;
-        }
-
-        public void Monitor()
+        public override void Monitor()
         {
             if (_isRamping)
             {
@@ -79,11 +74,7 @@ namespace Virgo_DRT.Devices.IODevices
                 EV.PostAlarmLog(Module, $"{Display} flow {FeedBack:0.0} out of range [{SetPoint - _toleranceRange:0.0},{SetPoint + _toleranceRange:0.0}] in {_toleranceTime:0} seconds");
         }
 
-        public void Terminate()
-        {
-        }
-
-        public void Reset()
+        public override void Reset()
         {
             _tolerance.RST = true;
         }

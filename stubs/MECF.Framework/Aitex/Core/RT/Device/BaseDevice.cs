@@ -40,6 +40,24 @@ namespace Aitex.Core.RT.Device
 
         public string DeviceID { get; set; }
 
+        /// <summary>The IDevice calls (DeviceManagerBase makes them): true and nothing, unless a device overrides them.</summary>
+        public virtual bool Initialize()
+        {
+            return true;
+        }
+
+        public virtual void Monitor()
+        {
+        }
+
+        public virtual void Terminate()
+        {
+        }
+
+        public virtual void Reset()
+        {
+        }
+
         /// <summary>The DI named by the node's attribute, as {ioModule}.{value}; null when the attribute is absent.</summary>
         protected DIAccessor ParseDiNode(string name, XmlElement node, string ioModule)
         {

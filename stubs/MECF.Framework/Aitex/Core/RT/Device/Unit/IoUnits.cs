@@ -15,28 +15,11 @@ namespace Aitex.Core.RT.Device.Unit
         Error,
     }
 
-    /// <summary>Base of the units: a BaseDevice from its node (id, display, schematicId) that does nothing each tick.</summary>
+    /// <summary>Base of the units: a BaseDevice from its node (id, display, schematicId).</summary>
     public abstract class IoUnit : BaseDevice, IDevice
     {
         protected IoUnit(string module, XmlElement node)
             : base(module, node.GetAttribute("id"), node.GetAttribute("display"), node.GetAttribute("schematicId"))
-        {
-        }
-
-        public virtual bool Initialize()
-        {
-            return true;
-        }
-
-        public virtual void Monitor()
-        {
-        }
-
-        public virtual void Terminate()
-        {
-        }
-
-        public virtual void Reset()
         {
         }
     }

@@ -30,23 +30,6 @@ namespace MECF.Framework.Common.Device.Bases
 
         public EnumRfPowerWorkMode WorkMode { get; set; }
 
-        public virtual bool Initialize()
-        {
-            return true;
-        }
-
-        public virtual void Monitor()
-        {
-        }
-
-        public virtual void Terminate()
-        {
-        }
-
-        public virtual void Reset()
-        {
-        }
-
         /// <summary>0 analogue, 1 RS-232 (Virgo_DRT.CommunicationType).</summary>
         public virtual void SetCommunicationMode(int mode)
         {
@@ -72,23 +55,6 @@ namespace MECF.Framework.Common.Device.Bases
         public float TunePosition1 { get; set; }
 
         public float TunePosition2 { get; set; }
-
-        public virtual bool Initialize()
-        {
-            return true;
-        }
-
-        public virtual void Monitor()
-        {
-        }
-
-        public virtual void Terminate()
-        {
-        }
-
-        public virtual void Reset()
-        {
-        }
 
         public abstract void SetMatchPosition(float c1, float c2, out string reason);
 
@@ -139,22 +105,10 @@ namespace MECF.Framework.Common.Device.Bases
         };
 
         /// <summary>Publishes {Module}.{Name}.DeviceData.</summary>
-        public virtual bool Initialize()
+        public override bool Initialize()
         {
             DATA.Subscribe($"{Module}.{Name}.DeviceData", () => DeviceData, SubscriptionAttribute.FLAG.IgnoreSaveDB);
             return true;
-        }
-
-        public virtual void Monitor()
-        {
-        }
-
-        public virtual void Terminate()
-        {
-        }
-
-        public virtual void Reset()
-        {
         }
 
         public abstract void SetPumpOnOff(bool on);

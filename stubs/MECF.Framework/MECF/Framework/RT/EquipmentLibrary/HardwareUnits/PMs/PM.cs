@@ -23,23 +23,6 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.PMs
 
         public abstract double ChamberPressurePressure { get; }
 
-        public virtual bool Initialize()
-        {
-            return true;
-        }
-
-        public virtual void Monitor()
-        {
-        }
-
-        public virtual void Terminate()
-        {
-        }
-
-        public virtual void Reset()
-        {
-        }
-
         public abstract void Home();
 
         public abstract bool CheckWaterLeak();
