@@ -103,24 +103,12 @@ namespace MECF.Framework.RT.Core.IoProviders
                 switch (block.Type)
                 {
                     case IoType.DI:
-                        bool[] di = ReadDi(block.Offset, block.Size);
-                        if (di == null)
-                        {
-                            SetState(IoProviderStateEnum.Uninitialized);
+                        if (!CopyIn(ReadDi(block.Offset, block.Size), _buffer.GetDiBuffer(_source)[block.Offset]))
                             return true;
-                        }
-                        bool[] diBuffer = _buffer.GetDiBuffer(_source)[block.Offset];
-                        Array.Copy(di, diBuffer, Math.Min(di.Length, diBuffer.Length));
                         break;
                     case IoType.AI:
-                        short[] ai = ReadAi(block.Offset, block.Size);
-                        if (ai == null)
-                        {
-                            SetState(IoProviderStateEnum.Uninitialized);
+                        if (!CopyIn(ReadAi(block.Offset, block.Size), _buffer.GetAiBuffer(_source)[block.Offset]))
                             return true;
-                        }
-                        short[] aiBuffer = _buffer.GetAiBuffer(_source)[block.Offset];
-                        Array.Copy(ai, aiBuffer, Math.Min(ai.Length, aiBuffer.Length));
                         break;
                     case IoType.DO:
                         WriteDo(block.Offset, _buffer.GetDoBuffer(_source)[block.Offset]);
@@ -130,6 +118,18 @@ namespace MECF.Framework.RT.Core.IoProviders
                         break;
                 }
             }
+            return true;
+        }
+
+        /// <summary>Copies what was read into the buffer; a failed read (null) marks the provider Uninitialized.</summary>
+        private bool CopyIn<T>(T[] read, T[] buffer)
+        {
+            if (read == null)
+            {
+                SetState(IoProviderStateEnum.Uninitialized);
+                return false;
+            }
+            Array.Copy(read, buffer, Math.Min(read.Length, buffer.Length));
             return true;
         }
 
