@@ -7,19 +7,14 @@ using Aitex.Core.RT.Log;
 
 namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
 {
+    /// <summary>A failure of the link (logged by the socket).</summary>
     public class ErrorEventArgs : EventArgs
     {
-        public ErrorEventArgs(string reason)
-        {
-            Reason = reason;
-        }
-
-        public string Reason { get; }
     }
 
     /// <summary>
     /// Connect("host:port") connects in the background and then reads; each message that ends with the newline
-    /// string is handed to OnDataChanged without it (with no newline string, each chunk as it comes). Write sends
+    /// string is handed to OnDataChanged without it. Write sends
     /// the text as given. Failures are logged and raised on OnErrorHappened; the socket does not reconnect.
     /// </summary>
     public class AsyncSocket
@@ -35,7 +30,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
         public AsyncSocket(string address, string newLine = "\r")
         {
             _address = address;
-            _newLine = newLine ?? "";
+            _newLine = newLine;
         }
 
         public void Connect(string address)
@@ -90,11 +85,6 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
 
         private void Received(string text)
         {
-            if (_newLine.Length == 0)
-            {
-                Deliver(text);
-                return;
-            }
             _received.Append(text);
             string all = _received.ToString();
             int start = 0;
@@ -122,7 +112,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
         private void Fail(string reason)
         {
             LOG.Error(reason);
-            OnErrorHappened?.Invoke(new ErrorEventArgs(reason));
+            OnErrorHappened?.Invoke(new ErrorEventArgs());
         }
     }
 }
