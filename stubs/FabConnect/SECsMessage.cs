@@ -9,15 +9,12 @@ namespace FabConnect.SecsGemInterface.Common.ExternalCommObject
         {
             Stream = stream;
             Function = function;
-            WBit = wbit;
             DataItem = new SECsDataItem(SECsFormat.List);
         }
 
         public int Stream { get; private set; }
 
         public int Function { get; private set; }
-
-        public bool WBit { get; private set; }
 
         /// <summary>
         /// The body: DataItem[0] is the message's top item.

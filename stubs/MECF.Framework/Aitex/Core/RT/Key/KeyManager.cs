@@ -14,11 +14,9 @@ namespace Aitex.Core.RT.Key
     /// </summary>
     public class KeyManager
     {
-        public bool IsLicensed { get; private set; }
-
         public void Initialize(IoPlcDateTime plcClock)
         {
-            DATA.Subscribe("System.License.IsLicensed", () => IsLicensed);
+            DATA.Subscribe("System.License.IsLicensed", () => false);
             DateTime now = plcClock?.CurrentDateTime ?? DateTime.MinValue;
             string when = now == DateTime.MinValue ? "PLC clock not read" : $"PLC time {now:yyyy-MM-dd HH:mm:ss}";
             LOG.Error($"No valid licence key: the tool is unlicensed ({when})");

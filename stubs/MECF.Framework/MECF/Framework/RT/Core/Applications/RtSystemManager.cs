@@ -5,10 +5,8 @@ namespace MECF.Framework.RT.Core.Applications
 {
     public class RtSystemManager
     {
-        private readonly Dictionary<string, object> _backends = new Dictionary<string, object>();
-
         /// <summary>The views by name; a view is a WPF control on the windows target, hence object.</summary>
-        public IReadOnlyDictionary<string, object> CustomBackends => _backends;
+        private readonly Dictionary<string, object> _backends = new Dictionary<string, object>();
 
         public void AddCustomBackend(string name, object view)
         {
