@@ -24,8 +24,6 @@ namespace Virgo_DCommon
         MAPDT,
         SYSTEM,
         ABS,
-        OutData,
-        InData,
         cmdVersion,
         cmdAlign,
         HomeAll,

@@ -3,7 +3,6 @@ namespace Virgo_DCommon
     // Device names: the devices are looked up as "{Module}.{Virgo_DDevice}"
     public enum Virgo_DDevice
     {
-        PMA,
         PLCDATETIME,
         LID,
         PROCESS,
@@ -16,7 +15,6 @@ namespace Virgo_DCommon
         PIN4INCH,
         RF1,
         Generator,
-        MATCH,
         Match,
         Pressure_Control,
         PumpDryPump,

@@ -31,7 +31,6 @@ namespace Aitex.Core.Common.DeviceData
 
     public enum AITRfOperation
     {
-        SetRfOnOff,
         SetPower,
         SetUnMatchedPower,
         SetMatchPositionC1,
