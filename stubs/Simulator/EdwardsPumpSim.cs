@@ -5,37 +5,14 @@ namespace Simulator
     /// Commands (each ended by "\r\n"): !C1 take control, !C0 release it, !P1 pump on, !P0 / !P2 pump off,
     /// ?P pump state, / reset. Replies (each ended by "\r\n"): ?P gets "P0" stopped, "P1" running, "P2" stopped
     /// by a fault; the others get "*" accepted or "#n" rejected (1 fault, 2 no control, 9 unknown command).
+    /// A pump with a fault reports P2 and refuses !P1 until reset.
     /// </summary>
-    public class EdwardsPumpSim : SerialSim
+    public class EdwardsPumpSim : DryPumpSim
     {
-        private readonly object _lock = new object();
         private bool _control;
-        private bool _running;
-        private bool _fault;
 
         public EdwardsPumpSim(string module, string path) : base(module, "EdwardsPump", path)
         {
-        }
-
-        public bool IsRunning
-        {
-            get { lock (_lock) return _running; }
-            set { lock (_lock) _running = value && !_fault; }
-        }
-
-        /// <summary>Fault: the pump stops, reports P2 and refuses !P1 until reset.</summary>
-        public bool Fault
-        {
-            get { lock (_lock) return _fault; }
-            set
-            {
-                lock (_lock)
-                {
-                    _fault = value;
-                    if (value)
-                        _running = false;
-                }
-            }
         }
 
         protected override void OnCommand(string cmd)

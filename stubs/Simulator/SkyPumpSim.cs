@@ -10,37 +10,12 @@ namespace Simulator
     /// 18-20 Roots temperature, 21-22 N2 flow, 23-26 pressure, 27-31 run time (ASCII digits), 32 ErrSta1,
     /// 33 ErrSta2, 34 RunSta (b7 remote, b6 dry pump on, b5 Roots on, b4 cooling valve, b1 fault), 35 0,
     /// 36 ErrSta3, 37 check byte, 38-39 CR LF.
-    /// A pump with a fault stops and acks ON without starting.
+    /// A fault sets RunSta b1 and ErrSta1 b1 (E-stop); a pump with a fault acks ON without starting.
     /// </summary>
-    public class SkyPumpSim : SerialSim
+    public class SkyPumpSim : DryPumpSim
     {
-        private readonly object _lock = new object();
-        private bool _running;
-        private bool _fault;
-
         public SkyPumpSim(string module, string path) : base(module, "DryPump", path)
         {
-        }
-
-        public bool IsRunning
-        {
-            get { lock (_lock) return _running; }
-            set { lock (_lock) _running = value && !_fault; }
-        }
-
-        /// <summary>Fault: RunSta b1 and ErrSta1 b1 (E-stop) set, the pump stops.</summary>
-        public bool Fault
-        {
-            get { lock (_lock) return _fault; }
-            set
-            {
-                lock (_lock)
-                {
-                    _fault = value;
-                    if (value)
-                        _running = false;
-                }
-            }
         }
 
         private static byte[] Frame(string text, params byte[] raw)
