@@ -18,12 +18,8 @@ namespace Simulator
         private int _reflected = 2;
         private int _errorCode;
 
-        /// <summary>Status digit 0 while in RS-232 remote (after ***) and otherwise; the RT's EnumRfPowerControlMode.Remote must match RemoteDigit.</summary>
-        public char RemoteDigit { get; set; } = '1';
-        public char LocalDigit { get; set; } = '0';
-
         /// <summary>Line end of each reply (the driver's AsyncSerialPort terminator).</summary>
-        public string ReplyEnd { get; set; } = "\r\r";
+        private const string ReplyEnd = "\r\r";
 
         public AdTecGeneratorSim(string module, string path) : base(module, "Rf", path)
         {
@@ -32,7 +28,6 @@ namespace Simulator
         public bool IsRemote { get { lock (_lock) return _remote; } }
         public bool IsOn { get { lock (_lock) return _on; } }
         public int SetPoint { get { lock (_lock) return _setPoint; } }
-        public int Forward { get { lock (_lock) return _on ? _setPoint : 0; } }
 
         /// <summary>Reflected power reported while RF is on.</summary>
         public int Reflected
@@ -60,8 +55,8 @@ namespace Simulator
         {
             lock (_lock)
             {
-                char mode = _remote ? RemoteDigit : LocalDigit;
-                return $"{mode}{(_on ? '1' : '0')}000{_errorCode:D2} {_setPoint:D5} {(_on ? _setPoint : 0):D5} {(_on ? _reflected : 0):D5} 00000";
+                // digit 0: 1 in RS-232 remote (after ***), as the RT's EnumRfPowerControlMode.Remote
+                return $"{(_remote ? '1' : '0')}{(_on ? '1' : '0')}000{_errorCode:D2} {_setPoint:D5} {(_on ? _setPoint : 0):D5} {(_on ? _reflected : 0):D5} 00000";
             }
         }
 

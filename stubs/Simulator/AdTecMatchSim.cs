@@ -9,7 +9,7 @@ namespace Simulator
     /// positions, S3 start the status stream, SP stop it, L auto, M manual, G preset, P&lt;n&gt; preset memory.
     /// Replies, each ended by '\r': "$APRR" + C1*10 + C2*10 as 3 hex digits each; while streaming, every
     /// <see cref="StreamInterval"/> ms a 47-char status line: "S3" (0-1), "00" (2-3), status (4-5, "80" = manual,
-    /// else "00"), C1 (6-8), C2 (9-11) in hex tenths, zeros (12-43), Vpp (44-46, 3 hex digits).
+    /// else "00"), C1 (6-8), C2 (9-11) in hex tenths, zeros (12-43), Vpp 0 (44-46, 3 hex digits).
     /// </summary>
     public class AdTecMatchSim : SerialSim
     {
@@ -20,8 +20,7 @@ namespace Simulator
         private Timer _stream;
         private bool _streaming;
 
-        public int StreamInterval { get; set; } = 1000;
-        public int Vpp { get; set; }
+        private const int StreamInterval = 1000;
 
         public AdTecMatchSim(string module, string path) : base(module, "Match", path)
         {
@@ -56,7 +55,7 @@ namespace Simulator
         public string StatusLine()
         {
             lock (_lock)
-                return "S300" + (_manual ? "80" : "00") + Hex3(_c1) + Hex3(_c2) + new string('0', 32) + (Vpp & 0xFFF).ToString("X3");
+                return "S300" + (_manual ? "80" : "00") + Hex3(_c1) + Hex3(_c2) + new string('0', 32) + "000";
         }
 
         private void StreamTick()

@@ -42,13 +42,13 @@ namespace Simulator
             _lamps["BUZZER1"] = "OFF";
         }
 
-        public int Port { get; set; }
+        public int Port { get; }
 
         /// <summary>Time between a command's ACK and its INF.</summary>
-        public int ReplyDelayMs { get; set; } = 100;
+        private const int ReplyDelayMs = 100;
 
         /// <summary>Time between a connection and the version reply.</summary>
-        public int VersionDelayMs { get; set; } = 500;
+        private const int VersionDelayMs = 500;
 
         /// <summary>Told about each frame received and sent.</summary>
         public Action<string> Log { get; set; }

@@ -27,8 +27,8 @@ namespace Simulator
         private TcpListener _listener;
 
         public string Name { get; }
-        public int Port { get; set; }
-        public byte ServerNode { get; set; } = 10;
+        public int Port { get; }
+        private const byte ServerNode = 10;
 
         public FinsPlcSim(string name, int port)
         {
@@ -219,7 +219,7 @@ namespace Simulator
         private byte[] HandshakeReply(byte requested)
         {
             var b = TcpHeader(16, 1, 0);
-            b[19] = requested != 0 ? requested : (byte)(ServerNode == 1 ? 2 : 1);   // client node
+            b[19] = requested != 0 ? requested : (byte)1;                          // client node
             b[23] = ServerNode;                                                    // server node
             return b;
         }

@@ -25,9 +25,8 @@ namespace Simulator
         public string Name { get; }
 
         /// <summary>The path the RT opens (its SC port setting).</summary>
-        public string Path { get; set; }
+        public string Path { get; }
         public string SimPath => Path + ".sim";
-        public int BaudRate { get; set; } = 9600;
 
         /// <summary>Told about each command received, except the periodic polls.</summary>
         public Action<string> Log { get; set; }
@@ -51,7 +50,7 @@ namespace Simulator
             if (!File.Exists(SimPath))
                 throw new IOException("socat did not make " + SimPath);
 
-            _port = new SerialPort(SimPath, BaudRate, Parity.None, 8, StopBits.One) { ReadTimeout = 200 };
+            _port = new SerialPort(SimPath, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 200 };
             _port.Open();
             _running = true;
             _reader = new Thread(ReadLoop) { IsBackground = true, Name = Module + "." + Name };

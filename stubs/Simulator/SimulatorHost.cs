@@ -36,8 +36,7 @@ namespace Simulator
     /// <summary>
     /// Starts and stops the stand-ins of PMA (PLC on 127.0.0.1:9600) and PMB (9601), serial devices on
     /// ptys &lt;ptyDir&gt;/&lt;PM&gt;.Rf, .Match, .DryPump (Sky), .EdwardsPump (the RT's ends; the stand-ins use the ".sim" twins).
-    /// The EFEM controller listens on 127.0.0.1:13001 (EFEM.IPAddress).
-    /// Ports and paths can be changed on PMA/PMB's parts and on Efem before Start.
+    /// The EFEM controller listens on 127.0.0.1:13001 (EFEM.IPAddress). Other ports and pty folder: the constructor's arguments.
     /// </summary>
     public class SimulatorHost : IDisposable
     {
