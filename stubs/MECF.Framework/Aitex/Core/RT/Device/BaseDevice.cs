@@ -82,8 +82,7 @@ namespace Aitex.Core.RT.Device
         /// <summary>The setting named by the node's attribute, as {Module}.{value}; null when the attribute is absent.</summary>
         protected SCConfigItem ParseScNode(string name, XmlElement node)
         {
-            string key = node.GetAttribute(name);
-            return string.IsNullOrEmpty(key) ? null : SC.GetConfigItem($"{Module}.{key}");
+            return ParseScNodeEx(name, node, Module);
         }
 
         /// <summary>The setting named by the node's attribute, as {ioModule}.{value}; null when the attribute is absent.</summary>
