@@ -17,6 +17,7 @@ namespace Virgo_DRT
     {
         static void Main(string[] args)
         {
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
             ToolLoader loader = new ToolLoader();
             loader.Initialize();
 
