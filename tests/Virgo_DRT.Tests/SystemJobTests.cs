@@ -34,6 +34,8 @@ namespace Virgo_DRT.Tests
         private readonly object _ventDelay = SC.GetStringValue("PMA.VentTimeDelay");
         private readonly object _atmMode = SC.GetStringValue("System.IsATMMode");
         private readonly object _atmDelay = SC.GetStringValue("System.ATMCyclePMDelayTime");
+        private readonly object _cycleMode = SC.GetStringValue("System.IsCycleMode");
+        private readonly object _cycleCount = SC.GetStringValue("System.CycleCount");
 
         public SystemJobTests(ProgramFixture fixture)
         {
@@ -72,6 +74,8 @@ namespace Virgo_DRT.Tests
             SC.SetItemValue("PMA.VentTimeDelay", _ventDelay);
             SC.SetItemValue("System.IsATMMode", _atmMode);
             SC.SetItemValue("System.ATMCyclePMDelayTime", _atmDelay);
+            SC.SetItemValue("System.IsCycleMode", _cycleMode);
+            SC.SetItemValue("System.CycleCount", _cycleCount);
         }
 
         private static string Status => (string)DATA.Poll("Rt.Status");
@@ -242,8 +246,12 @@ namespace Virgo_DRT.Tests
             Assert.True(Received("MOV:SENSE/P1;"));
         }
 
-        [Fact]
-        public void AutoJobRunsTheWafersThroughPmasRecipeAndBackToTheirSlots()
+        /// <summary>
+        /// Runs a job of LP1's slots (a cassette mapped as map) through PMA's recipe in auto mode until the job is
+        /// removed, the chamber following its valves, and checks that PMA ran the recipe runs times, that each wafer
+        /// is back in its slot and done, and that manual mode comes back; returns when the job began.
+        /// </summary>
+        private DateTime RunAutoJobThroughPma(string map, int runs, params int[] slots)
         {
             // the chamber: vacuum while a pump valve is open, atmosphere while the vent valve is open
             using Timer chamber = new Timer(_ =>
@@ -263,12 +271,12 @@ namespace Virgo_DRT.Tests
             DateTime start = DateTime.UtcNow;
             try
             {
-                Cassette("11");
+                Cassette(map);
                 AutoMode();
-                MapInAuto(2);
-                WaferInfo[] wafers = { _wafers.GetWafer(ModuleName.LoadPort1, 0), _wafers.GetWafer(ModuleName.LoadPort1, 1) };
+                MapInAuto(slots.Length);
+                WaferInfo[] wafers = slots.Select(slot => _wafers.GetWafer(ModuleName.LoadPort1, slot)).ToArray();
 
-                Assert.True(Op("System.CreateJob", Job(0, 1)));
+                Assert.True(Op("System.CreateJob", Job(slots)));
                 Assert.True(WaitFor(() => (string)DATA.Poll("LP1.LocalJobName") == "CJ_Local_LP1" && JobStatus == "SELECTED"));
                 Assert.True(Op("System.StartJob", "CJ_Local_LP1"));
                 Assert.True(WaitFor(() => JobStatus == "WAITRUN"));
@@ -277,20 +285,36 @@ namespace Virgo_DRT.Tests
                 Assert.Equal("Auto", Status);
 
                 Assert.True(WaitFor(() => JobStatus == "", 60000), $"job {JobStatus}, PMA {State("PMA")}");
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < slots.Length; i++)
                 {
-                    Assert.Same(wafers[i], _wafers.GetWafer(ModuleName.LoadPort1, i));
+                    Assert.Same(wafers[i], _wafers.GetWafer(ModuleName.LoadPort1, slots[i]));
                     Assert.Equal(EnumWaferProcessStatus.Done, wafers[i].ProcessState);
                 }
-                Assert.Equal(2L, Scalar("SELECT count(*) FROM pj_data WHERE pj_name LIKE 'CJ_Local_LP1_%' AND start_time > $1 AND end_time IS NOT NULL", start));
-                Assert.Equal(2L, Scalar("SELECT count(*) FROM process_data WHERE recipe_name = 'Sample' AND process_in = 'PMA' AND process_begin_time > $1 AND process_end_time IS NOT NULL", start));
+                Assert.Equal((long)runs, Scalar("SELECT count(*) FROM process_data WHERE recipe_name = 'Sample' AND process_in = 'PMA' AND process_begin_time > $1 AND process_end_time IS NOT NULL", start));
                 Assert.True(Op("System.SetManualMode"));
                 Assert.True(WaitFor(() => Status == "Idle"));
+                return start;
             }
             finally
             {
                 SC.SetItemValue("PMA.Pump.PumpValveDelay", pumpDelay);
             }
+        }
+
+        [Fact]
+        public void AutoJobRunsTheWafersThroughPmasRecipeAndBackToTheirSlots()
+        {
+            DateTime start = RunAutoJobThroughPma("11", 2, 0, 1);
+            Assert.Equal(2L, Scalar("SELECT count(*) FROM pj_data WHERE pj_name LIKE 'CJ_Local_LP1_%' AND start_time > $1 AND end_time IS NOT NULL", start));
+        }
+
+        [Fact]
+        public void CycleModeRunsTheJobAgainUntilTheCycleCountThenRemovesIt()
+        {
+            SC.SetItemValue("System.IsCycleMode", true);
+            SC.SetItemValue("System.CycleCount", 2);
+            RunAutoJobThroughPma("1", 2, 0);
+            Assert.Equal(2, DATA.Poll("Scheduler.CycledCount"));
         }
 
         [Fact]

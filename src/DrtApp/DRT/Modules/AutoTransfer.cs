@@ -626,6 +626,7 @@ namespace Virgo_DRT.Modules
                         {
                             cj.SetState(EnumControlJobState.WAITRUN);
                         }
+                        finishedCJs.Clear();
                         foreach (var pj in _lstProcessJobs)
                         {
                             pj.SetState(EnumProcessJobState.SELECTED);
