@@ -176,6 +176,21 @@ namespace Virgo_DRT.Tests
         }
 
         [Fact]
+        public void DeviceOperationReachesSubscribedOperationsThroughTheirChecks()
+        {
+            Assert.True(OP.DoOperation("DeviceOperation", out _, 0, "PMA", "HeaterChamber.SetPowerOnOff", true));
+            Assert.True(OP.DoOperation("DeviceOperation", out _, 0, "PMA", "HeaterChamber.Ramp", 60));
+            Assert.True(WaitFor(() => _sim.Plc.GetReal("D1000") == 60f && _sim.Plc.GetBit("W0.15")));
+
+            // OperationCheck's lid check still guards RF on.
+            _sim.Plc.SetBit("W20.07", false);
+            Assert.True(WaitFor(() => !_pm.IsLidClosed));
+            Assert.False(DEVICE.Do("PMA.Rf.SetPowerOnOff", 0, true, "True"));
+            Assert.False(_sim.Rf.IsOn);
+            _sim.Plc.SetBit("W20.07", true);
+        }
+
+        [Fact]
         public void PinsMoveAndReportTheirFeedback()
         {
             Assert.True(_pm.SetLiftPin(MovementPosition.Up, out _));

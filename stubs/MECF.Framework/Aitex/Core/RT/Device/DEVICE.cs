@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Concurrent;
 using Aitex.Core.RT.Log;
+using Aitex.Core.RT.OperationCenter;
+using Aitex.Core.Util;
 
 namespace Aitex.Core.RT.Device
 {
@@ -24,16 +26,22 @@ namespace Aitex.Core.RT.Device
             _operations[name] = operation;
         }
 
+        /// <summary>True for a device operation registered here or an operation a device subscribed with OP.Subscribe.</summary>
         public static bool CanDo(string name)
         {
-            return _operations.ContainsKey(name);
+            return _operations.ContainsKey(name) || Singleton<OperationManager>.Instance.IsSubscribed(name);
         }
 
-        /// <summary>Runs the operation registered under name; false when there is none or it does not return true.</summary>
+        /// <summary>
+        /// Runs the operation registered under name, else the one subscribed under it through OP.DoOperation (with its
+        /// checks); false when there is none or it does not return true.
+        /// </summary>
         public static bool Do(string name, int time, bool wait, params object[] args)
         {
             if (!_operations.TryGetValue(name, out DeviceOperation operation))
             {
+                if (Singleton<OperationManager>.Instance.IsSubscribed(name))
+                    return OP.DoOperation(name, out _, time, args);
                 LOG.Write($"Device operation {name} is not registered");
                 return false;
             }

@@ -58,6 +58,11 @@ namespace Aitex.Core.RT.OperationCenter
             _operations[name] = function;
         }
 
+        internal bool IsSubscribed(string name)
+        {
+            return _operations.ContainsKey(name);
+        }
+
         internal void AddCheck(string name, IInterlockChecker checker)
         {
             List<IInterlockChecker> list = _checks.GetOrAdd(name, _ => new List<IInterlockChecker>());
