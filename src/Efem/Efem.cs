@@ -275,7 +275,7 @@ namespace Virgo_DRT.Device.YASKAWA
         // Set to busy
         public override void SetBusy(ModuleName mod, bool busy)
         {
-            this[mod].Status = DeviceState.Busy;
+            this[mod].Status = busy ? DeviceState.Busy : DeviceState.Idle;
         }
 
         private JetPM GetPM(ModuleName mod)

@@ -32,6 +32,7 @@ namespace Virgo_DRT.Device.YASKAWA
         public void Send(IEfemMessage msg)
         {
             _efem.Comm.SendTo(msg);
+            _msgQueue.Clear();
             _msgQueue.Add(msg as EfemMessage);
         }
 
@@ -68,6 +69,7 @@ namespace Virgo_DRT.Device.YASKAWA
                         EfemMessage ackMsg = ackString.ToMessage();
                         ackMsg.Direct = MsgDirection.To;
                         _msgQueue.Add(ackMsg);
+                        _msgQueue.Add(reqMsg);
                         OnCommandUpdated(new EfemActionArgs
                         {
                             Module = reqMsg.Port,

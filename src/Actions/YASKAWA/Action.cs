@@ -93,6 +93,7 @@ namespace Virgo_DRT.Device.YASKAWA
         public override void OnPostWork(string data)
         {
             _efem[Module].Status = DeviceState.Idle;
+            base.OnPostWork(data);
         }
     }
 
@@ -214,6 +215,7 @@ namespace Virgo_DRT.Device.YASKAWA
 
         public override void OnPostWork(string data)
         {
+            base.OnPostWork(data);
         }
     }
 
@@ -271,6 +273,7 @@ namespace Virgo_DRT.Device.YASKAWA
 
         public override void OnPostWork(string data)
         {
+            base.OnPostWork(data);
         }
     }
 

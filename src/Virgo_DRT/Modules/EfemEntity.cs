@@ -382,7 +382,7 @@ namespace Virgo_DRT.Modules
                 if (fsm.ElapsedTime > 10000)
                 {
                     EV.PostAlarmLog(ModuleName.Aligner1.ToString(), "Align timeout");
-                    PostMsg(MSG.ActionDone, "alignment timeout");
+                    PostMsg(MSG.ActionDone, EfemOperation.Aligning);
                 }
             }
             return true;
@@ -407,7 +407,7 @@ namespace Virgo_DRT.Modules
         private string GetFsmLastMessage()
         {
             int idx = fsm.LastMsg;
-            if (idx >= 0 && idx <= 10)
+            if (idx >= 0 && idx <= (int)MSG.Map)
                 return ((MSG)idx).ToString();
             else if (idx == (int)FSM_MSG.TIMER)
                 return "Timer";
