@@ -45,7 +45,14 @@ namespace Virgo_DRT
                 string[] argWords = words.Skip(1).ToArray();
                 object[] opArgs;
                 if (argWords.Length > 0 && argWords.All(w => w.IndexOf('=') > 0))
+                {
+                    if (argWords.Select(w => w.Substring(0, w.IndexOf('='))).Distinct().Count() < argWords.Length)
+                    {
+                        Console.WriteLine($"{words[0]}: failed, an argument name is given twice");
+                        continue;
+                    }
                     opArgs = new object[] { argWords.ToDictionary(w => w.Substring(0, w.IndexOf('=')), w => Parse(w.Substring(w.IndexOf('=') + 1))) };
+                }
                 else
                     opArgs = argWords.Select(Parse).ToArray();
 

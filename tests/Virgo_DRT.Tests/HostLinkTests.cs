@@ -125,11 +125,11 @@ namespace Virgo_DRT.Tests
             Assert.Equal("Local", Poll("System.Fa.ControlSubStatus"));
             Fa("FARemote");
             Assert.Equal("Remote", Poll("System.Fa.ControlSubStatus"));
-            // FaHost turns OnLineLocal into remote at once
+            // the operator's local control holds once online
             Fa("FALocal");
             Fa("FAOnline");
-            Assert.Equal("OnLineRemote", Poll("System.Fa.ControlStatus"));
-            Assert.Equal("Remote", Poll("System.Fa.ControlSubStatus"));
+            Assert.Equal("OnLineLocal", Poll("System.Fa.ControlStatus"));
+            Assert.Equal("Local", Poll("System.Fa.ControlSubStatus"));
 
             Fa("FAEnableSpooling");
             Assert.True(WaitFor(() => (bool)DATA.Poll("System.Fa.IsSpoolingEnable")));
@@ -159,6 +159,7 @@ namespace Virgo_DRT.Tests
                 "LASERMARK1=M1", "LASERMARK2=M2", "TRANS_FLAG=1", "DEST_PORT_ID=2", "DEST_SLOT_NO=1", "DEST_PORT_CTGRY=0" };
 
             Assert.Equal("S2F50 HCACK=0", host.Ask("S2F49 1 LP1 PP-SELECT RECIPE_ID=HostRecipe"));
+            Assert.Equal("S2F50 HCACK=0", host.Ask("S2F49 1 LP1 PP-SELECT RECIPE_ID=Sample"));
             Assert.Equal("S2F50 HCACK=0", host.Ask("S2F49 1 LP1 START-TRANSFER " + string.Join(" ", cps)));
             (cps[1], cps[2]) = (cps[2], cps[1]);
             Assert.Equal("S2F50 HCACK=3 CPVALUE=START-TRANSFER Command Format Not Correct",

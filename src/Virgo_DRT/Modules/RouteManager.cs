@@ -67,6 +67,7 @@ namespace Virgo_DRT.Modules
            || fsm.State == (int)RtState.PickCassette
            || fsm.State == (int)RtState.PlaceCassette
            || fsm.State == (int)RtState.Auto
+           || fsm.State == (int)RtState.ReturnWafer
            ;
         var jobs_running_state = fsm.State == (int)RtState.JobsRunning;
 
@@ -310,6 +311,8 @@ namespace Virgo_DRT.Modules
 
     protected override void Term()
     {
+      Singleton<EventManager>.Instance.OnAlarmEvent -= Instance_OnAlarmEvent;
+      EFEM.Terminate();
       PMA?.Terminate();
       PMB?.Terminate();
     }
@@ -351,6 +354,7 @@ namespace Virgo_DRT.Modules
     {
       EFEM.PostMsg(EfemEntity.MSG.LED, LightType.YELLOW, LightStatus.ON);
       EFEM.PostMsg(EfemEntity.MSG.LED, LightType.GREEN, LightStatus.OFF);
+      EFEM.PostMsg(EfemEntity.MSG.LED, LightType.RED, LightStatus.OFF);
       return true;
     }
 

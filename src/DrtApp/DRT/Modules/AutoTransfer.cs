@@ -312,7 +312,9 @@ namespace Virgo_DRT.Modules
                 {
                     wafer.ProcessJob = null;
                     wafer.NextSequenceStep = 0;
-                    if (wafer.ProcessState != EnumWaferProcessStatus.Abort)
+                    if (wafer.ProcessState == EnumWaferProcessStatus.Abort)
+                        waferAbortedCount++;
+                    else if (wafer.ProcessState != EnumWaferProcessStatus.Processed && wafer.ProcessState != EnumWaferProcessStatus.Done)
                         waferUnprocessedCount++;
                 }
                 //datarecoder abort 

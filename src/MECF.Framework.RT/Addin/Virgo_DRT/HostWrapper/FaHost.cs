@@ -92,13 +92,6 @@ namespace Virgo_DRT.HostWrapper
             _gem.CommunicationStateChanged += OnCommunicationStateChanged;
             _gem.RemoteCommandS2F41In += _gem_RemoteCommandS2F41In;
             _gem.RemoteCommandS2F49In += _gem_RemoteCommandS2F49In;
-            _gem.ControlStateChanged += (sender, e) =>
-            {
-                if (_gem.ControlState == ControlState.OnLineLocal)
-                {
-                    _gem.SetRemote();
-                }
-            };
 
 
             this._gem.ShowTrialMessageBox = false;
@@ -183,6 +176,10 @@ namespace Virgo_DRT.HostWrapper
                         cmdResult = _equipment.ScanSlot(portId, out reason);
 
                         break;
+                    default:
+                        cmdResult = false;
+                        reason = command + " Command Not Supported";
+                        break;
                 }
 
                 //HCACK
@@ -250,10 +247,14 @@ namespace Virgo_DRT.HostWrapper
                         break;
 
                     case "PP-SELECT":
-                        if (trans.Primary.DataItem[0][3][0][0].ToString() != "RECIPE_ID" || trans.Primary.DataItem[0][3][0][1].ToString() != "HostRecipe") throw new Exception("PP-SELECT Command Format Not Correct");
+                        if (trans.Primary.DataItem[0][3][0][0].ToString() != "RECIPE_ID") throw new Exception("PP-SELECT Command Format Not Correct");
 
                         string recipeId = trans.Primary.DataItem[0][3][0][1].ToString();
                         cmdResult = _equipment.PPSelect(recipeId, out reason);
+                        break;
+                    default:
+                        cmdResult = false;
+                        reason = command + " Command Not Supported";
                         break;
                 }
 
