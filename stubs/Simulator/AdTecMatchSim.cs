@@ -28,7 +28,7 @@ namespace Simulator
 
         public float C1 { get { lock (_lock) return _c1; } set { lock (_lock) _c1 = value; } }
         public float C2 { get { lock (_lock) return _c2; } set { lock (_lock) _c2 = value; } }
-        public bool IsManual { get { lock (_lock) return _manual; } }
+        public bool IsManual { get { lock (_lock) return _manual; } set { lock (_lock) _manual = value; } }
         public bool IsStreaming { get { lock (_lock) return _streaming; } }
 
         public override void Start()

@@ -12,7 +12,7 @@
 //   PM real ADDR X         set a REAL: ADDR = low 16 bits, ADDR+1 = high 16 bits of the float
 //   PM show ADDR [real]    read back a bit (W0.00), a word (D1000) or a REAL (D1000 real)
 //   PM rf                  show the generator; PM rf reflect W: reflected power while on; PM rf error N: error code
-//   PM match               show the match; PM match C1 C2: set its positions
+//   PM match               show the match; PM match C1 C2: set its positions; PM match manual 0|1: its front panel's mode
 //   PM pump                show the dry pump; PM pump run 0|1; PM pump fault 0|1
 //   PM edwards             show the Edwards pump; PM edwards run 0|1; PM edwards fault 0|1
 //   efem                   show the EFEM: link, cassettes, maps, system inputs, tower
@@ -39,7 +39,7 @@ PM word ADDR N       set a PLC word (D2000)
 PM real ADDR X       set a REAL in ADDR (low word) and ADDR+1 (high word)
 PM show ADDR [real]  read back a bit, a word or a REAL
 PM rf [reflect W | error N]   show / set the generator's reflected power or error code
-PM match [C1 C2]     show / set the match positions
+PM match [C1 C2 | manual 0|1]   show / set the match positions or its manual mode
 PM pump [run 0|1 | fault 0|1] show / set the dry pump
 PM edwards [run 0|1 | fault 0|1] show / set the Edwards pump
 efem                 show the EFEM stand-in
@@ -128,7 +128,9 @@ help | quit          (PM = PMA or PMB)";
                         pm.Rf.ErrorCode = int.Parse(a[3], inv);
                     return $"{pm.Name}.Rf {(pm.Rf.IsOn ? "on" : "off")}, remote {pm.Rf.IsRemote}, status [{pm.Rf.Status()}]";
                 case "match":
-                    if (a.Length > 3)
+                    if (a.Length > 3 && a[2] == "manual")
+                        pm.Match.IsManual = a[3] == "1";
+                    else if (a.Length > 3)
                     {
                         pm.Match.C1 = float.Parse(a[2], inv);
                         pm.Match.C2 = float.Parse(a[3], inv);

@@ -95,6 +95,12 @@ namespace Virgo_DRT.Tests
             Assert.True(_pm.SetMatchPosition(30.5f, 40f));
             Assert.True(WaitFor(() => _sim.Match.C1 == 30.5f && _sim.Match.C2 == 40f));
             Assert.True(WaitFor(() => (float)DATA.Poll("PMA.Match.C1") == 30.5f));
+
+            // the status stream's hex status field: 80 is manual
+            _sim.Match.IsManual = true;
+            Assert.True(WaitFor(() => DATA.Poll("PMA.Match.MatchWorkMode") is EnumRfMatchTuneMode.Manual));
+            _sim.Match.IsManual = false;
+            Assert.True(WaitFor(() => DATA.Poll("PMA.Match.MatchWorkMode") is EnumRfMatchTuneMode.Auto));
         }
 
         [Fact]
@@ -121,11 +127,14 @@ namespace Virgo_DRT.Tests
             Assert.False(OP.DoOperation("PMA.PumpDryPump.Stop", out _, 0));
             Assert.True(OP.DoOperation("PMA.PumpDryPump.Start", out _, 0));
             Assert.True(WaitFor(() => _sim.Plc.GetBit("W1.01") && !_sim.Plc.GetBit("W1.02")));
+            // the start and stop outputs are pulses
+            Assert.True(WaitFor(() => !_sim.Plc.GetBit("W1.01")));
 
             _sim.Plc.SetBit("W20.14", true);
             Assert.True(WaitFor(() => IO.DI["PMA.DI_DryPump_Running"].Value));
             Assert.True(OP.DoOperation("PMA.PumpDryPump.Stop", out _, 0));
             Assert.True(WaitFor(() => !_sim.Plc.GetBit("W1.01") && _sim.Plc.GetBit("W1.02")));
+            Assert.True(WaitFor(() => !_sim.Plc.GetBit("W1.02")));
             _sim.Plc.SetBit("W20.14", false);
         }
 
@@ -152,6 +161,11 @@ namespace Virgo_DRT.Tests
 
             _pm.StopAllGases();
             Assert.True(WaitFor(() => !_sim.Plc.GetBit("W0.06") && _sim.Plc.GetReal("D1010") == 0f));
+
+            _pm.OpenValve(ValveType.Mfc1, true);
+            Assert.True(WaitFor(() => _sim.Plc.GetBit("W0.05")));
+            _pm.OpenValve(ValveType.Mfc1, false);
+            Assert.True(WaitFor(() => !_sim.Plc.GetBit("W0.05")));
         }
 
         [Fact]

@@ -78,8 +78,7 @@ namespace Virgo_DRT.Devices
                 if (IsPowerOn)
                 {
                     _powerOnElapsedTime = DateTime.Now - _powerOnStartTime;
-                    var seconds = _powerOnElapsedTime.Hours * 3600 + _powerOnElapsedTime.Minutes * 60 +
-                                  _powerOnElapsedTime.Seconds;
+                    var seconds = (int)_powerOnElapsedTime.TotalSeconds;
                     return $"{seconds}";
                 }
 

@@ -100,6 +100,7 @@ namespace Virgo_DRT.Devices
         public override void Terminate()
         {
             SendCmd("SP");
+            _serial?.Close();
         }
         
         public override void Reset()
@@ -132,7 +133,7 @@ namespace Virgo_DRT.Devices
                 if (str.Contains("S3"))
                 {
                     string str1 = str.Substring(4, 2);
-                    ushort num = Convert.ToUInt16(str1);
+                    ushort num = Convert.ToUInt16(str1, 16);
                     byte[] bytes = BitConverter.GetBytes(num);
                     BitArray bitArray = new BitArray(bytes);
                     WorkMode = bitArray[7] ? EnumRfMatchTuneMode.Manual : EnumRfMatchTuneMode.Auto;

@@ -210,6 +210,10 @@ namespace Virgo_DRT.Devices
             _ProcessValve = DEVICE.GetDevice<IoValve>($"{Module}.{Virgo_DDevice.PROCESS}");
             _FastVentValve = DEVICE.GetDevice<IoValve>($"{Module}.{Virgo_DDevice.FAST_VENT}");
             _PurgeValve = DEVICE.GetDevice<IoValve>($"{Module}.{Virgo_DDevice.PURGE}");
+            _Mfc1Valve = DEVICE.GetDevice<IoValve>($"{Module}.GasValve1");
+            _Mfc2Valve = DEVICE.GetDevice<IoValve>($"{Module}.GasValve2");
+            _Mfc3Valve = DEVICE.GetDevice<IoValve>($"{Module}.GasValve3");
+            _Mfc4Valve = DEVICE.GetDevice<IoValve>($"{Module}.GasValve4");
             _LiftPin = DEVICE.GetDevice<IoCylinder>($"{Module}.{Virgo_DDevice.Lift_Pin}");
             _PinInch3 = DEVICE.GetDevice<IoCylinder>($"{Module}.{Virgo_DDevice.PIN3INCH}");
             _PinInch4 = DEVICE.GetDevice<IoCylinder>($"{Module}.{Virgo_DDevice.PIN4INCH}");
@@ -496,7 +500,7 @@ namespace Virgo_DRT.Devices
             if (_Match == null)
                 return false;
             _Match.SetMatchPosition(c1, c2, out string errMsg);
-            return true;
+            return string.IsNullOrEmpty(errMsg);
         }
 
         public void FullOpenTV()

@@ -42,6 +42,7 @@ namespace Virgo_DRT.Devices
 		public void SetPosition(byte c1, byte c2)
 		{
 			_Match.TunePosition1 = c1;
+			_Match.TunePosition2 = c2;
 		}
 
 		public void SetPower(ushort val)
@@ -56,8 +57,7 @@ namespace Virgo_DRT.Devices
 		public bool SetPowerOnOff(bool on, out string str)
 		{
             str = "";
-			 _Generator.SetPowerOnOff(on,out str);
-			return true;
+			return _Generator.SetPowerOnOff(on,out str);
 
 		}
 	}

@@ -116,7 +116,7 @@ namespace Virgo_DRT.Devices
         [Subscription("WaterFlowWarning")]
         public bool WaterFlowWarning => _checkWaterFlowWarning.Result;
 
-        public bool WaterFlowAlarm => _diWaterFlowAlarm.Value;
+        public bool WaterFlowAlarm => _diWaterFlowAlarm != null && _diWaterFlowAlarm.Value;
 
         [Subscription("WaterFlowAlarmSetPoint")]
         public bool WaterFlowAlarmSetPoint
@@ -174,7 +174,7 @@ namespace Virgo_DRT.Devices
         [Subscription("N2PressureMaxValue")]
         public float N2PressureMaxValue => _scN2PressureMaxValue == null ? 0 : (float)_scN2PressureMaxValue.Value;
 
-        public bool N2PressureAlarm => _diN2Alarm.Value;
+        public bool N2PressureAlarm => _diN2Alarm != null && _diN2Alarm.Value;
 
         [Subscription("N2PressureAlarmSetPoint")]
         public bool N2PressureAlarmSetPoint
@@ -492,7 +492,7 @@ namespace Virgo_DRT.Devices
                 if (_doStart != null)
                 {
                     _doStart.Value = true;
-                    _doStop.Value = false;
+                    if (_doStop != null) _doStop.Value = false;
                 }
             }
             else
@@ -500,7 +500,7 @@ namespace Virgo_DRT.Devices
                 // stop
                 if (_doStop != null)
                 {
-                    _doStart.Value = false;
+                    if (_doStart != null) _doStart.Value = false;
                     _doStop.Value = true;
                 }
             }
@@ -552,6 +552,15 @@ namespace Virgo_DRT.Devices
             {
                 // update config
                 SetConfigValue();
+
+                if (_timer.IsTimeout())
+                {
+                    _timer.Stop();
+                    ResetSwitch();
+                }
+
+                MonitorWaterFlow();
+                MonitorN2Pressure();
 
                 if (_scH2OSensorMassWarningThreshold != null && _aoH2OSensorMassWarningThreshold != null)
                     _aoH2OSensorMassWarningThreshold.Value = (short)_scH2OSensorMassWarningThreshold.Value;

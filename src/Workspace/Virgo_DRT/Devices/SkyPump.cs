@@ -152,7 +152,7 @@ namespace Virgo_DRT.Devices
                     DeviceModule = this.Module,
                     DeviceSchematicId = this.DeviceID,
                     DisplayName = this.Display,
-                    IsError = false,
+                    IsError = this.IsError,
                     IsWarning = false,
                     IsOn = this.IsRunning,
                     IsDryPumpEnable = true,
@@ -536,6 +536,8 @@ namespace Virgo_DRT.Devices
 
         public override void Reset()
         {
+            if (this.StatusDry == SkyPumpState.ERROR)
+                this.StatusDry = SkyPumpState.Connected;
             this._trigPumpOn.RST = true;
             this._trigPumpOff.RST = true;
             this._trigReceiveStatus.RST = true;

@@ -57,7 +57,8 @@ namespace Virgo_DRT.Devices
 
             if (setpoint >= 0.01)
             {
-                _DownValve.TurnValve(true, out reason);
+                if (!_DownValve.TurnValve(true, out reason))
+                    return;
             }
             else
             {

@@ -222,8 +222,8 @@ namespace Virgo_DRT.Devices
 
         public bool TurnOnOff(bool on)
         {
-            string reason;
-            if (!_doPowerOn.SetValue(on, out reason))
+            string reason = Name + " has no power-on output";
+            if (_doPowerOn == null || !_doPowerOn.SetValue(on, out reason))
             {
                 EV.PostWarningLog(Module, reason);
                 return false;
@@ -263,6 +263,7 @@ namespace Virgo_DRT.Devices
             {
                 _aoSetPoint.Value = 0;
             }
+            _controlTcSetPointView = 0;
         }
 
         public void Terminate()

@@ -358,7 +358,7 @@ namespace Virgo_DRT.Devices.IODevices
                 msock.Send(HandShake());
 
                 byte[] data = new byte[24];
-                msock.Receive(data, SocketFlags.None);
+                ReceiveFrame(data);
 
                 Client = new byte[4];
                 Client[0] = data[16];
@@ -390,7 +390,7 @@ namespace Virgo_DRT.Devices.IODevices
         {
             try
             {
-                if (_isOpened)
+                if (msender != null)
                 {
                     _isOpened = false;
                     msender.Close();
@@ -410,7 +410,7 @@ namespace Virgo_DRT.Devices.IODevices
                 byte[] data = new byte[200];
 
                 var tt = _timerRead.GetElapseTime();
-                if (tt > _averageWriteTime)
+                if (tt > _averageReadTime)
                 {
                     if (_averageReadTime < 0.1)
                         _averageReadTime = tt;
@@ -436,7 +436,7 @@ namespace Virgo_DRT.Devices.IODevices
                 short[] data = new short[200];
 
                 var tt = _timerRead.GetElapseTime();
-                if (tt > _averageWriteTime)
+                if (tt > _averageReadTime)
                 {
                     if (_averageReadTime < 0.1)
                         _averageReadTime = tt;
@@ -549,7 +549,7 @@ namespace Virgo_DRT.Devices.IODevices
 
             //receive
             byte[] responeData = new byte[len + 30];
-            msock.Receive(responeData);
+            ReceiveFrame(responeData);
 
             bool headOk = true;
             if (responeData[11] == 0x03)
@@ -616,7 +616,7 @@ namespace Virgo_DRT.Devices.IODevices
 
             //receive
             byte[] responeData = new byte[31 + len * 2];
-            msock.Receive(responeData);
+            ReceiveFrame(responeData);
 
             bool headOk = true;
             if (responeData[11] == 0x03)
@@ -690,7 +690,7 @@ namespace Virgo_DRT.Devices.IODevices
 
             //receive
             byte[] responeData = new byte[len + 34];
-            msock.Receive(responeData);
+            ReceiveFrame(responeData);
 
             bool headOk = true;
             if (responeData[11] == 0x03)
@@ -762,7 +762,7 @@ namespace Virgo_DRT.Devices.IODevices
 
             //receive
             byte[] responeData = new byte[31 + len * 2];
-            msock.Receive(responeData);
+            ReceiveFrame(responeData);
 
             bool headOk = true;
             if (responeData[11] == 0x03)
@@ -812,6 +812,20 @@ namespace Virgo_DRT.Devices.IODevices
             data[19] = 0x00;
             return data;
         }
+        // one whole FINS/TCP frame, which may come in several pieces: the length in its header counts the bytes after the first 8
+        private void ReceiveFrame(byte[] frame)
+        {
+            int received = 0, total = 8;
+            while (received < total)
+            {
+                int n = msock.Receive(frame, received, total - received, SocketFlags.None);
+                if (n == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                received += n;
+                if (received == 8)
+                    total = 8 + (frame[4] << 24 | frame[5] << 16 | frame[6] << 8 | frame[7]);
+            }
+        }
         private bool CheckHeadError(byte Code)
         {
             switch (Code)
@@ -826,6 +840,7 @@ namespace Virgo_DRT.Devices.IODevices
         private void RaiseException(string msg)
         {
             _isOpened = false;
+            throw new Exception(msg);
         }
         private bool CheckEndCode(byte Main, byte Sub)
         {
