@@ -263,6 +263,10 @@ namespace Virgo_DRT.Tests
             System.Threading.Thread.Sleep(500);
             Assert.Equal("GasFlow", State);
 
+            // flowing again with fewer values stops the MFCs left out
+            Assert.True(Op("gasflow", 10));
+            Assert.True(WaitFor(() => !Bit("W0.06") && _sim.Plc.GetReal("D1010") == 0f && Bit("W0.05") && _sim.Plc.GetReal("D1008") == 10f));
+
             Assert.True(Op("abort"));
             Assert.True(WaitFor(() => State == "Idle"));
             Assert.True(WaitFor(() => !Bit("W0.00") && !Bit("W0.05") && !Bit("W0.06") && _sim.Plc.GetReal("D1008") == 0f));
@@ -351,6 +355,25 @@ namespace Virgo_DRT.Tests
 
             Assert.True(Op("guidePin", "_4Inch", "Up"));
             Assert.True(WaitFor(() => Bit("W0.13") && !Bit("W0.14") && State == "Idle"));
+
+            // a pin that does not get there: abort frees the PM, and past the transfer timeout an alarm puts it in Error
+            Assert.True(Op("liftPin", "Up"));
+            Assert.True(WaitFor(() => State == "MoveLiftpin" && Bit("W0.09")));
+            Assert.True(Op("abort"));
+            Assert.True(WaitFor(() => State == "Idle"));
+            Set("PMA.PrepareTransferTimeout", 1);
+            try
+            {
+                Assert.True(Op("liftPin", "Up"));
+                Assert.True(WaitFor(() => State == "Error", 3000));
+                Assert.Contains(EV.GetAlarmEvent(), e => e.Source == "PMA" && e.Description == "lift pin 未到 Up");
+            }
+            finally
+            {
+                Restore();
+            }
+            Assert.True(Op("reset"));
+            Assert.True(WaitFor(() => State == "Idle"));
         }
 
         // The rules the jobs rest on.

@@ -167,6 +167,7 @@ namespace Virgo_DRT.Tests
                 Assert.True(Op("setProcess", @"PMA\NoStep"));
                 Assert.True(WaitFor(() => State == "Error"));
                 Assert.Contains(EV.GetAlarmEvent(), e => e.Source == "PMA" && e.Description == @"recipe file content not valid PMA\NoStep");
+                Assert.Equal("Failed to load recipe", DATA.Poll("PMA.ProcessStatus"));
             }
             finally
             {

@@ -252,7 +252,7 @@ namespace Virgo_DRT.Modules.PMs
         {
             _chamber.IsPressureToleranceEnabled = false;
             TimeSpan ts = DateTime.Now - RecipeStartTime;
-            string runTime = string.Format("{0}:{1}:{2}", Convert.ToInt32(ts.TotalHours), ts.Minutes, ts.Seconds);
+            string runTime = string.Format("{0}:{1}:{2}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
             bool recipeNormalEnded = _state == RecipeEngineState.RecipeCompleted;
             if (recipeNormalEnded)
             {
@@ -542,7 +542,7 @@ namespace Virgo_DRT.Modules.PMs
         {
             ResumeRecipe();
 
-            _state = RecipeEngineState.RecipeCompleted;
+            _state = RecipeEngineState.Error;
             CalcEstimatedRecipeEndTime();
             EV.PostInfoLog(Module, "工艺程序被终止运行");
         }

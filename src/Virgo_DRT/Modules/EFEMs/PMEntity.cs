@@ -305,6 +305,7 @@ namespace Virgo_DRT.Module
             // Lift Pins
             this.Transition(PMState.Idle, MSG.MoveLiftPin, FnSetLiftpin, PMState.MoveLiftpin);
             this.Transition(PMState.MoveLiftpin, FSM_MSG.TIMER, FnLiftpinTimeout, PMState.Idle);
+            this.Transition(PMState.MoveLiftpin, MSG.Abort, FnAbortTask, PMState.Idle);
 
             // Guide Pins
             this.Transition(PMState.Idle, MSG.MoveGuidePin, FnSetGuidePin, PMState.MoveGuidepin);
@@ -454,7 +455,7 @@ namespace Virgo_DRT.Module
             Result res = _gasFlowRoutine.Monitor();
             if (res == Result.FAIL || res == Result.TIMEOUT)
             {
-                PostMsg(MSG.Abort);
+                _gasFlowRoutine.Abort();
                 return true;
             }
             return false;
@@ -543,7 +544,7 @@ namespace Virgo_DRT.Module
         {
             Result res = _leakCheckRoutine.Monitor();
 
-            return (res == Result.FAIL || res == Result.DONE);
+            return (res == Result.FAIL || res == Result.DONE || res == Result.TIMEOUT);
         }
 
         private bool FnAbortLeakCheck(object[] param)
@@ -737,7 +738,11 @@ namespace Virgo_DRT.Module
             MovementPosition pos = (MovementPosition)Enum.Parse(typeof(MovementPosition), param[0].ToString());
             _ActivatedActionID = param.Length > 1 ? (ushort)param[1] : (ushort)0;
             string reason;
-            _chamber.SetLiftPin(pos, out reason);
+            if (!_chamber.SetLiftPin(pos, out reason))
+            {
+                EV.PostWarningLog(Module.ToString(), reason);
+                return false;
+            }
             EV.PostInfoLog(Module.ToString(), $"执行 lift pin {pos}");
             _goalLiftPin = pos;
             return true;
@@ -751,6 +756,11 @@ namespace Virgo_DRT.Module
                 Singleton<RouteManager>.Instance.EFEM.PostMsg(_goalLiftPin == MovementPosition.Down ? EfemEntity.MSG.PMLiftPinDown : EfemEntity.MSG.PMLiftPinUp, _ActivatedActionID);
                 _goalLiftPin = MovementPosition.None;
                 _ActivatedActionID = 0;
+                return true;
+            }
+            if (fsm.ElapsedTime > SC.GetValue<int>($"{Module}.PrepareTransferTimeout") * 1000)
+            {
+                EV.PostAlarmLog(Module.ToString(), $"lift pin 未到 {_goalLiftPin}");
                 return true;
             }
             return false;

@@ -69,6 +69,7 @@ namespace Virgo_DRT.Modules.PMs
             {
                 if (_ON)
                 {
+                    MatchOn((int)RoutineStep.MatchOn, "Match On");
                     RFPowerOn((int)RoutineStep.kRFPowerOn, "RF Power On");
                 }
                 else

@@ -558,6 +558,11 @@ namespace Virgo_DRT.Modules.PMs
             {
                 Notify("设置传送门 " + _chamber.Name + " " + (isOpen ? "开" : "关"));
                 _chamber.SetSlitDoor(isOpen, out string error);
+                if (!string.IsNullOrEmpty(error))
+                {
+                    Stop(error);
+                    return false;
+                }
                 return true;
             }, () => isOpen ? _chamber.CheckSlitDoorOpen() : _chamber.CheckSlitDoorClose(), timeout * 1000);
 

@@ -140,6 +140,11 @@ namespace Virgo_DRT.Modules.PMs
                         _chamber.SetGuidePin4Inch(MovementPosition.Down);
                     }
                     _chamber.SetSlitDoor(isOpen, out err);
+                    if (!string.IsNullOrEmpty(err))
+                    {
+                        Stop(err);
+                        return false;
+                    }
                     return true;
                 },
                 () => {
@@ -195,6 +200,11 @@ namespace Virgo_DRT.Modules.PMs
                         return false;
                     }
                     _chamber.SetSlitDoor(isOpen, out err);
+                    if (!string.IsNullOrEmpty(err))
+                    {
+                        Stop(err);
+                        return false;
+                    }
                     return true;
                 },
                 () => {

@@ -167,6 +167,7 @@ namespace Virgo_DRT.Modules.PMs
                 foreach (var v in errorRecipeInfo)
                     result += v;
                 EV.PostPopDialogMessage(EventLevel.Alarm, "recipe file not valid", result);
+                return Result.FAIL;
             }
 
            
@@ -300,7 +301,7 @@ namespace Virgo_DRT.Modules.PMs
                                                if (!_chamber.SetLiftPin(Virgo_DCommon.MovementPosition.Down, out info))
                                                {
                                                    Stop(info);
-                                                   return false;
+                                                   throw new RoutineFaildException();
                                                }
                                            }
 

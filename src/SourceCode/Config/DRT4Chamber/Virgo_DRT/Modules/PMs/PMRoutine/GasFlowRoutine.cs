@@ -53,6 +53,7 @@ namespace Virgo_DRT.Modules.PMs
             Notify("Open valve and flow mfc");
             _chamber.OpenValve(ValveType.PROCESS, true);
             int i = 0;
+            Array.Clear(_mfcSetPoint, 0, _mfcSetPoint.Length);
             foreach (var mfcValue in objs)
             {
                 _mfcSetPoint[i++] = Convert.ToDouble(mfcValue);
