@@ -1,4 +1,4 @@
-// Stands in for the Yaskawa EFEM controller that the RT's YASKAWA driver (src/Efem, src/Definition, src/Port.YASKAWA) talks to over TCP.
+// Stands in for the Yaskawa EFEM controller that the RT's YASKAWA driver (src/Device/YASKAWA) talks to over TCP.
 using System;
 using System.Collections.Generic;
 using System.Net;
