@@ -1,4 +1,4 @@
-// Stands in for the AdTec RF generator that AdTecGenerator (src/Virgo_DRT/Devices/AdTecGenerator.cs) drives over RS-232.
+// Stands in for the AdTec RF generator that AdTecGenerator (src/Devices/AdTecGenerator.cs) drives over RS-232.
 using System.Text.RegularExpressions;
 
 namespace Simulator

@@ -1,4 +1,4 @@
-// Stands in for the AdTec RF match that AdTecMatch (src/Virgo_DRT/Devices/AdTecMatch.cs) drives over RS-232.
+// Stands in for the AdTec RF match that AdTecMatch (src/Devices/AdTecMatch.cs) drives over RS-232.
 using System.Globalization;
 using System.Threading;
 

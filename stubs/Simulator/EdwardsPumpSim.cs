@@ -1,4 +1,4 @@
-// Stands in for the Edwards dry pump that EdwardsPump (src/Virgo_DRT/Virgo_DRT/Devices/EdwardsPump.cs) drives over RS-232.
+// Stands in for the Edwards dry pump that EdwardsPump (src/Devices/EdwardsPump.cs) drives over RS-232.
 namespace Simulator
 {
     /// <summary>

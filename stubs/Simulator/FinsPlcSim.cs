@@ -1,4 +1,4 @@
-// Stands in for the Omron PLC that FinsPlc (src/USER_TORROZO/Virgo_DRT/Devices/IODevices/FinsPlc.cs) talks to over FINS/TCP.
+// Stands in for the Omron PLC that FinsPlc (src/Devices/IODevices/FinsPlc.cs) talks to over FINS/TCP.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

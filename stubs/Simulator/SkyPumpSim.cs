@@ -1,4 +1,4 @@
-// Stands in for the Sky dry pump that SkyPump (src/Workspace/Virgo_DRT/Devices/SkyPump.cs) drives over RS-232.
+// Stands in for the Sky dry pump that SkyPump (src/Devices/SkyPump.cs) drives over RS-232.
 using System.Text;
 
 namespace Simulator
