@@ -140,11 +140,11 @@ namespace Virgo_DRT.Modules.PMs
             {
                 if (SC.GetValue<bool>("System.IsSimulatorMode"))
                 {
-                    TimeDelay(0, 10);
+                    TimeDelay((int)PostProcessSequence.DelayForTest, 10);
                 }
 
-                ExecuteRoutine(1, _rfPowerRoutine);
-                CloseAllValve(3, 1);
+                ExecuteRoutine((int)PostProcessSequence.RFPowerOff, _rfPowerRoutine);
+                CloseAllValve((int)PostProcessSequence.CloseAllValves, 1);
 
                 if (PurgeActive)
                 {
