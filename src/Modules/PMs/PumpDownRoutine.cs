@@ -60,7 +60,7 @@ namespace Virgo_DRT.Modules.PMs
 				Reset();                                
                 //chamber valve close
                 _chamber.CloseValves();
-                _basePressure = objs.Length == 1 ? Convert.ToInt32(objs[0]) : (int)SC.GetValue<int>(Module+".Pump.PumpBasePressure");
+                _basePressure = objs.Length == 1 ? Convert.ToInt32(objs[0]) : SC.GetValue<int>(Module+".Pump.PumpBasePressure");
                 _pumpTimeLimit = SC.GetValue<double>(Module + ".Pump.PumpTimeLimit");
                 _pumpValveDelay = SC.GetValue<int>(Module + ".Pump.PumpValveDelay");
                 Notify("开始");
@@ -85,12 +85,12 @@ namespace Virgo_DRT.Modules.PMs
                 CheckThrottleValveFullOpen((int)PumpSequence.kCheckThrottleValveStatus);
                 TimeDelay((int)PumpSequence.kDelay, _pumpValveDelay);
                 OpenValve((int)PumpSequence.kFastPumpValve, ValveType.FAST_PUMP, true);
-                OpenValve((int)PumpSequence.kCloseFastPumpValve, ValveType.SOFT_PUMP, false);
+                OpenValve((int)PumpSequence.kCloseSoftPumpValve, ValveType.SOFT_PUMP, false);
 
                 //ATM1 Vlv 有信号时报警
                 CheckATM2((int)PumpSequence.kCheckATM, false, 30);
                 CheckVAC((int)PumpSequence.kCheckVACSignal, 90);
-                CheckPressure((int)PumpSequence.kCheckVAC, (int)_basePressure, false, (int)_pumpTimeLimit);                               
+                CheckPressure((int)PumpSequence.kCheckChamberPressure, _basePressure, false, (int)_pumpTimeLimit);                               
                 End((int)PumpSequence.kEnd);
                     
             }
@@ -98,7 +98,7 @@ namespace Virgo_DRT.Modules.PMs
             {
                 return Result.RUN;
             }
-            catch (RoutineFaildException routineEx)
+            catch (RoutineFaildException)
             {
                 Stop("出错");
                 return Result.FAIL;
