@@ -96,7 +96,6 @@ namespace Virgo_DRT.Modules.PMs
 
         public void FlowMfc2(int id, double[] mfcValues)
         {
-            string str = string.Empty;
             for (int i = 0; i < mfcValues.Length; i++)
             {
                 _chamber.FlowGas(i, mfcValues[i]);
@@ -119,7 +118,6 @@ namespace Virgo_DRT.Modules.PMs
                  () =>
                  {
                      Notify("Open valve and flow mfc");
-                     string str = string.Empty;
                      _chamber.OpenValve(ValveType.PROCESS, true);
                      for (int i = 0; i < mfcValues.Length; i++)
                      {
@@ -162,7 +160,6 @@ namespace Virgo_DRT.Modules.PMs
                  () =>
                  {
                      Notify("Close valve and stop to flow MFC");
-                     string str = string.Empty;
                      _chamber.OpenValve(ValveType.PROCESS, false);
                      _chamber.StopAllGases();
 
@@ -201,7 +198,7 @@ namespace Virgo_DRT.Modules.PMs
                      }
                      return delayTimer.GetElapseTime() / 1000.0 > 10;
                  },
-                 alarmTime * (int)1000);
+                 alarmTime * 1000);
 
             if (cond.Item1)
             {
