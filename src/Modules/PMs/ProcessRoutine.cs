@@ -315,9 +315,8 @@ namespace Virgo_DRT.Modules.PMs
                             StepTimer.Start(_recipeStepList[CurStepNum].StepTime * 1000);
                             EV.PostInfoLog(Module, $"工艺程序 {CurrentRecipeRunningName} 第{CurStepNum + 1} 步开始：{_recipeStepList[CurStepNum].StepName}");
 
-                            foreach (string cmdName in _recipeStepList[CurStepNum].RecipeCommands.Keys)
+                            foreach (string cmd in _recipeStepList[CurStepNum].RecipeCommands.Keys)
                             {
-                                string cmd = cmdName;
                                 string para = _recipeStepList[CurStepNum].RecipeCommands[cmd];
                                 if (string.IsNullOrWhiteSpace(para))
                                 {
@@ -472,7 +471,6 @@ namespace Virgo_DRT.Modules.PMs
 
             if (!IsPaused)
             {
-                string resultString = string.Empty;
                 IsPaused = true;
 
                
