@@ -229,7 +229,7 @@ namespace Virgo_DRT.Modules.PMs
             try
             {
                 CloseSlitDoor((int)Routine.SetSlitDoor, _timeout);
-                CheckSubstrateTemp((int)Routine.CheckDoor, SubstrateTemp, _checkSubstrateTempTimeout, _tolerance);
+                CheckSubstrateTemp((int)Routine.SetHeaterTemp, SubstrateTemp, _checkSubstrateTempTimeout, _tolerance);
                 ParallellyPumpAndPinDown((int)Routine.PinDownAndPump);
                 End((int)Routine.End);
             }
