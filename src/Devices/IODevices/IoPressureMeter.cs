@@ -25,10 +25,9 @@ namespace Virgo_DRT.Devices.IODevices
         {
             get
             {
-                var high = BitConverter.GetBytes(_ai.Buffer[_ai.Index]);
-                var low = BitConverter.GetBytes(_ai.Buffer[_ai.Index + 1]);
-                float tmp = BitConverter.ToSingle(new[] { high[0], high[1], low[0], low[1] }, 0);
-                return tmp;
+                var low = BitConverter.GetBytes(_ai.Buffer[_ai.Index]);
+                var high = BitConverter.GetBytes(_ai.Buffer[_ai.Index + 1]);
+                return BitConverter.ToSingle(new[] { low[0], low[1], high[0], high[1] }, 0);
             }
         }
 
