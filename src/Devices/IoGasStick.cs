@@ -95,8 +95,8 @@ namespace Virgo_DRT.Devices
         bool Flow(out string reason, int time, object[] para)
         {
             reason = "";
-            double foreLineFlowSetPoint = Convert.ToDouble((string)para[0]);
-            Flow(foreLineFlowSetPoint);
+            double setpoint = Convert.ToDouble((string)para[0]);
+            Flow(setpoint);
             return true;
         }
 
