@@ -65,7 +65,7 @@ namespace Virgo_DRT.Devices
                 }
                 else
                 {
-                    return _aiControlTcFeedback == null ? -1 : _GetRealFloat(_aiControlTcFeedback) - (float)GetHeaterOffsetSetting(_GetRealFloat(_aiControlTcFeedback) - _offset);
+                    return _aiControlTcFeedback == null ? -1 : _GetRealFloat(_aiControlTcFeedback) - GetHeaterOffsetSetting(_GetRealFloat(_aiControlTcFeedback) - _offset);
                 }
             }
         }
@@ -244,7 +244,7 @@ namespace Virgo_DRT.Devices
                 return false;
             }
 
-            _offset = (float)GetHeaterOffsetSetting(setpoint);
+            _offset = GetHeaterOffsetSetting(setpoint);
             _controlTcSetPointView = setpoint;
 
             if (Name == "ForelineHeater")
@@ -314,19 +314,19 @@ namespace Virgo_DRT.Devices
         private float GetHeaterOffsetSetting(double val)
         {
 
-            int[] intf = new int[10];
-            float[] floatS = new float[10];
+            int[] offsetPoints = new int[10];
+            float[] offsetValues = new float[10];
 
             try
             {
                 for (int i = 1; i < 10; i++)
                 {
-                    intf[i] = SC.GetValue<int>(String.Format("{0}.HeaterChamber.TempOffsetPoint_{1}", Module, i));
-                    floatS[i] = (float)SC.GetValue<double>(String.Format("{0}.HeaterChamber.OffsetValue_{1}", Module, i));
+                    offsetPoints[i] = SC.GetValue<int>(String.Format("{0}.HeaterChamber.TempOffsetPoint_{1}", Module, i));
+                    offsetValues[i] = (float)SC.GetValue<double>(String.Format("{0}.HeaterChamber.OffsetValue_{1}", Module, i));
 
-                    if (val < intf[i])
+                    if (val < offsetPoints[i])
                     {
-                        return ((floatS[i] - floatS[i - 1]) / ((float)(intf[i] - (float)intf[i - 1])) * ((float)val - ((float)intf[i - 1])) + floatS[i - 1]);
+                        return (offsetValues[i] - offsetValues[i - 1]) / (offsetPoints[i] - (float)offsetPoints[i - 1]) * ((float)val - offsetPoints[i - 1]) + offsetValues[i - 1];
                     }
                 }
             }
