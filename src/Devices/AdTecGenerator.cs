@@ -92,7 +92,7 @@ namespace Virgo_DRT.Devices
             Module = Module,
             DeviceName = Name,
 
-            ScalePower = (double)ScalePower,
+            ScalePower = ScalePower,
             ForwardPower = ForwardPower,
             ReflectPower = ReflectPower,
             IsRfOn = IsPowerOn,
@@ -156,7 +156,7 @@ namespace Virgo_DRT.Devices
         {
             if (_timerQueryStatus.IsTimeout())
             {
-                SendCmd("Q");
+                SendCmd(AdTecRfMessage.QUERY);
                 _timerQueryStatus.Start(QUERY_INTERVAL);
             }
 
@@ -214,7 +214,7 @@ namespace Virgo_DRT.Devices
             _ErrTrigger.RST = true;
             _ErrTest.RST = true;
 
-            SendCmd("RESET");
+            SendCmd(AdTecRfMessage.RESET);
             Status = GeneratorStatus.OFF;
         }
 
@@ -227,7 +227,7 @@ namespace Virgo_DRT.Devices
                     SendCmd(AdTecRfMessage.ANALOG);
                     break;
                 case CommunicationType.RS232:
-                    SendCmd("***");
+                    SendCmd(AdTecRfMessage.RS232);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Communication mode error");
@@ -240,7 +240,7 @@ namespace Virgo_DRT.Devices
                 SetCommunicationMode((int)CommunicationType.RS232);
 
             ushort power = (ushort)val;
-            if (SendCmd($"{power:D4}{" W"}"))
+            if (SendCmd($"{power:D4}{AdTecRfMessage.SET_POWER}"))
             {
                 PowerSetPoint = val;
             }
@@ -254,13 +254,13 @@ namespace Virgo_DRT.Devices
             str = "";
             if (on)
             {
-                SendCmd("G");
+                SendCmd(AdTecRfMessage.RF_ON);
                 Status = GeneratorStatus.ON;
                 QUERY_INTERVAL = 500;   // query every 0.5 seconds when power on for status updating
             }
             else
             {
-                SendCmd("S");
+                SendCmd(AdTecRfMessage.RF_OFF);
                 Status = GeneratorStatus.OFF;
                 ForwardPower = 0;
                 ReflectPower = 0;
@@ -322,11 +322,11 @@ namespace Virgo_DRT.Devices
             var controlMode = strInfo[0].Substring(0, 1);
             ControlMode = (EnumRfPowerControlMode)Convert.ToUInt16(controlMode);
 
-            var ver = strInfo[0].Substring(1, 1);
-            WorkMode = (EnumRfPowerWorkMode)Convert.ToUInt16(ver);
+            var workMode = strInfo[0].Substring(1, 1);
+            WorkMode = (EnumRfPowerWorkMode)Convert.ToUInt16(workMode);
 
-            var poi = strInfo[0][1];
-            IsPowerOn = poi == '1';
+            var powerOn = strInfo[0][1];
+            IsPowerOn = powerOn == '1';
 
             var errorCode = strInfo[0].Substring(5, 2);
             var errorCodeVal = Convert.ToByte(errorCode);
@@ -381,12 +381,12 @@ namespace Virgo_DRT.Devices
 
         private bool SendCmd(string str)
         {
-            if (str != "Q")
+            if (str != AdTecRfMessage.QUERY)
             {
                 EV.PostInfoLog(Module, "Generator send [" + str + "]");
             }
 
-            return _serial.Write(str + "\r");
+            return _serial.Write(str + AdTecRfMessage.EOF);
         }
 
         private bool RfOnOff(out string reason, int time, object[] param)

@@ -77,7 +77,7 @@ namespace Virgo_DRT.Devices
             OP.Subscribe($"{Module}.{Name}.{AITRfOperation.SetMatchMode}", ActionSetMatchMode);
 
             _timerQueryStatus.Start(QUERY_INTERVAL);
-            SendCmd("S3");
+            SendCmd(AdTecMatchMessage.START_QUERY);
             return true;
         }
         
@@ -87,7 +87,7 @@ namespace Virgo_DRT.Devices
             {
                 if (_timerQueryStatus.IsTimeout())
                 {
-                    SendCmd("$APRR");
+                    SendCmd(AdTecMatchMessage.READ_POS);
                     _timerQueryStatus.Start(QUERY_INTERVAL);
                 }
             }
@@ -99,7 +99,7 @@ namespace Virgo_DRT.Devices
         
         public override void Terminate()
         {
-            SendCmd("SP");
+            SendCmd(AdTecMatchMessage.STOP_QUERY);
             _serial?.Close();
         }
         
@@ -170,7 +170,7 @@ namespace Virgo_DRT.Devices
         {
             ushort C1 = (ushort)(c1val * 10);
             ushort C2 = (ushort)(c2val * 10);
-            string cmd = "$APGR" + C1.ToString("X3") + C2.ToString("X3");
+            string cmd = AdTecMatchMessage.WRITE_POS + C1.ToString("X3") + C2.ToString("X3");
 
             SendCmd(cmd);
         }
@@ -179,8 +179,8 @@ namespace Virgo_DRT.Devices
         {
             string cmd = mode switch
             {
-                EnumRfMatchTuneMode.Auto => "L",
-                EnumRfMatchTuneMode.Manual => "M",
+                EnumRfMatchTuneMode.Auto => AdTecMatchMessage.AUTO,
+                EnumRfMatchTuneMode.Manual => AdTecMatchMessage.MANUAL,
                 _ => ""
             };
 
@@ -189,7 +189,7 @@ namespace Virgo_DRT.Devices
 
         private void SetPresetMemory(byte gear)
         {
-            SendCmd("P" + gear.ToString());
+            SendCmd(AdTecMatchMessage.PRESET_MEM + gear.ToString());
         }
 
         private bool SetMatchPositionC1(out string reason, int time, object[] param)

@@ -213,21 +213,21 @@ namespace Virgo_DRT.Devices
                         sta = Encoding.ASCII.GetString(obj, 0, 12);
                     }
 
-                    if (sta == "@00FDP_ONOK")
+                    if (sta == SkyPumpMessage.GET_ON)
                     {
                         this._trigPumpOn.CLK = true;
                         this._timerPumpOn.Start(CHK_PUMP_REC_INTERVAL);
                         LOG.Info("[" + this.Module + "] @00FDP_ONOK");
                         return;
                     }
-                    if (sta == "@00FDP_OFFOK")
+                    if (sta == SkyPumpMessage.GET_OFF)
                     {
                         this._trigPumpOff.CLK = true;
                         this._timerPumpOff.Start(CHK_PUMP_REC_INTERVAL);
                         LOG.Info("[" + this.Module + "] @00FDP_OFFOK");
                         return;
                     }
-                    if (sta == "@00RUN_PARA")
+                    if (sta == SkyPumpMessage.GET_DATA)
                     {
                         this._fdp_Current = Encoding.ASCII.GetString(obj, 11, 2);
                         this._roots_Current = Encoding.ASCII.GetString(obj, 13, 2);
@@ -269,19 +269,19 @@ namespace Virgo_DRT.Devices
 
             try
             {
-                var strMessage = obj.ToString().Split(new[] { '\n' })[0].Split(new[] { '\r' })[0];
+                var strMessage = obj.Split(new[] { '\n' })[0].Split(new[] { '\r' })[0];
 
-                if (strMessage == "@00FDP_ONOK")
+                if (strMessage == SkyPumpMessage.GET_ON)
                 {
                     LOG.Info($"[{this.Module}] @00FDP_ONOK");
                     return;
                 }
-                if (strMessage == "@00FDP_OFFOK")
+                if (strMessage == SkyPumpMessage.GET_OFF)
                 {
                     LOG.Info($"[{this.Module}] @00FDP_OFFOK");
                     return;
                 }
-                if (strMessage.Substring(0, 11) == "@00RUN_PARA")
+                if (strMessage.Substring(0, 11) == SkyPumpMessage.GET_DATA)
                 {
                     this._fdp_Current = strMessage.Substring(11, 2);
                     this._roots_Current = strMessage.Substring(13, 2);
@@ -513,7 +513,7 @@ namespace Virgo_DRT.Devices
         {
             if (this._timerQueryStatus.IsTimeout() && this.StatusDry != SkyPumpState.ERROR)
             {
-                this.SendCmd("@00READ_RUN_PARA");
+                this.SendCmd(SkyPumpMessage.READ_DATA);
                 this._timerQueryStatus.Start(CHK_ST_INTERVAL);
             }
 
@@ -550,7 +550,7 @@ namespace Virgo_DRT.Devices
 
         public override void SetPumpOnOff(bool on)
         {
-            this.SendCmd(on ? "@00CON_FDP_ON" : "@00CON_FDP_OFF");
+            this.SendCmd(on ? SkyPumpMessage.SET_ON : SkyPumpMessage.SET_OFF);
         }
 
         #endregion
