@@ -223,25 +223,25 @@ namespace Virgo_DRT.Devices
             _plcDateTime = DEVICE.GetDevice<IoPlcDateTime>($"{Module}.{Virgo_DDevice.PLCDATETIME}");
             _FactoryScrubberSensor = DEVICE.GetDevice<IoSensor>($"{Module}.FactoryScrubberSysNormal");
 
-            if (SC.GetValue<int>($"{mod}.Rf.CommunicationType") == 1
-                && SC.GetValue<int>($"{mod}.Rf.MFG") == 1)
+            if (SC.GetValue<int>($"{mod}.Rf.CommunicationType") == (int)IoCommunicationType.IO
+                && SC.GetValue<int>($"{mod}.Rf.MFG") == (int)GeneratorMFG.AdTec)
             {
                 _Generator = DEVICE.GetDevice<AdTecGenerator>($"{Module}.{Virgo_DDevice.Generator}");
             }
 
-            if (SC.GetValue<int>($"{mod}.match.CommunicationType") == 1
-                 && SC.GetValue<int>($"{mod}.match.MFG") == 1)
+            if (SC.GetValue<int>($"{mod}.match.CommunicationType") == (int)IoCommunicationType.IO
+                 && SC.GetValue<int>($"{mod}.match.MFG") == (int)MatchMFG.AdTec)
             {
                 _Match = DEVICE.GetDevice<AdTecMatch>($"{Module}.{Virgo_DDevice.Match}");
             }
 
-            if (SC.GetValue<int>($"{mod}.DryPump.CommunicationType") == 1)
+            if (SC.GetValue<int>($"{mod}.DryPump.CommunicationType") == (int)IoCommunicationType.IO)
             {
-                if (SC.GetValue<int>($"{mod}.DryPump.MFG") == 1)
+                if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DryPumpMFG.SKY)
                 {
                     _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{Virgo_DDevice.SKYPUMP}");
                 }
-                else if (SC.GetValue<int>($"{mod}.DryPump.MFG") == 2)
+                else if (SC.GetValue<int>($"{mod}.DryPump.MFG") == (int)DryPumpMFG.Edwards)
                 {
                     _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{Virgo_DDevice.EDWARDSPUMP}");
                 }

@@ -107,7 +107,7 @@ namespace Virgo_DCommon
         Error,
     }
 
-    // SC "{Module}.Rf/match/DryPump.CommunicationType": 1 is a serial device (HardDev compares with 1)
+    // SC "{Module}.Rf/match/DryPump.CommunicationType": 1 is a serial device (DeviceManager and JetPM compare with it)
     public enum IoCommunicationType
     {
         IO = 1,
