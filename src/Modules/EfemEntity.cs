@@ -207,7 +207,7 @@ namespace Virgo_DRT.Modules
 
         private void InitFsmMap()
         {
-            fsm = new StateMachine<EfemEntity>("EFEM", 0, 50);
+            fsm = new StateMachine<EfemEntity>("EFEM", (int)STATE.Unknown, 50);
 
             AnyStateTransition(FSM_MSG.TIMER, fnMonitor, FSM_STATE.SAME);
             AnyStateTransition(MSG.RecHwMsg, fnRecMsg, FSM_STATE.SAME);
@@ -357,10 +357,9 @@ namespace Virgo_DRT.Modules
             if (param == null)
                 return false;
             string msg = param[0] as string;
-            Efem efem = _efem as Efem;
-            if (efem != null)
+            if (_efem != null)
             {
-                efem.ReceiveMessage(msg);
+                _efem.ReceiveMessage(msg);
                 return true;
             }
             return false;
@@ -393,11 +392,9 @@ namespace Virgo_DRT.Modules
             bool online = (bool)param[0];
             IsOnline = online;
 
-            Efem efem = _efem as Efem;
-
-            if (efem != null)
+            if (_efem != null)
             {
-                efem.SetOnline(online);
+                _efem.SetOnline(online);
             }
 
 

@@ -284,7 +284,7 @@ namespace Virgo_DRT.Device.YASKAWA
             if (!ModuleHelper.IsPm(mod)) throw new ArgumentException("Module argument error");
 
             // 1 - 0, 2 -1
-            return _pm[(int)mod - 41];
+            return _pm[mod - ModuleName.PMA];
         }
 
         private Loadport GetLoadport(ModuleName mod)
@@ -406,7 +406,7 @@ namespace Virgo_DRT.Device.YASKAWA
                             Singleton<RouteManager>.Instance.EFEM.NotifyLP(executingCommand.Module, LoadportEntity.MSG.ActionDone);
                         break;
                 }
-                _robotMoveAction = String.Format("System.None");
+                _robotMoveAction = "System.None";
                 // fire online done prcessing
                 executingCommand.OnPostWork(arg.Data);
             }

@@ -114,7 +114,7 @@ namespace Virgo_DRT.Device.YASKAWA
 
         public void SetOnline(bool online)
         {
-            OnlineFlag = (OnlineFlag)(online ? 1 : 0);
+            OnlineFlag = online ? OnlineFlag.Online : OnlineFlag.Offline;
         }
     }
 }

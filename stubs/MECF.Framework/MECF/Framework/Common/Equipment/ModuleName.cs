@@ -3,7 +3,7 @@ namespace MECF.Framework.Common.Equipment
 {
     /// <summary>
     /// System = 0 serves as "none"; LoadPort1/2 = 1/2 and PMA/PMB = 41/42 are used in arithmetic
-    /// (load port index mod - 1, Efem.GetPM mod - 41). Names that drift (PM1/PMA, Aligner/Aligner1/AL1,
+    /// (load port index mod - 1, Efem.GetPM mod - PMA). Names that drift (PM1/PMA, Aligner/Aligner1/AL1,
     /// Robot/EfemRobot/RB1, EFEM/Efem) are distinct members, so that tables keyed by module stay valid.
     /// </summary>
     public enum ModuleName
