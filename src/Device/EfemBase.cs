@@ -107,7 +107,7 @@ namespace Virgo_DRT.Device
         public virtual void SetOnline(ModuleName mod, bool online)
         { }
 
-        public virtual void SetBusy(ModuleName mod, bool online)
+        public virtual void SetBusy(ModuleName mod, bool busy)
         { }
     }
 }

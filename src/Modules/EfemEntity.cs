@@ -526,12 +526,12 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            ExtendParam mp = new ExtendParam
+            ExtendParam ep = new ExtendParam
             {
                 Module = name,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string)
             };
-            _efem.Extend(mp);
+            _efem.Extend(ep);
             return true;
         }
 
@@ -546,13 +546,13 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            ExtendParam mp = new ExtendParam
+            ExtendParam ep = new ExtendParam
             {
                 Module = name,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string)
             };
 
-            _efem.Retract(mp);
+            _efem.Retract(ep);
             return true;
         }
 
@@ -608,18 +608,18 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            WaferSize type = WaferSize.WS0;
+            WaferSize waferSize = WaferSize.WS0;
             if (param[1] is string)
             {
                 WaferSize tmpSize;
                 if (Enum.TryParse(param[1] as string, out tmpSize))
-                    type = tmpSize;
+                    waferSize = tmpSize;
             }
             else if (param[1] is WaferSize)
             {
-                type = (WaferSize)param[1];
+                waferSize = (WaferSize)param[1];
             }
-            _efem.Align(name, 1000, type);
+            _efem.Align(name, 1000, waferSize);
             return true;
         }
 

@@ -55,7 +55,7 @@ namespace Virgo_DRT.Device.YASKAWA
         }
 
         private LidState _SideDoor;
-        public LidState DoorSwitch
+        public LidState SideDoor
         {
             get { return _SideDoor;}
             set
@@ -318,7 +318,7 @@ namespace Virgo_DRT.Device.YASKAWA
                         _bSysCompressedAirPressure.CLK = state[2];
                         _bFlowGaugeSensor.CLK = state[4];
                         _bLeakageSensor.CLK = state[5];
-                        DoorSwitch  = state[6] ? LidState.Closed : LidState.Unloaded;
+                        SideDoor  = state[6] ? LidState.Closed : LidState.Unloaded;
                         _bDiffPressureSensorSetting1.CLK = state[8];
                         _bDiffPressureSensorSetting2.CLK = state[9];
                         _bIonizerAlarm.CLK = state[10];
@@ -415,8 +415,8 @@ namespace Virgo_DRT.Device.YASKAWA
         // terminate action processing
         private void MsgOnErrorOccurred(object sender, EventArgs e)
         {
-            var executiveCommand = e as EfemErrorArgs;
-            if (null != executiveCommand)
+            var error = e as EfemErrorArgs;
+            if (null != error)
             {
                 Status = DeviceState.Error;
                 Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.Error);
@@ -425,7 +425,7 @@ namespace Virgo_DRT.Device.YASKAWA
                 if (_actions.Count > 0)
                     _actions.RemoveLast();
 
-                EV.PostAlarmLog(Module.ToString(), executiveCommand.Description + ", [" + executiveCommand.Message + "], [" + executiveCommand.Factor + "]");
+                EV.PostAlarmLog(Module.ToString(), error.Description + ", [" + error.Message + "], [" + error.Factor + "]");
             }
         }
     }

@@ -72,11 +72,11 @@ namespace Virgo_DRT.Device.YASKAWA
                     if (!ModuleHelper.IsLoadPort(mod))
                         return;
 
-                    int cODE1 = Convert.ToInt32(eArg.DataList[1], 16);
-                    int cODE2 = Convert.ToInt32(eArg.DataList[2], 16);
+                    int code1 = Convert.ToInt32(eArg.DataList[1], 16);
+                    int code2 = Convert.ToInt32(eArg.DataList[2], 16);
 
-                    BitArray c1 = new BitArray(new int[] { cODE1 });
-                    BitArray c2 = new BitArray(new int[] { cODE2 });
+                    BitArray c1 = new BitArray(new int[] { code1 });
+                    BitArray c2 = new BitArray(new int[] { code2 });
 
                     //下面从DATA，根据CODE解析信息
                     WaferSize = !c1[6] ? WaferSize.WS200 : !c1[7] ? WaferSize.WS300 : !c1[8] ? WaferSize.WS150 : WaferSize.Unknown;
