@@ -207,7 +207,7 @@ namespace Virgo_DRT.Modules
 
         private void InitFsmMap()
         {
-            fsm = new StateMachine<EfemEntity>("EFEM", 0, 50);
+            fsm = new StateMachine<EfemEntity>("EFEM", (int)STATE.Unknown, 50);
 
             AnyStateTransition(FSM_MSG.TIMER, fnMonitor, FSM_STATE.SAME);
             AnyStateTransition(MSG.RecHwMsg, fnRecMsg, FSM_STATE.SAME);
@@ -357,10 +357,9 @@ namespace Virgo_DRT.Modules
             if (param == null)
                 return false;
             string msg = param[0] as string;
-            Efem efem = _efem as Efem;
-            if (efem != null)
+            if (_efem != null)
             {
-                efem.ReceiveMessage(msg);
+                _efem.ReceiveMessage(msg);
                 return true;
             }
             return false;
@@ -393,11 +392,9 @@ namespace Virgo_DRT.Modules
             bool online = (bool)param[0];
             IsOnline = online;
 
-            Efem efem = _efem as Efem;
-
-            if (efem != null)
+            if (_efem != null)
             {
-                efem.SetOnline(online);
+                _efem.SetOnline(online);
             }
 
 
@@ -529,12 +526,12 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            ExtendParam mp = new ExtendParam
+            ExtendParam ep = new ExtendParam
             {
                 Module = name,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string)
             };
-            _efem.Extend(mp);
+            _efem.Extend(ep);
             return true;
         }
 
@@ -549,13 +546,13 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            ExtendParam mp = new ExtendParam
+            ExtendParam ep = new ExtendParam
             {
                 Module = name,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string)
             };
 
-            _efem.Retract(mp);
+            _efem.Retract(ep);
             return true;
         }
 
@@ -611,18 +608,18 @@ namespace Virgo_DRT.Modules
             else
                 throw new ArgumentException("Argument error");
 
-            WaferSize type = WaferSize.WS0;
+            WaferSize waferSize = WaferSize.WS0;
             if (param[1] is string)
             {
                 WaferSize tmpSize;
                 if (Enum.TryParse(param[1] as string, out tmpSize))
-                    type = tmpSize;
+                    waferSize = tmpSize;
             }
             else if (param[1] is WaferSize)
             {
-                type = (WaferSize)param[1];
+                waferSize = (WaferSize)param[1];
             }
-            _efem.Align(name, 1000, type);
+            _efem.Align(name, 1000, waferSize);
             return true;
         }
 
