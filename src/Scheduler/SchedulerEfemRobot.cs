@@ -9,6 +9,7 @@ using Aitex.Core.RT.DataCenter;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.Device;
+using Aitex.Core.RT.Fsm;
 using Aitex.Core.RT.Event;
 using Aitex.Core.Common;
 using Aitex.Sorter.Common;
@@ -44,7 +45,7 @@ namespace Virgo_DRT.Scheduler
         }
 
         private Modules.EfemEntity _entity = null;
-        private int _entityTaskToken = 268435441;
+        private int _entityTaskToken = (int)FSM_MSG.NONE;
 
         public SchedulerEfemRobot() : base(ModuleName.EfemRobot.ToString())
         {
@@ -68,7 +69,7 @@ namespace Virgo_DRT.Scheduler
             _task = TaskType.Pick;
             _hand = hand;
             _entityTaskToken = _entity.InvokePick(source, slot, hand, Singleton<WaferManager>.Instance.GetWafer(source, slot).Size);
-            if (_entityTaskToken == 268435441)
+            if (_entityTaskToken == (int)FSM_MSG.NONE)
             {
                 _task = TaskType.None;
                 return false;
@@ -82,7 +83,7 @@ namespace Virgo_DRT.Scheduler
             _task = TaskType.Place;
             _hand = hand;
             _entityTaskToken = _entity.InvokePlace(destination, slot, hand, Singleton<WaferManager>.Instance.GetWafer(ModuleName.EfemRobot, (int)hand).Size);
-            if (_entityTaskToken == 268435441)
+            if (_entityTaskToken == (int)FSM_MSG.NONE)
             {
                 _task = TaskType.None;
                 return false;
@@ -95,7 +96,7 @@ namespace Virgo_DRT.Scheduler
         {
             _task = TaskType.Map;
             _entityTaskToken = _entity.InvokeMap(destination.ToString());
-            if (_entityTaskToken == 268435441)
+            if (_entityTaskToken == (int)FSM_MSG.NONE)
             {
                 _task = TaskType.None;
                 return false;

@@ -1,5 +1,6 @@
 using System;
 using Aitex.Core.RT.Device;
+using Aitex.Core.RT.Fsm;
 using Aitex.Core.Util;
 using Virgo_DRT.Modules;
 using Virgo_DRT.Devices;
@@ -49,7 +50,7 @@ namespace Virgo_DRT.Scheduler
         }
 
         private Virgo_DRT.Module.PMEntity _entity = null;
-        private int _entityTaskToken = 268435441;
+        private int _entityTaskToken = (int)FSM_MSG.NONE;
         private DeviceTimer _timerProcess = new DeviceTimer();
 
         private ModuleName _taskRobot;
@@ -104,7 +105,7 @@ namespace Virgo_DRT.Scheduler
             _taskTransferType = type;
             _entityTaskToken = _entity.InvokePrepareTransfer(robot, type, slot);
             LogTaskStart(_task, string.Format("{0} {1} slot {2}", robot, type, slot + 1));
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
         public bool PrepareTransfer(ModuleName robot, EnumTransferType type, int slot, float temp)
         {
@@ -114,7 +115,7 @@ namespace Virgo_DRT.Scheduler
             _taskTransferType = type;
             _entityTaskToken = _entity.InvokePrepareTransfer(robot, type, slot, temp);
             LogTaskStart(_task, string.Format("{0} {1} slot {2}", robot, type, slot + 1));
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
 
         public override bool PostTransfer(ModuleName robot, EnumTransferType type, int slot)
@@ -126,7 +127,7 @@ namespace Virgo_DRT.Scheduler
             _taskTransferType = type;
             _entityTaskToken = _entity.InvokePostTransfer(robot, type, slot);
             LogTaskStart(_task, string.Format("{0} {1} slot {2}", robot, type, slot + 1));
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
 
         public override bool PostTransfer(ModuleName robot)
@@ -138,7 +139,7 @@ namespace Virgo_DRT.Scheduler
             _taskTransferType = _inTransferType;
             _entityTaskToken = _entity.InvokePostTransfer(robot, _inTransferType, _inTransferSlot);
             LogTaskStart(_task, string.Format("{0} {1} slot {2}", robot, _inTransferType, _inTransferSlot + 1));
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
 
         public override bool Process(string recipeName, bool isCleanRecipe, bool withWafer)
@@ -155,7 +156,7 @@ namespace Virgo_DRT.Scheduler
             }
 
             _entityTaskToken = _entity.InvokeProcess(recipeName);
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
         private float _paramTemp;
         public override bool Preheating(float temperature)
@@ -167,7 +168,7 @@ namespace Virgo_DRT.Scheduler
             _entityTaskToken = _entity.InvokePreHeat(temperature);
 
             LogTaskStart(_task, string.Format("preheat to {0}", temperature));
-            return _entityTaskToken != 268435441;
+            return _entityTaskToken != (int)FSM_MSG.NONE;
         }
 
         public bool CheckTaskDone()
