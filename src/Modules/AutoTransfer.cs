@@ -475,7 +475,7 @@ namespace Virgo_DRT.Modules
             }
 
             var abnormal_layered_combined = false;
-            ModuleName preSignalPm = 0;
+            ModuleName preSignalPm = ModuleName.System;
             foreach (var lpPmList in lpPmTempDict)
             {
                 if (lpPmList.Value.Count == 1)
@@ -842,9 +842,9 @@ namespace Virgo_DRT.Modules
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
                         var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
-                        if (wafer.OriginStation == 1 && _mapLpPm[ModuleName.LoadPort1] != pm.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort1 && _mapLpPm[ModuleName.LoadPort1] != pm.Module)
                             continue;
-                        if (wafer.OriginStation == 2 && _mapLpPm[ModuleName.LoadPort2] != pm.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort2 && _mapLpPm[ModuleName.LoadPort2] != pm.Module)
                             continue;
                     }
                     //check temperature
@@ -865,7 +865,7 @@ namespace Virgo_DRT.Modules
                 return;
             if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
-                ModuleName sourcePm = 0;
+                ModuleName sourcePm = ModuleName.System;
                 int sourceSlot = int.MaxValue;
                 foreach (var pm in _lstPms)
                 {
@@ -884,7 +884,7 @@ namespace Virgo_DRT.Modules
                         }
                     }
                 }
-                if (sourcePm != 0)
+                if (sourcePm != ModuleName.System)
                 {
                     var sourceModule = GetModule(sourcePm.ToString());
                     if (sourceModule.IsReadyForPick(ModuleName.Robot, 0))
@@ -984,9 +984,9 @@ namespace Virgo_DRT.Modules
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
                         var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
-                        if (wafer.OriginStation == 1 && _mapLpAligner[ModuleName.LoadPort1] != buffer.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort1 && _mapLpAligner[ModuleName.LoadPort1] != buffer.Module)
                             continue;
-                        if (wafer.OriginStation == 2 && _mapLpAligner[ModuleName.LoadPort2] != buffer.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort2 && _mapLpAligner[ModuleName.LoadPort2] != buffer.Module)
                             continue;
                     }
                     if (!buffer.IsReadyForPlace(ModuleName.Robot, 0))
@@ -1005,7 +1005,7 @@ namespace Virgo_DRT.Modules
                 return;
             if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
-                ModuleName sourceBuffer = 0;
+                ModuleName sourceBuffer = ModuleName.System;
                 int sourceSlot = int.MaxValue;
                 foreach (var buffer in _lstBuffers)
                 {
@@ -1023,7 +1023,7 @@ namespace Virgo_DRT.Modules
                         }
                     }
                 }
-                if (sourceBuffer != 0)
+                if (sourceBuffer != ModuleName.System)
                 {
                     var sourceModule = GetModule(sourceBuffer.ToString());
                     if (sourceModule.IsReadyForPick(ModuleName.Robot, 0))
@@ -1354,7 +1354,7 @@ namespace Virgo_DRT.Modules
         /// <param name="waferSlot"></param>
         /// <param name="processIn"></param>
         /// <returns></returns>
-        public bool CheckWaferNeedProcess(ModuleName waferModule, int waferSlot, ModuleName processIn = 0)
+        public bool CheckWaferNeedProcess(ModuleName waferModule, int waferSlot, ModuleName processIn = ModuleName.System)
         {
             var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
             if (wafer.IsEmpty)
@@ -1368,7 +1368,7 @@ namespace Virgo_DRT.Modules
             {
                 if (wafer.ProcessJob.Sequence.Steps[i].StepModules.Contains(ModuleName.PMA) || wafer.ProcessJob.Sequence.Steps[i].StepModules.Contains(ModuleName.PMB))
                 {
-                    if (processIn == 0)
+                    if (processIn == ModuleName.System)
                         return true;
                     if (_isInParallelMode && _mapLpPm[(ModuleName)wafer.OriginStation] != processIn)
                         return false;

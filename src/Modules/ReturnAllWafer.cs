@@ -8,6 +8,7 @@ using Aitex.Core.Util;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using Aitex.Core.Common;
+using Aitex.Sorter.Common;
 
 namespace Virgo_DRT.Modules
 {
@@ -71,7 +72,7 @@ namespace Virgo_DRT.Modules
                 return Result.DONE;
             }
 
-            _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(locationHavingWafer, 0, ((ModuleName)locationHavingWaferInfo.OriginStation), locationHavingWaferInfo.OriginSlot, 0)));
+            _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(locationHavingWafer, 0, (ModuleName)locationHavingWaferInfo.OriginStation, locationHavingWaferInfo.OriginSlot, Hand.BLUE)));
             _activeTask = _moveTaskQueue.Dequeue();
 
             return _activeTask.Start();
