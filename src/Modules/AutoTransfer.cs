@@ -673,18 +673,16 @@ namespace Virgo_DRT.Modules
         /// </summary>
         void StartNewJob()
         {
-            ControlJobInfo crossJob = null;
             foreach (var cj in _lstControlJobs)
             {
                 if (cj.State == EnumControlJobState.WAITRUN)
                 {
-                    crossJob = cj;
-                    foreach (var pjName in crossJob.ProcessJobNameList)
+                    foreach (var pjName in cj.ProcessJobNameList)
                     {
                         var pjTemp = _lstProcessJobs.Find(x => x.Name == pjName);
                         if (pjTemp == null)
                         {
-                            LOG.Error($"Not find pj named {pjName} in {crossJob.Name}");
+                            LOG.Error($"Not find pj named {pjName} in {cj.Name}");
                             continue;
                         }
                         if (pjTemp.State == EnumProcessJobState.SELECTED)
@@ -759,7 +757,6 @@ namespace Virgo_DRT.Modules
                 if (CheckWaferNextStepIsAlign(buffer.Module, 0))
                 {
                     var wafer = WaferManager.Instance.GetWafers(buffer.Module)[0];
-                    var pj = wafer.ProcessJob;
                     float maxAlignTime;
                     GetWaferSequenceAlignTime(buffer.Module, 0, out maxAlignTime);
                     if (buffer.Align(maxAlignTime))
@@ -1382,7 +1379,6 @@ namespace Virgo_DRT.Modules
 
         bool CheckVacuumWaferHasAvailableTarget(ModuleName waferModule, int waferSlot)
         {
-            var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
             foreach (var buffer in _lstBuffers)
             {
                 if (!buffer.IsAvailable)
@@ -1397,8 +1393,6 @@ namespace Virgo_DRT.Modules
 
         bool CheckBufferWaferHasAvailableTarget(ModuleName waferModule, int waferSlot)
         {
-            var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
-
             if (!CheckWaferNeedProcess(waferModule, waferSlot))
                 return true;
             foreach (var pm in _lstPms)
