@@ -445,12 +445,12 @@ namespace Virgo_DRT.Modules
         void UpdateParallelMode()
         {
             var parallelMode = SC.GetValue<bool>("Scheduler.IsRunInParallelMode");
-            var hasThreeJobs = true;
+            var eachLpHasJob = true;
             Dictionary<ModuleName, Dictionary<ModuleName, float>> lpPmTempDict = new Dictionary<ModuleName, Dictionary<ModuleName, float>>();
             foreach (var lp in _lstLps)
             {
                 var controlJob = _lstControlJobs.Find(x => ModuleHelper.Converter(x.Module) == lp.Module);
-                hasThreeJobs = hasThreeJobs && controlJob != null;
+                eachLpHasJob = eachLpHasJob && controlJob != null;
                 if (controlJob != null)
                 {
                     lpPmTempDict[lp.Module] = new Dictionary<ModuleName, float>();
@@ -475,15 +475,15 @@ namespace Virgo_DRT.Modules
             }
 
             var abnormal_layered_combined = false;
-            ModuleName preSignalPm = ModuleName.System;
+            ModuleName preSinglePm = ModuleName.System;
             foreach (var lpPmList in lpPmTempDict)
             {
                 if (lpPmList.Value.Count == 1)
                 {
                     var cpm = lpPmList.Value.First().Key;
-                    if (preSignalPm != cpm)
+                    if (preSinglePm != cpm)
                     {
-                        preSignalPm = cpm;
+                        preSinglePm = cpm;
                     }
                     else
                     {
@@ -493,7 +493,7 @@ namespace Virgo_DRT.Modules
                 }
             }
 
-            var parallelMode2 = parallelMode && hasThreeJobs && !abnormal_layered_combined;
+            var parallelMode2 = parallelMode && eachLpHasJob && !abnormal_layered_combined;
             if (parallelMode2 != _isInParallelMode)
             {
                 _isInParallelMode = parallelMode2;
@@ -1040,7 +1040,7 @@ namespace Virgo_DRT.Modules
         /// <returns></returns>
         void MonitorPMTask()
         {
-            bool pmALoaded = false;
+            bool robotLoaded = false;
             bool buffer1Loaded = false;
             bool buffer2Loaded = false;
             foreach (var pm in _lstPms)
@@ -1098,9 +1098,9 @@ namespace Virgo_DRT.Modules
                     {
                         continue;
                     }
-                    if (!pmALoaded && CheckWaferNeedProcess(ModuleName.EfemRobot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.EfemRobot, 0, pm.Module))
+                    if (!robotLoaded && CheckWaferNeedProcess(ModuleName.EfemRobot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.EfemRobot, 0, pm.Module))
                     {
-                        pmALoaded = true;
+                        robotLoaded = true;
                         float temp;
                         GetWaferTemperatureSetInRecipe(ModuleName.EfemRobot, 0, pm.Module, out temp);
                         if (!pm.IsReadyForPlace(ModuleName.Robot, 0)
