@@ -445,12 +445,12 @@ namespace Virgo_DRT.Modules
         void UpdateParallelMode()
         {
             var parallelMode = SC.GetValue<bool>("Scheduler.IsRunInParallelMode");
-            var hasThreeJobs = true;
+            var eachLpHasJob = true;
             Dictionary<ModuleName, Dictionary<ModuleName, float>> lpPmTempDict = new Dictionary<ModuleName, Dictionary<ModuleName, float>>();
             foreach (var lp in _lstLps)
             {
                 var controlJob = _lstControlJobs.Find(x => ModuleHelper.Converter(x.Module) == lp.Module);
-                hasThreeJobs = hasThreeJobs && controlJob != null;
+                eachLpHasJob = eachLpHasJob && controlJob != null;
                 if (controlJob != null)
                 {
                     lpPmTempDict[lp.Module] = new Dictionary<ModuleName, float>();
@@ -475,15 +475,15 @@ namespace Virgo_DRT.Modules
             }
 
             var abnormal_layered_combined = false;
-            ModuleName preSignalPm = 0;
+            ModuleName preSinglePm = ModuleName.System;
             foreach (var lpPmList in lpPmTempDict)
             {
                 if (lpPmList.Value.Count == 1)
                 {
                     var cpm = lpPmList.Value.First().Key;
-                    if (preSignalPm != cpm)
+                    if (preSinglePm != cpm)
                     {
-                        preSignalPm = cpm;
+                        preSinglePm = cpm;
                     }
                     else
                     {
@@ -493,7 +493,7 @@ namespace Virgo_DRT.Modules
                 }
             }
 
-            var parallelMode2 = parallelMode && hasThreeJobs && !abnormal_layered_combined;
+            var parallelMode2 = parallelMode && eachLpHasJob && !abnormal_layered_combined;
             if (parallelMode2 != _isInParallelMode)
             {
                 _isInParallelMode = parallelMode2;
@@ -673,18 +673,16 @@ namespace Virgo_DRT.Modules
         /// </summary>
         void StartNewJob()
         {
-            ControlJobInfo crossJob = null;
             foreach (var cj in _lstControlJobs)
             {
                 if (cj.State == EnumControlJobState.WAITRUN)
                 {
-                    crossJob = cj;
-                    foreach (var pjName in crossJob.ProcessJobNameList)
+                    foreach (var pjName in cj.ProcessJobNameList)
                     {
                         var pjTemp = _lstProcessJobs.Find(x => x.Name == pjName);
                         if (pjTemp == null)
                         {
-                            LOG.Error($"Not find pj named {pjName} in {crossJob.Name}");
+                            LOG.Error($"Not find pj named {pjName} in {cj.Name}");
                             continue;
                         }
                         if (pjTemp.State == EnumProcessJobState.SELECTED)
@@ -759,7 +757,6 @@ namespace Virgo_DRT.Modules
                 if (CheckWaferNextStepIsAlign(buffer.Module, 0))
                 {
                     var wafer = WaferManager.Instance.GetWafers(buffer.Module)[0];
-                    var pj = wafer.ProcessJob;
                     float maxAlignTime;
                     GetWaferSequenceAlignTime(buffer.Module, 0, out maxAlignTime);
                     if (buffer.Align(maxAlignTime))
@@ -842,9 +839,9 @@ namespace Virgo_DRT.Modules
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
                         var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
-                        if (wafer.OriginStation == 1 && _mapLpPm[ModuleName.LoadPort1] != pm.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort1 && _mapLpPm[ModuleName.LoadPort1] != pm.Module)
                             continue;
-                        if (wafer.OriginStation == 2 && _mapLpPm[ModuleName.LoadPort2] != pm.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort2 && _mapLpPm[ModuleName.LoadPort2] != pm.Module)
                             continue;
                     }
                     //check temperature
@@ -865,7 +862,7 @@ namespace Virgo_DRT.Modules
                 return;
             if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
-                ModuleName sourcePm = 0;
+                ModuleName sourcePm = ModuleName.System;
                 int sourceSlot = int.MaxValue;
                 foreach (var pm in _lstPms)
                 {
@@ -884,7 +881,7 @@ namespace Virgo_DRT.Modules
                         }
                     }
                 }
-                if (sourcePm != 0)
+                if (sourcePm != ModuleName.System)
                 {
                     var sourceModule = GetModule(sourcePm.ToString());
                     if (sourceModule.IsReadyForPick(ModuleName.Robot, 0))
@@ -984,9 +981,9 @@ namespace Virgo_DRT.Modules
                     if (_isInParallelMode && GetWaferCountOutofLP(ModuleName.LoadPort1) <= 1 && GetWaferCountOutofLP(ModuleName.LoadPort2) <= 1)
                     {
                         var wafer = WaferManager.Instance.GetWafer(ModuleName.EfemRobot, 0);
-                        if (wafer.OriginStation == 1 && _mapLpAligner[ModuleName.LoadPort1] != buffer.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort1 && _mapLpAligner[ModuleName.LoadPort1] != buffer.Module)
                             continue;
-                        if (wafer.OriginStation == 2 && _mapLpAligner[ModuleName.LoadPort2] != buffer.Module)
+                        if (wafer.OriginStation == (int)ModuleName.LoadPort2 && _mapLpAligner[ModuleName.LoadPort2] != buffer.Module)
                             continue;
                     }
                     if (!buffer.IsReadyForPlace(ModuleName.Robot, 0))
@@ -1005,7 +1002,7 @@ namespace Virgo_DRT.Modules
                 return;
             if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0))
             {
-                ModuleName sourceBuffer = 0;
+                ModuleName sourceBuffer = ModuleName.System;
                 int sourceSlot = int.MaxValue;
                 foreach (var buffer in _lstBuffers)
                 {
@@ -1023,7 +1020,7 @@ namespace Virgo_DRT.Modules
                         }
                     }
                 }
-                if (sourceBuffer != 0)
+                if (sourceBuffer != ModuleName.System)
                 {
                     var sourceModule = GetModule(sourceBuffer.ToString());
                     if (sourceModule.IsReadyForPick(ModuleName.Robot, 0))
@@ -1043,7 +1040,7 @@ namespace Virgo_DRT.Modules
         /// <returns></returns>
         void MonitorPMTask()
         {
-            bool pmALoaded = false;
+            bool robotLoaded = false;
             bool buffer1Loaded = false;
             bool buffer2Loaded = false;
             foreach (var pm in _lstPms)
@@ -1101,9 +1098,9 @@ namespace Virgo_DRT.Modules
                     {
                         continue;
                     }
-                    if (!pmALoaded && CheckWaferNeedProcess(ModuleName.EfemRobot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.EfemRobot, 0, pm.Module))
+                    if (!robotLoaded && CheckWaferNeedProcess(ModuleName.EfemRobot, 0, pm.Module) && CheckWaferNextProcessIn(ModuleName.EfemRobot, 0, pm.Module))
                     {
-                        pmALoaded = true;
+                        robotLoaded = true;
                         float temp;
                         GetWaferTemperatureSetInRecipe(ModuleName.EfemRobot, 0, pm.Module, out temp);
                         if (!pm.IsReadyForPlace(ModuleName.Robot, 0)
@@ -1354,7 +1351,7 @@ namespace Virgo_DRT.Modules
         /// <param name="waferSlot"></param>
         /// <param name="processIn"></param>
         /// <returns></returns>
-        public bool CheckWaferNeedProcess(ModuleName waferModule, int waferSlot, ModuleName processIn = 0)
+        public bool CheckWaferNeedProcess(ModuleName waferModule, int waferSlot, ModuleName processIn = ModuleName.System)
         {
             var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
             if (wafer.IsEmpty)
@@ -1368,7 +1365,7 @@ namespace Virgo_DRT.Modules
             {
                 if (wafer.ProcessJob.Sequence.Steps[i].StepModules.Contains(ModuleName.PMA) || wafer.ProcessJob.Sequence.Steps[i].StepModules.Contains(ModuleName.PMB))
                 {
-                    if (processIn == 0)
+                    if (processIn == ModuleName.System)
                         return true;
                     if (_isInParallelMode && _mapLpPm[(ModuleName)wafer.OriginStation] != processIn)
                         return false;
@@ -1382,7 +1379,6 @@ namespace Virgo_DRT.Modules
 
         bool CheckVacuumWaferHasAvailableTarget(ModuleName waferModule, int waferSlot)
         {
-            var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
             foreach (var buffer in _lstBuffers)
             {
                 if (!buffer.IsAvailable)
@@ -1397,8 +1393,6 @@ namespace Virgo_DRT.Modules
 
         bool CheckBufferWaferHasAvailableTarget(ModuleName waferModule, int waferSlot)
         {
-            var wafer = WaferManager.Instance.GetWafer(waferModule, waferSlot);
-
             if (!CheckWaferNeedProcess(waferModule, waferSlot))
                 return true;
             foreach (var pm in _lstPms)
