@@ -61,7 +61,7 @@ namespace Virgo_DRT.Modules
     {
       get
       {
-        var rt_idle = fsm.State == (int)RtState.Homing
+        var rt_running = fsm.State == (int)RtState.Homing
            || fsm.State == (int)RtState.Transfer
            || fsm.State == (int)RtState.Mapping
            || fsm.State == (int)RtState.PickCassette
@@ -71,7 +71,7 @@ namespace Virgo_DRT.Modules
            ;
         var jobs_running_state = fsm.State == (int)RtState.JobsRunning;
 
-        return rt_idle || jobs_running_state;
+        return rt_running || jobs_running_state;
       }
     }
 
@@ -121,7 +121,7 @@ namespace Virgo_DRT.Modules
 
       AnyStateTransition(MSG.RESET, fStartReset, RtState.Idle);
       AnyStateTransition(MSG.ERROR, fError, RtState.Error);
-      AnyStateTransition((int)FSM_MSG.ALARM, fError, (int)RtState.Error);
+      AnyStateTransition(FSM_MSG.ALARM, fError, RtState.Error);
 
       Transition(RtState.Idle, MSG.SetAutoMode, fStartAutoTransfer, RtState.Auto);
       Transition(RtState.Auto, FSM_MSG.TIMER, fAutoTransfer, RtState.Idle);
@@ -260,7 +260,7 @@ namespace Virgo_DRT.Modules
         return false;
       }
 
-      if (msg == 6)
+      if (msg == (int)MSG.StartCycle)
       {
         if (!IsAutoMode)
         {
