@@ -534,11 +534,11 @@ namespace Virgo_DRT.HostWrapper
             {
                 string dirLogFold = string.Format(@"{0}", "Logs");
 
-                FileInfo[] directoryInfoArr;
+                FileInfo[] fileInfoArr;
                 DirectoryInfo di = new DirectoryInfo(dirLogFold);
-                directoryInfoArr = di.GetFiles();
+                fileInfoArr = di.GetFiles();
 
-                foreach (FileInfo fileInfo in directoryInfoArr)
+                foreach (FileInfo fileInfo in fileInfoArr)
                 {
                     if (fileInfo.Name.Contains("FabConnect"))
                     {

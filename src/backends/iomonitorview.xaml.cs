@@ -81,7 +81,7 @@ namespace Virgo_DRT.Backends
             {
                 foreach (var item in aiList)
                 {
-                    var di = new NotifiableIoItem
+                    var ai = new NotifiableIoItem
                     {
                         Name = item.Name,
                         Index = item.Index,
@@ -89,7 +89,7 @@ namespace Virgo_DRT.Backends
                         ShortValue = item.Value,
                         Address = item.Addr
                     };
-                    AiItemList.Add(di);
+                    AiItemList.Add(ai);
                 }
             }
 
