@@ -532,7 +532,7 @@ namespace Virgo_DRT.HostWrapper
         {
             try
             {
-                string dirLogFold = string.Format(@"{0}", "Logs");
+                string dirLogFold = "Logs";
 
                 FileInfo[] fileInfoArr;
                 DirectoryInfo di = new DirectoryInfo(dirLogFold);
