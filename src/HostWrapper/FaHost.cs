@@ -532,13 +532,13 @@ namespace Virgo_DRT.HostWrapper
         {
             try
             {
-                string dirLogFold = string.Format(@"{0}", "Logs");
+                string dirLogFold = "Logs";
 
-                FileInfo[] directoryInfoArr;
+                FileInfo[] fileInfoArr;
                 DirectoryInfo di = new DirectoryInfo(dirLogFold);
-                directoryInfoArr = di.GetFiles();
+                fileInfoArr = di.GetFiles();
 
-                foreach (FileInfo fileInfo in directoryInfoArr)
+                foreach (FileInfo fileInfo in fileInfoArr)
                 {
                     if (fileInfo.Name.Contains("FabConnect"))
                     {
